@@ -1,0 +1,10 @@
+namespace BririFen.Services;
+
+/// <summary>
+/// Only two directions; default(SyncDirection) is LeftToRight, the first member.
+/// </summary>
+public enum SyncDirection
+{
+    LeftToRight,
+    RightToLeft
+}

@@ -1,0 +1,1005 @@
+using System;
+using System.Security.Cryptography;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+using Avalonia.Threading;
+using BsonJet.Ai;
+using Material.Icons;
+using Material.Icons.Avalonia;
+using BririFen.Models;
+using BririFen.Services;
+
+namespace BririFen.Views;
+
+public partial class SettingsWindow : Window
+{
+    private readonly AISettings _ai;
+    private readonly string _workDataFolderPath;
+
+    private TextBlock ErrorText = null!;
+    private TextBlock VersionText = null!;
+    private ListBox PageList = null!;
+    private ScrollViewer PageScroll = null!;
+    private Border AppearancePage = null!;
+    private RadioButton ThemeSystem = null!;
+    private RadioButton ThemeLight = null!;
+    private RadioButton ThemeDark = null!;
+    private RadioButton FontNormal = null!;
+    private RadioButton FontLarge = null!;
+    private RadioButton FontExtraLarge = null!;
+    private RadioButton MenuRibbon = null!;
+    private RadioButton MenuClassic = null!;
+    private CheckBox SkipSessionRestoreBox = null!;
+    private CheckBox CheckServerStatusBox = null!;
+    private Border AiPage = null!;
+    private RadioButton AiAnthropic = null!;
+    private RadioButton AiOpenAi = null!;
+    private TextBox AiKeyBox = null!;
+    private ToggleButton AiRevealKey = null!;
+    private Button AiLoadModelsButton = null!;
+    private ComboBox AiModelBox = null!;
+    private ComboBox AiEffortBox = null!;
+    private TextBlock AiStatus = null!;
+    private Border SharedPage = null!;
+    private CheckBox SharedEnabledBox = null!;
+    private TextBox SharedConnectionStringBox = null!;
+    private TextBox SharedDatabaseBox = null!;
+    private TextBox SharedCollectionBox = null!;
+    private Button ChangeTeamPasswordButton = null!;
+    private TextBox SharedPasswordBox = null!;
+    private TextBox SharedCaFileBox = null!;
+    private CheckBox SharedInsecureBox = null!;
+    private Button TestButton = null!;
+    private TextBlock TestResult = null!;
+    private Border PluginsPage = null!;
+    private TextBlock PluginsFolderText = null!;
+    private StackPanel PluginsPanel = null!;
+    private Border SecurityPage = null!;
+    private TextBlock SecurityText = null!;
+    private Button ChangePasswordButton = null!;
+    private Button SwitchProtectionButton = null!;
+    private Border ProtectionNote = null!;
+    private TextBlock ProtectionNoteText = null!;
+    private Border BackupPage = null!;
+
+    public SettingsWindow(AISettings ai, string workDataFolderPath)
+    {
+        InitializeComponent();
+        _ai = ai;
+        _workDataFolderPath = workDataFolderPath;
+
+        // the six cards share one Panel and all start visible; selecting the first item runs
+        // Page_Changed, which hides all but one.
+        if (PageList.Items.Count > 0)
+        {
+            PageList.SelectedIndex = 0;
+        }
+
+        // checking the radios fires Theme_Changed and Font_Changed, which write back the values
+        // just read.
+        ApplyThemeRadio();
+        PluginsFolderText.Text = PluginHost.PluginsFolderPath;
+        // runs on every opening and resets the folder text set just above.
+        Opened += (_, _) => RenderPlugins();
+        VersionText.Text = "Version " + AppInfo.Version;
+        VersionText.Foreground = AppInfo.IsPreRelease ? Avalonia.Media.Brushes.OrangeRed : Avalonia.Media.Brushes.Gray;
+
+        AiKeyBox.Text = _ai.ApiKey;
+        AiModelBox.Text = _ai.Model;
+        // the saved effort is selected only if it equals one of these strings exactly; otherwise
+        // the box stays empty and Save writes null.
+        AiEffortBox.ItemsSource = new[] { "low", "medium", "high", "xhigh", "max" };
+        AiEffortBox.SelectedItem = _ai.Effort;
+        // checking a radio fires AiProvider_Changed, so any provider other than Anthropic is
+        // stored back as OpenAi.
+        ApplyAiProviderRadio();
+
+        var shared = SharedSettingsService.Current;
+        SharedEnabledBox.IsChecked = shared.Enabled;
+        SharedConnectionStringBox.Text = shared.ConnectionString;
+        SharedDatabaseBox.Text = shared.Database;
+        SharedCollectionBox.Text = shared.Collection;
+        SharedPasswordBox.Text = shared.TeamPassword;
+        SharedCaFileBox.Text = shared.CaFilePath;
+        SharedInsecureBox.IsChecked = shared.TlsInsecure;
+    }
+
+    private void InitializeComponent()
+    {
+        Title = "Settings";
+        Width = 880;
+        Height = 640;
+        CanResize = false;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+
+        // footer: the error line, the version and the dialog buttons
+        ErrorText = Named(new TextBlock { Classes = { "error" } }, "ErrorText");
+        VersionText = Named(new TextBlock
+        {
+            [DockPanel.DockProperty] = Dock.Left,
+            Classes = { "muted" },
+            VerticalAlignment = VerticalAlignment.Center,
+        }, "VersionText");
+        var saveButton = WithId(new Button { Content = "Save", IsDefault = true, Classes = { "dialog", "accent" } }, "Save");
+        saveButton.Click += Save_Click;
+        var cancelButton = WithId(new Button { Content = "Cancel", IsCancel = true, Classes = { "dialog" } }, "Cancel");
+        cancelButton.Click += Cancel_Click;
+        var footer = new StackPanel
+        {
+            [DockPanel.DockProperty] = Dock.Bottom,
+            Margin = new Thickness(18, 10, 18, 18),
+            Spacing = 10,
+            Children =
+            {
+                ErrorText,
+                new DockPanel
+                {
+                    Children =
+                    {
+                        VersionText,
+                        new StackPanel { Classes = { "buttons" }, Children = { saveButton, cancelButton } },
+                    },
+                },
+            },
+        };
+
+        // sidebar with the pages
+        PageList = Named(new ListBox
+        {
+            Classes = { "helptopics" },
+            Background = Brushes.Transparent,
+            SelectionMode = SelectionMode.Single,
+            Items =
+            {
+                PageItem(SettingsPage.Appearance, MaterialIconKind.Tune, "General"),
+                PageItem(SettingsPage.Ai, MaterialIconKind.Creation, "AI assistant"),
+                PageItem(SettingsPage.Shared, MaterialIconKind.CloudSync, "Shared store"),
+                PageItem(SettingsPage.Plugins, MaterialIconKind.Puzzle, "Plugins"),
+                PageItem(SettingsPage.Security, MaterialIconKind.ShieldLock, "Security"),
+                PageItem(SettingsPage.Backup, MaterialIconKind.SwapHorizontal, "Backup & transfer"),
+            },
+        }, "PageList");
+        PageList.SelectionChanged += Page_Changed;
+        var sidebar = new Border
+        {
+            [DockPanel.DockProperty] = Dock.Left,
+            Width = 210,
+            Padding = new Thickness(0, 10, 0, 10),
+            Child = PageList,
+        };
+        BindResource(sidebar, Border.BackgroundProperty, "SidebarBackgroundBrush");
+
+        // general
+        ThemeSystem = Radio("ThemeSystem", "theme", IconText(MaterialIconKind.ThemeLightDark, "Auto (system)", 6), Theme_Changed);
+        ThemeLight = Radio("ThemeLight", "theme", IconText(MaterialIconKind.WeatherSunny, "Light", 6), Theme_Changed);
+        ThemeDark = Radio("ThemeDark", "theme", IconText(MaterialIconKind.WeatherNight, "Dark", 6), Theme_Changed);
+        FontNormal = Radio("FontNormal", "font", "Normal", Font_Changed);
+        FontLarge = Radio("FontLarge", "font", "Large", Font_Changed);
+        FontExtraLarge = Radio("FontExtraLarge", "font", "Extra large", Font_Changed);
+        MenuRibbon = Radio("MenuRibbon", "menu", IconText(MaterialIconKind.DockTop, "Ribbon", 6), null);
+        MenuClassic = Radio("MenuClassic", "menu", IconText(MaterialIconKind.Menu, "Classic compact menu", 6), null);
+        SkipSessionRestoreBox = Named(new CheckBox
+        {
+            [Grid.RowProperty] = 3,
+            [Grid.ColumnProperty] = 1,
+            Content = "Do not reopen the connections and tabs of the last session",
+            [ToolTip.TipProperty] = "The application starts empty. Connect with Connect (Ctrl+O)",
+        }, "SkipSessionRestoreBox");
+        CheckServerStatusBox = Named(new CheckBox
+        {
+            [Grid.RowProperty] = 4,
+            [Grid.ColumnProperty] = 1,
+            Content = "Show the state of the servers in the connection manager",
+            [ToolTip.TipProperty] = "Whether each server responds, its replica set members and version, found out without logging in",
+        }, "CheckServerStatusBox");
+        AppearancePage = Card("AppearancePage", 10,
+            PageTitle(MaterialIconKind.Tune, "General"),
+            new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("110,*"),
+                RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto,Auto"),
+                RowSpacing = 10,
+                Children =
+                {
+                    FieldLabel("Theme", 0),
+                    OptionRow(0, ThemeSystem, ThemeLight, ThemeDark),
+                    FieldLabel("Font size", 1),
+                    OptionRow(1, FontNormal, FontLarge, FontExtraLarge),
+                    FieldLabel("Menu", 2),
+                    OptionRow(2, MenuRibbon, MenuClassic),
+                    FieldLabel("On start", 3),
+                    SkipSessionRestoreBox,
+                    FieldLabel("Connections", 4),
+                    CheckServerStatusBox,
+                },
+            });
+
+        // AI assistant
+        AiAnthropic = Radio("AiAnthropic", "aiprovider", "Anthropic (Claude)", AiProvider_Changed);
+        AiOpenAi = Radio("AiOpenAi", "aiprovider", "OpenAI", AiProvider_Changed);
+        AiRevealKey = Named(new ToggleButton
+        {
+            Classes = { "icon" },
+            Padding = new Thickness(4),
+            Background = Brushes.Transparent,
+            BorderThickness = new Thickness(0),
+            [ToolTip.TipProperty] = "Show / hide the key",
+            Content = new MaterialIcon { Kind = MaterialIconKind.Eye, Width = 14, Height = 14 },
+        }, "AiRevealKey");
+        AiRevealKey.IsCheckedChanged += AiRevealKey_Changed;
+        AiKeyBox = Named(new TextBox
+        {
+            [Grid.RowProperty] = 1,
+            [Grid.ColumnProperty] = 1,
+            Classes = { "mono" },
+            PasswordChar = '•',
+            PlaceholderText = "Paste the API key of the provider",
+            InnerRightContent = AiRevealKey,
+        }, "AiKeyBox");
+        AiLoadModelsButton = Named(new Button
+        {
+            [DockPanel.DockProperty] = Dock.Right,
+            Margin = new Thickness(6, 0, 0, 0),
+            [ToolTip.TipProperty] = "Load the models available for this API key from the provider",
+            Content = IconText(MaterialIconKind.Refresh, "Load models", 6),
+        }, "AiLoadModelsButton");
+        AiLoadModelsButton.Click += AiLoadModels_Click;
+        AiModelBox = Named(new ComboBox { IsEditable = true, HorizontalAlignment = HorizontalAlignment.Stretch }, "AiModelBox");
+        BindResource(AiModelBox, TemplatedControl.FontFamilyProperty, "MonoFont");
+        AiEffortBox = Named(new ComboBox
+        {
+            [DockPanel.DockProperty] = Dock.Left,
+            Width = 160,
+            [ToolTip.TipProperty] = "How much the model thinks before answering: higher = better answers to hard questions, but slower and more expensive",
+        }, "AiEffortBox");
+        AiStatus = Named(new TextBlock
+        {
+            Margin = new Thickness(10, 0, 0, 0),
+            VerticalAlignment = VerticalAlignment.Center,
+            TextWrapping = TextWrapping.Wrap,
+        }, "AiStatus");
+        AiPage = Card("AiPage", 10,
+            PageTitle(MaterialIconKind.Creation, "AI assistant"),
+            new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("110,*"),
+                RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto"),
+                RowSpacing = 10,
+                Children =
+                {
+                    FieldLabel("Provider", 0),
+                    OptionRow(0, AiAnthropic, AiOpenAi),
+                    FieldLabel("API key", 1),
+                    AiKeyBox,
+                    FieldLabel("Model", 2),
+                    new DockPanel { [Grid.RowProperty] = 2, [Grid.ColumnProperty] = 1, Children = { AiLoadModelsButton, AiModelBox } },
+                    FieldLabel("Effort", 3),
+                    new DockPanel { [Grid.RowProperty] = 3, [Grid.ColumnProperty] = 1, Children = { AiEffortBox, AiStatus } },
+                },
+            },
+            new TextBlock
+            {
+                Classes = { "muted", "small" },
+                TextWrapping = TextWrapping.Wrap,
+                Text = "The API key is stored encrypted with your password. The assistant only reads data (find, aggregate, count, distinct); changes it only proposes as a command you run yourself. Your questions and collection schemas (field names and types) are sent to the provider; documents and values only after you allow it in the chat.",
+            });
+
+        // shared store
+        SharedEnabledBox = Named(new CheckBox
+        {
+            Content = "Store and load shared connections in MongoDB",
+            Margin = new Thickness(0, 0, 0, 6),
+        }, "SharedEnabledBox");
+        SharedConnectionStringBox = Named(new TextBox
+        {
+            Classes = { "mono" },
+            TextWrapping = TextWrapping.Wrap,
+            MinHeight = 44,
+            Margin = new Thickness(0, 0, 0, 6),
+        }, "SharedConnectionStringBox");
+        SharedDatabaseBox = Named(new TextBox(), "SharedDatabaseBox");
+        SharedCollectionBox = Named(new TextBox(), "SharedCollectionBox");
+        ChangeTeamPasswordButton = Named(new Button
+        {
+            [DockPanel.DockProperty] = Dock.Right,
+            Content = "Change…",
+            Margin = new Thickness(6, 0, 0, 0),
+            [ToolTip.TipProperty] = "Re-encrypt the shared store with a new team password (requires a loaded shared store)",
+        }, "ChangeTeamPasswordButton");
+        ChangeTeamPasswordButton.Click += ChangeTeamPassword_Click;
+        SharedPasswordBox = Named(new TextBox { PasswordChar = '•', Classes = { "revealPasswordButton" } }, "SharedPasswordBox");
+        var browseCaButton = WithId(new Button
+        {
+            [DockPanel.DockProperty] = Dock.Right,
+            Content = "Browse…",
+            Margin = new Thickness(6, 0, 0, 0),
+        }, "BrowseCa");
+        browseCaButton.Click += BrowseCa_Click;
+        SharedCaFileBox = Named(new TextBox(), "SharedCaFileBox");
+        SharedInsecureBox = Named(new CheckBox
+        {
+            Content = "TLS: do not validate the server certificate (tlsInsecure)",
+            Margin = new Thickness(0, 0, 0, 6),
+        }, "SharedInsecureBox");
+        TestButton = Named(new Button
+        {
+            [DockPanel.DockProperty] = Dock.Left,
+            Content = IconText(MaterialIconKind.LanConnect, "Test", 6),
+        }, "TestButton");
+        TestButton.Click += Test_Click;
+        TestResult = Named(new TextBlock
+        {
+            Margin = new Thickness(10, 0, 0, 0),
+            VerticalAlignment = VerticalAlignment.Center,
+            TextWrapping = TextWrapping.Wrap,
+        }, "TestResult");
+        var sharedFields = new StackPanel
+        {
+            Spacing = 4,
+            Children =
+            {
+                FieldCaption("Connection string"),
+                SharedConnectionStringBox,
+                new Grid
+                {
+                    ColumnDefinitions = new ColumnDefinitions("*,12,*"),
+                    Margin = new Thickness(0, 0, 0, 6),
+                    Children =
+                    {
+                        new StackPanel { Children = { FieldCaption("Database"), SharedDatabaseBox } },
+                        new StackPanel { [Grid.ColumnProperty] = 2, Children = { FieldCaption("Collection"), SharedCollectionBox } },
+                    },
+                },
+                FieldCaption("Team password"),
+                new DockPanel { Margin = new Thickness(0, 0, 0, 6), Children = { ChangeTeamPasswordButton, SharedPasswordBox } },
+                FieldCaption("CA certificate (PEM, optional)"),
+                new DockPanel { Margin = new Thickness(0, 0, 0, 6), Children = { browseCaButton, SharedCaFileBox } },
+                SharedInsecureBox,
+                new DockPanel { Children = { TestButton, TestResult } },
+                new TextBlock
+                {
+                    Classes = { "muted", "small" },
+                    TextWrapping = TextWrapping.Wrap,
+                    Margin = new Thickness(0, 8, 0, 0),
+                    Text = "Shared connections are fully encrypted in MongoDB with the team password (AES-256-GCM). The team password is saved in your local settings, encrypted with your password. An empty store is initialized with the team password on first use.",
+                },
+            },
+        };
+        // the fields are only editable while the shared store is switched on
+        sharedFields[!InputElement.IsEnabledProperty] = SharedEnabledBox[!ToggleButton.IsCheckedProperty];
+        var sharedTitle = PageTitle(MaterialIconKind.CloudSync, "Shared connection store (MongoDB)");
+        sharedTitle.Margin = new Thickness(0, 0, 0, 6);
+        SharedPage = Card("SharedPage", 4, sharedTitle, SharedEnabledBox, sharedFields);
+
+        // plugins
+        PluginsFolderText = Named(new TextBlock { Classes = { "muted", "small" }, TextWrapping = TextWrapping.Wrap }, "PluginsFolderText");
+        PluginsPanel = Named(new StackPanel { Spacing = 10 }, "PluginsPanel");
+        PluginsPage = Card("PluginsPage", 8, PageTitle(MaterialIconKind.Puzzle, "Plugins"), PluginsFolderText, PluginsPanel);
+
+        // security
+        SecurityText = Named(new TextBlock { Classes = { "muted" }, TextWrapping = TextWrapping.Wrap }, "SecurityText");
+        ChangePasswordButton = Named(new Button { Content = "Change password…" }, "ChangePasswordButton");
+        ChangePasswordButton.Click += ChangePassword_Click;
+        SwitchProtectionButton = Named(new Button(), "SwitchProtectionButton");
+        SwitchProtectionButton.Click += SwitchProtection_Click;
+        ProtectionNoteText = Named(new TextBlock { TextWrapping = TextWrapping.Wrap }, "ProtectionNoteText");
+        ProtectionNote = Named(new Border
+        {
+            Classes = { "frame" },
+            Padding = new Thickness(10, 8, 10, 8),
+            IsVisible = false,
+            Child = new DockPanel
+            {
+                Children =
+                {
+                    new MaterialIcon
+                    {
+                        [DockPanel.DockProperty] = Dock.Left,
+                        Kind = MaterialIconKind.InformationOutline,
+                        VerticalAlignment = VerticalAlignment.Top,
+                        Margin = new Thickness(0, 1, 8, 0),
+                    },
+                    ProtectionNoteText,
+                },
+            },
+        }, "ProtectionNote");
+        SecurityPage = Card("SecurityPage", 8,
+            PageTitle(MaterialIconKind.ShieldLock, "Security"),
+            SecurityText,
+            new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { ChangePasswordButton, SwitchProtectionButton } },
+            ProtectionNote);
+
+        // backup and transfer
+        var exportButton = WithId(new Button { Content = IconText(MaterialIconKind.FileExport, "Export settings…", 6) }, "ExportSettings");
+        exportButton.Click += ExportSettings_Click;
+        var importButton = WithId(new Button { Content = IconText(MaterialIconKind.FileImport, "Import settings…", 6) }, "ImportSettings");
+        importButton.Click += ImportSettings_Click;
+        BackupPage = Card("BackupPage", 10,
+            PageTitle(MaterialIconKind.SwapHorizontal, "Backup & transfer"),
+            new TextBlock
+            {
+                TextWrapping = TextWrapping.Wrap,
+                Text = "Save the settings into one encrypted file, as a backup or a transfer to another computer. It holds the local connections and folders, the shared store settings (incl. the team password), a copy of the shared connections, the AI assistant (incl. the API key) and the preferences.",
+            },
+            new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { exportButton, importButton } },
+            new TextBlock
+            {
+                Classes = { "muted", "small" },
+                TextWrapping = TextWrapping.Wrap,
+                Text = "The export contains the saved settings. Save your changes in this window first. An import is saved right away and shown here.",
+            });
+
+        PageScroll = Named(new ScrollViewer
+        {
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
+            Content = new Panel
+            {
+                Margin = new Thickness(18, 18, 18, 0),
+                Children = { AppearancePage, AiPage, SharedPage, PluginsPage, SecurityPage, BackupPage },
+            },
+        }, "PageScroll");
+
+        Content = new DockPanel { Children = { footer, sidebar, PageScroll } };
+    }
+
+    private static T Named<T>(T control, string name) where T : Control
+    {
+        control.Name = name;
+        // the name and automation id are the same string, so automation tools find a control under
+        // its field name.
+        AutomationProperties.SetAutomationId(control, name);
+        return control;
+    }
+
+    private static T WithId<T>(T control, string automationId) where T : Control
+    {
+        // sets only the automation id; the control gets no Name.
+        AutomationProperties.SetAutomationId(control, automationId);
+        return control;
+    }
+
+    // binds a property to a theme resource; a color resource is turned into a brush
+    private static void BindResource(Control control, AvaloniaProperty property, string key)
+    {
+        control.Bind(property, control.GetResourceObservable(key, value => value is Color color ? (object)new ImmutableSolidColorBrush(color) : value));
+    }
+
+    private static StackPanel IconText(MaterialIconKind kind, string text, double spacing)
+    {
+        return new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = spacing,
+            Children = { new MaterialIcon { Kind = kind }, new TextBlock { Text = text } },
+        };
+    }
+
+    private static ListBoxItem PageItem(SettingsPage page, MaterialIconKind kind, string text)
+    {
+        return new ListBoxItem { Tag = page, Content = IconText(kind, text, 8) };
+    }
+
+    // the heading of a page: the icon in the accent color and the title
+    private static StackPanel PageTitle(MaterialIconKind kind, string title)
+    {
+        var icon = new MaterialIcon { Kind = kind };
+        BindResource(icon, TemplatedControl.ForegroundProperty, "SystemAccentColor");
+        return new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 8,
+            Children = { icon, new TextBlock { Text = title, Classes = { "title" } } },
+        };
+    }
+
+    private static Border Card(string name, double spacing, params Control[] children)
+    {
+        var content = new StackPanel { Spacing = spacing };
+        content.Children.AddRange(children);
+        return Named(new Border { Classes = { "card" }, VerticalAlignment = VerticalAlignment.Top, Child = content }, name);
+    }
+
+    private static TextBlock FieldLabel(string text, int row)
+    {
+        return new TextBlock { [Grid.RowProperty] = row, Text = text, Classes = { "label" } };
+    }
+
+    private static TextBlock FieldCaption(string text)
+    {
+        return new TextBlock { Text = text, Classes = { "field" } };
+    }
+
+    private static StackPanel OptionRow(int row, params Control[] options)
+    {
+        var panel = new StackPanel { [Grid.RowProperty] = row, [Grid.ColumnProperty] = 1, Orientation = Orientation.Horizontal, Spacing = 18 };
+        panel.Children.AddRange(options);
+        return panel;
+    }
+
+    private static RadioButton Radio(string name, string group, object content, EventHandler<RoutedEventArgs>? changed)
+    {
+        var radio = Named(new RadioButton { GroupName = group, Content = content }, name);
+        // the menu radios pass null because the menu style is read only in Save_Click.
+        if (changed != null)
+        {
+            radio.IsCheckedChanged += changed;
+        }
+
+        return radio;
+    }
+
+    private void Page_Changed(object? sender, SelectionChangedEventArgs e)
+    {
+        // a selection that is not a tagged page item, or no selection, leaves the visible page as
+        // it was.
+        if (PageList.SelectedItem is ListBoxItem { Tag: SettingsPage page })
+        {
+            AppearancePage.IsVisible = page == SettingsPage.Appearance;
+            AiPage.IsVisible = page == SettingsPage.Ai;
+            SharedPage.IsVisible = page == SettingsPage.Shared;
+            PluginsPage.IsVisible = page == SettingsPage.Plugins;
+            SecurityPage.IsVisible = page == SettingsPage.Security;
+            BackupPage.IsVisible = page == SettingsPage.Backup;
+            // the scroll keeps the previous page's offset; start the new page at its top
+            PageScroll.Offset = default;
+        }
+    }
+
+    private void ExportSettings_Click(object? sender, RoutedEventArgs e)
+    {
+        try
+        {
+            var path = BackupService.Export();
+            ErrorText.Text = $"Settings saved to {path}";
+        }
+        catch (Exception ex)
+        {
+            ErrorText.Text = $"Export: {ex.Message}";
+        }
+    }
+
+    private async void ImportSettings_Click(object? sender, RoutedEventArgs e)
+    {
+        // the filter pattern is "*" followed by the backup file extension.
+        var path = await PluginsFolder_pickFileAsync("BsonJet settings", "*" + BackupService.FileExtension, "Import settings from a file");
+        // null means the picker was closed without a file.
+        if (path == null)
+        {
+            return;
+        }
+
+        try
+        {
+            var outcome = BackupService.Import(path);
+            // once a restart is started, nothing else in this window is touched.
+            if (outcome.RequiresRestart)
+            {
+                new RestartWindow("Settings imported. BsonJet will restart to load them.").Arch();
+                AppLifetime.Restart();
+                return;
+            }
+
+            ErrorText.Text = outcome.Message;
+        }
+        catch (Exception ex)
+        {
+            ErrorText.Text = $"Import: {ex.Message}";
+        }
+    }
+
+    private void RenderPlugins()
+    {
+        PluginsFolderText.Text = PluginHost.PluginsFolderPath;
+        PluginsPanel.Children.Clear();
+        // the empty note shows only when nothing loaded and nothing was rejected; otherwise loaded
+        // plugins are listed before rejected ones.
+        if (PluginHost.Loaded.Count == 0 && PluginHost.LoadErrors.Count == 0)
+        {
+            PluginsPanel.Children.Add(new Avalonia.Controls.TextBlock { Text = "No plugins are installed. Install a plugin file (*.bsonjet) or copy it into the plugins folder.",
+                Foreground = SecondaryText() });
+            return;
+        }
+
+        foreach (var plugin in PluginHost.Loaded)
+        {
+            // with version 2.0, no author, wants ["query"], no description and a null path, the
+            // text is "version 2.0 | query".
+            PluginsPanel.Children.Add(PluginRow(plugin.Name, "version " + plugin.Version + (plugin.Author.Length > 0 ? ", " + plugin.Author : "") + (plugin.Wants.Length > 0 ? " | " + string.Join(", ", plugin.Wants) : "")
+                    + (plugin.Description.Length > 0 ? Environment.NewLine + plugin.Description : "") + (plugin.Path != null ? Environment.NewLine + plugin.Path : ""),
+                BadgePanel("loaded", Avalonia.Media.Color.FromRgb(82, 160, 82))));
+        }
+
+        foreach (var load in PluginHost.LoadErrors)
+        {
+            PluginsPanel.Children.Add(PluginRow(System.IO.Path.GetFileName(load.Path), load.Message + Environment.NewLine + load.Path, Badge("rejected", Avalonia.Media.Color.FromRgb(117, 117, 117))));
+        }
+    }
+
+    /// <summary>
+    /// falls back to gray when the theme has no SecondaryTextBrush.
+    /// </summary>
+    private Avalonia.Media.IBrush SecondaryText() =>
+        this.TryFindResource("SecondaryTextBrush", App.Current?.ActualThemeVariant ?? Avalonia.Styling.ThemeVariant.Default, out var value) && value is Avalonia.Media.IBrush brush ? brush : Avalonia.Media.Brushes.Gray;
+
+    // a small colored label (no background), for the status line next to a name
+    private static Avalonia.Controls.TextBlock Badge(string text, Avalonia.Media.Color color)
+    {
+        return new Avalonia.Controls.TextBlock
+        {
+            Text = text,
+            Foreground = new Avalonia.Media.SolidColorBrush(color),
+            FontSize = 11,
+            VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+        };
+    }
+
+    private static StackPanel BadgePanel(string text, Avalonia.Media.Color color)
+    {
+        var panel = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal };
+        panel.Children.Add(Badge(text, color));
+        return panel;
+    }
+
+    // a settings row: name and description on the left, the status on the right
+    private Avalonia.Controls.Control PluginRow(string name, string description, Avalonia.Controls.Control trailing)
+    {
+        var row = new Avalonia.Controls.Grid
+        {
+            ColumnDefinitions = new Avalonia.Controls.ColumnDefinitions("*, Auto"),
+            Margin = new Avalonia.Thickness(0, 4, 0, 4),
+        };
+        var left = new StackPanel { Spacing = 2, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
+        left.Children.Add(new Avalonia.Controls.TextBlock { Text = name, FontWeight = Avalonia.Media.FontWeight.SemiBold });
+        left.Children.Add(new Avalonia.Controls.TextBlock { Text = description, TextWrapping = Avalonia.Media.TextWrapping.Wrap, FontSize = 12, Foreground = SecondaryText() });
+        row.Children.Add(left);
+        // the trailing control gets its alignment and column here, so it must not already sit in
+        // another row.
+        trailing.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right;
+        trailing.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
+        Avalonia.Controls.Grid.SetColumn(trailing, 1);
+        row.Children.Add(trailing);
+        return row;
+    }
+
+    private void SwitchProtection_Click(object? sender, RoutedEventArgs e)
+    {
+        // the flag flips at the click, not on Save, and Cancel does not undo it.
+        PasswordService.AnyConfigured = !PasswordService.AnyConfigured;
+        ProtectionNote.IsVisible = PasswordService.AnyConfigured;
+        ProtectionNoteText.Text = PasswordService.AnyConfigured
+            ? "Password protection is now enabled in client settings. When you close this dialog you must select a password from the list of configured passwords for this to take effect."
+            : "Password protection is now disabled in client settings. When you close this dialog you must unselect the password for this to take effect.";
+    }
+
+    private void BrowseCa_Click(object? sender, RoutedEventArgs e)
+    {
+        // the task is not awaited; BrowseCaAsync catches its own exceptions.
+        _ = BrowseCaAsync();
+    }
+
+    private async System.Threading.Tasks.Task BrowseCaAsync()
+    {
+        try
+        {
+            TopLevel? top = TopLevel.GetTopLevel(this);
+            if (top == null)
+            {
+                return;
+            }
+
+            var picked = await top.StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+            {
+                Title = "CA certificate (PEM)",
+                AllowMultiple = false,
+                FileTypeFilter = new[]
+                {
+                    new Avalonia.Platform.Storage.FilePickerFileType("Certificates") { Patterns = new[] { "*.pem", "*.crt", "*.cer" } },
+                    new Avalonia.Platform.Storage.FilePickerFileType("All files") { Patterns = new[] { "*.*" } },
+                },
+            });
+            if (picked.Count > 0)
+            {
+                SharedCaFileBox.Text = picked[0].Path.LocalPath;
+            }
+        }
+        catch
+        {
+            // no file picker backend in this environment
+        }
+    }
+
+    private void Test_Click(object? sender, RoutedEventArgs e)
+    {
+        _ = TestAsync();
+    }
+
+    /// <summary>
+    /// tests the settings in SharedSettingsService.Current, not the text in the boxes.
+    /// </summary>
+    private System.Threading.Tasks.Task TestAsync() =>
+        SharedStoreService.TestAsync(SharedSettingsService.Current, PendingTeamPasswordAsync(), TestResult, TestButton, this);
+
+    /// <summary>
+    /// with no salt the argument is null, and it is passed on as is.
+    /// </summary>
+    private System.Threading.Tasks.Task<string?> PendingTeamPasswordAsync() =>
+        SharedStoreService.PendingPasswordAsync(this, SharedStoreService.PeekSalt(SharedSettingsService.Current)?.ToArray());
+
+    private void ChangeTeamPassword_Click(object? sender, RoutedEventArgs e)
+    {
+        // the password change runs on a pool thread; every control and window access is marshalled
+        // to the UI thread.
+        System.Threading.Tasks.Task.Run(async () =>
+        {
+            // null means the shared store cannot be reached, so no password is asked for.
+            var client = Dispatcher.UIThread.Invoke(() => Materialized.SharedConnections.GetMongoDBConnection(null));
+            if (client == null)
+            {
+                Dispatcher.UIThread.Invoke(() => new ErrorWindow("Enter the connection string and the current team password first (the shared store is not reachable).").Show());
+                return;
+            }
+
+            // InvokeAsync with an async function awaits the dialog itself; null means the user
+            // cancelled.
+            var newPassword = await Dispatcher.UIThread.InvokeAsync(() => AskTeamPasswordAsync("Change the team password",
+                "Re-encrypts the shared connections with a new team password. Everyone who uses the store must then use the new password."));
+            if (newPassword == null)
+            {
+                return;
+            }
+
+            try
+            {
+                client.ChangeTeamPassword(newPassword);
+                Dispatcher.UIThread.Post(() =>
+                {
+                    // the new password is only shown in the box; it is persisted when Save is
+                    // pressed.
+                    SharedPasswordBox.Text = newPassword;
+                    ErrorText.Text = "The shared store is re-encrypted with the new team password. Save settings to remember it.";
+                    new SuccessWindow("The shared store is re-encrypted with the new team password.").Show();
+                });
+            }
+            catch (Exception ex)
+            {
+                Dispatcher.UIThread.Post(() => new ErrorWindow("Could not change the team password: " + ex.Message, ex.ToString()).Show());
+            }
+        });
+    }
+
+    private void Theme_Changed(object? sender, RoutedEventArgs e)
+    {
+        // this also fires for the radio being unchecked; then no branch may match and nothing is
+        // written.
+        if (ThemeSystem.IsChecked == true)
+        {
+            ThemeHelper.ThemeEnumValue = (int)ThemeEnum.System;
+        }
+        else if (ThemeLight.IsChecked == true)
+        {
+            ThemeHelper.ThemeEnumValue = (int)ThemeEnum.Light;
+        }
+        else if (ThemeDark.IsChecked == true)
+        {
+            ThemeHelper.ThemeEnumValue = (int)ThemeEnum.Dark;
+        }
+    }
+
+    private void Font_Changed(object? sender, RoutedEventArgs e)
+    {
+        if (FontNormal.IsChecked == true)
+        {
+            InterfaceFont.Size = FontSize.Normal;
+        }
+        else if (FontLarge.IsChecked == true)
+        {
+            InterfaceFont.Size = FontSize.Large;
+        }
+        else if (FontExtraLarge.IsChecked == true)
+        {
+            InterfaceFont.Size = FontSize.XLarge;
+        }
+    }
+
+    private void ApplyThemeRadio()
+    {
+        switch ((ThemeEnum)ThemeHelper.ThemeEnumValue)
+        {
+            case ThemeEnum.Light: ThemeLight.IsChecked = true; break;
+            case ThemeEnum.Dark: ThemeDark.IsChecked = true; break;
+            default: ThemeSystem.IsChecked = true; break;
+        }
+        switch (InterfaceFont.Size)
+        {
+            case FontSize.Large: FontLarge.IsChecked = true; break;
+            case FontSize.XLarge: FontExtraLarge.IsChecked = true; break;
+            default: FontNormal.IsChecked = true; break;
+        }
+
+        MenuRibbon.IsChecked = Appearance.MenuStyle == MenuStyle.Ribbon;
+        MenuClassic.IsChecked = Appearance.MenuStyle == MenuStyle.Classic;
+        SkipSessionRestoreBox.IsChecked = Appearance.SkipSessionRestore;
+        CheckServerStatusBox.IsChecked = Appearance.CheckServerStatus;
+    }
+
+    private void AiProvider_Changed(object? sender, RoutedEventArgs e)
+    {
+        // updates _ai in memory at once; it is written to disk only in Save_Click.
+        _ai.Provider = AiAnthropic.IsChecked == true ? AiProvider.Anthropic : AiProvider.OpenAi;
+    }
+
+    private void AiRevealKey_Changed(object? sender, RoutedEventArgs e)
+    {
+        // '\0' turns masking off and shows the key in plain text.
+        AiKeyBox.PasswordChar = AiRevealKey.IsChecked == true ? '\0' : '•';
+    }
+
+    private void AiLoadModels_Click(object? sender, RoutedEventArgs e)
+    {
+        // the provider is taken from the radio again so the models match what is checked; the key
+        // is read here because controls are not read off the UI thread.
+        _ai.Provider = AiAnthropic.IsChecked == true ? AiProvider.Anthropic : AiProvider.OpenAi;
+        var key = AiKeyBox.Text;
+        AiStatus.Text = "Loading models...";
+        System.Threading.Tasks.Task.Run(() =>
+        {
+            try
+            {
+                var models = AiChatService.LoadModels(key, _ai.Provider);
+                Dispatcher.UIThread.Post(() =>
+                {
+                    // set before the empty check, so an empty result also clears the previous
+                    // list.
+                    AiModelBox.ItemsSource = models;
+                    if (models.Count == 0)
+                    {
+                        AiStatus.Text = "The provider returned no models.";
+                        return;
+                    }
+
+                    // preference order: the saved model, then the provider's default, then the
+                    // first returned. With the saved id absent and the default present, the
+                    // default is selected.
+                    AiModelBox.SelectedItem = models.FirstOrDefault(m => string.Equals(m.Id, _ai.Model, StringComparison.Ordinal))
+                        ?? models.FirstOrDefault(m => string.Equals(m.Id, AISettings.DefaultModels[_ai.Provider], StringComparison.Ordinal))
+                        ?? models[0];
+                    AiStatus.Text = models.Count + " models loaded.";
+                });
+            }
+            catch (Exception ex)
+            {
+                Dispatcher.UIThread.Post(() => AiStatus.Text = ex.Message);
+            }
+        });
+    }
+
+    private void ApplyAiProviderRadio()
+    {
+        if (_ai.Provider == AiProvider.Anthropic)
+        {
+            AiAnthropic.IsChecked = true;
+        }
+        else
+        {
+            AiOpenAi.IsChecked = true;
+        }
+    }
+
+    private void Save_Click(object? sender, RoutedEventArgs e)
+    {
+        ErrorText.Text = "";
+        // the database is required while the store is on; the collection may stay empty.
+        if (SharedEnabledBox.IsChecked == true && string.IsNullOrWhiteSpace(SharedConnectionStringBox.Text))
+        {
+            ErrorText.Text = "You must enter the connection string of the shared store, or switch it off.";
+            return;
+        }
+        if (SharedEnabledBox.IsChecked == true && string.IsNullOrWhiteSpace(SharedDatabaseBox.Text))
+        {
+            ErrorText.Text = "You must enter the database of the shared store, or switch it off.";
+            return;
+        }
+
+        // the font is set again from the radios, though Font_Changed already applied it.
+        InterfaceFont.Size = FontNormal.IsChecked == true ? FontSize.Normal : (FontLarge.IsChecked == true ? FontSize.Large : FontSize.XLarge);
+        // every control is read here on the UI thread, before Task.Run; the team password is not
+        // trimmed, so a trailing space counts as a different password.
+        var sharedEnabled = SharedEnabledBox.IsChecked == true;
+        var sharedConnectionString = SharedConnectionStringBox.Text?.Trim() ?? "";
+        var sharedDatabase = SharedDatabaseBox.Text?.Trim() ?? "";
+        var sharedCollection = SharedCollectionBox.Text?.Trim() ?? "";
+        var sharedPassword = SharedPasswordBox.Text ?? "";
+        var sharedCaFile = SharedCaFileBox.Text?.Trim() ?? "";
+        var sharedInsecure = SharedInsecureBox.IsChecked == true;
+        // snapshot the saved shared values first: sharedSettings below is this same Current
+        // object, so values read after the posted callback would always equal the new ones and
+        // sharedChanged would always be false.
+        var oldSharedEnabled = SharedSettingsService.Current.Enabled;
+        var oldSharedConnectionString = SharedSettingsService.Current.ConnectionString;
+        var oldSharedDatabase = SharedSettingsService.Current.Database;
+        var oldSharedCollection = SharedSettingsService.Current.Collection;
+        var oldSharedPassword = SharedSettingsService.Current.TeamPassword;
+        var oldSharedCaFile = SharedSettingsService.Current.CaFilePath;
+        var oldSharedInsecure = SharedSettingsService.Current.TlsInsecure;
+        System.Threading.Tasks.Task.Run(async () =>
+        {
+            // the async save runs on the UI thread, and its bool decides below whether the
+            // synchronous SaveConnectionStrings pass runs at all.
+            var savedConnectionString = await Dispatcher.UIThread.InvokeAsync(() => MainWindow.Instance.SaveConnectionStringsAsync(false));
+            Dispatcher.UIThread.Post(() =>
+            {
+                _ai.ApiKey = AiKeyBox.Text?.Trim() ?? "";
+                _ai.Model = AiModelBox.Text?.Trim() ?? "";
+                // an effort outside the list leaves nothing selected, so null is stored.
+                _ai.Effort = AiEffortBox.SelectedItem as string;
+                SaveHelper.Save(_ai);
+
+                var sharedSettings = SharedSettingsService.Current;
+                sharedSettings.Enabled = sharedEnabled;
+                sharedSettings.ConnectionString = sharedConnectionString;
+                sharedSettings.Database = sharedDatabase;
+                sharedSettings.Collection = sharedCollection;
+                sharedSettings.TeamPassword = sharedPassword;
+                sharedSettings.CaFilePath = sharedCaFile;
+                sharedSettings.TlsInsecure = sharedInsecure;
+                sharedSettings.Save();
+
+                Appearance.MenuStyle = MenuClassic.IsChecked == true ? MenuStyle.Classic : MenuStyle.Ribbon;
+                Appearance.SkipSessionRestore = SkipSessionRestoreBox.IsChecked == true;
+                Appearance.CheckServerStatus = CheckServerStatusBox.IsChecked == true;
+                SaveHelper.Save(Appearance);
+
+                // the shared store calls the UI, so it is reloaded off the UI thread
+                var sharedChanged = sharedEnabled != oldSharedEnabled
+                    || sharedConnectionString != oldSharedConnectionString
+                    || sharedDatabase != oldSharedDatabase
+                    || sharedCollection != oldSharedCollection
+                    || sharedPassword != oldSharedPassword
+                    || sharedCaFile != oldSharedCaFile
+                    || sharedInsecure != oldSharedInsecure;
+                // when nothing changed, no background work starts; the window closes either way.
+                if (savedConnectionString || sharedChanged)
+                {
+                    System.Threading.Tasks.Task.Run(() =>
+                    {
+                        try { MainWindow.Instance.SaveConnectionStrings(savedConnectionString); }
+                        catch (System.Exception ex) { DebugLogService.Exception("SettingsWindow.SaveConnectionStrings", ex, "ENGINE"); }
+                        try { MainWindow.Instance.ReloadSharedConnections(); }
+                        catch (System.Exception ex) { DebugLogService.Exception("SettingsWindow.ReloadSharedConnections", ex, "ENGINE"); }
+                        // posted after both steps, which each catch and log their own failure, so
+                        // the status check runs even if one of them throws.
+                        Dispatcher.UIThread.Post(MainWindow.Instance.CheckServerStatus);
+                    });
+                }
+                Close();
+            });
+
+        });
+    }
+
+    private void ChangePassword_Click(object? sender, RoutedEventArgs e)
+    {
+        var dialog = new PasswordDialog("New password");
+        // an empty password is ignored; only its digest is kept.
+        if (dialog.ShowDialog() && dialog.Password.Length > 0)
+        {
+            PasswordService.CurrentDigest = PasswordHasher.Digest256(dialog.Password);
+            ErrorText.Text = "";
+        }
+    }
+
+    private void Cancel_Click(object? sender, RoutedEventArgs e)
+    {
+        Close();
+    }
+}
