@@ -53,7 +53,7 @@ public partial class BucketStatsView : UserControl, ITabContent, IDisposable
 
     public string Header => $"{_vm.Node.Name} · statistics";
     public MaterialIconKind Icon => MaterialIconKind.Fan;
-    public IBrush IconBrush => Icons.BucketBrush;
+    public IBrush IconBrush => Palette.Bucket;
     public string TabToolTip => $"{_vm.Node.Server.Name} / {DatabaseName} · bucket {CollectionName} · statistics";
     public ServerNode Server => _vm.Node.Server;
     public string DatabaseName => _vm.Node.DatabaseNode.Name;

@@ -32,7 +32,7 @@ namespace BririFen.Views
             TargetText.Text = collision.Target;
             UpdateOption.IsEnabled = AddNewOption.IsEnabled = !collision.IsView;   // views cannot be updated or appended to
             // The XAML default, AddNewOption, is disabled for views, so the selection moves to
-            // Replace. Otherwise Continue would fall through to AddNewOnly.
+            // Replace. Otherwise Continue would fall through to AddNew.
             if (collision.IsView)
                 ReplaceOption.IsChecked = true;
 
@@ -54,11 +54,11 @@ namespace BririFen.Views
 
         private void Continue_Click(object? sender, RoutedEventArgs e)
         {
-            // AddNewOnly is the fallback because it is the option checked in the XAML.
+            // AddNew is the fallback because it is the option checked in the XAML.
             var action = ReplaceOption.IsChecked == true ? CollisionAction.Replace
                        : UpdateOption.IsChecked == true ? CollisionAction.UpdateExisting
                        : SkipOption.IsChecked == true ? CollisionAction.Skip
-                       : CollisionAction.AddNewOnly;
+                       : CollisionAction.AddNew;
             _decision = new CollisionDecision(action, ApplyToAllBox.IsChecked == true);
             Close();
         }

@@ -50,7 +50,7 @@ public partial class CompareView : UserControl, ITabContent
 
         TitleText.Text = Header;
         LeftIcon.Kind = hasCollection ? MaterialIconKind.TableLarge : MaterialIconKind.DatabaseOutline;
-        LeftIcon.Foreground = hasCollection ? Icons.CollectionBrush : Icons.DatabaseBrush;
+        LeftIcon.Foreground = hasCollection ? Palette.Collection : Palette.Database;
         // E.g. connection "local", database "shop", collection "orders" gives "local  /
         // shop.orders".
         LeftText.Text = _left.Connection.Name + "  /  " + _left.Database

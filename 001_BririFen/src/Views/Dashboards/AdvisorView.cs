@@ -502,7 +502,7 @@ public sealed class AdvisorView : UserControl, ITabContent, IDisposable
 
     public string Header => (_database ?? _server.Name) + " · query advisor";
     public MaterialIconKind Icon => MaterialIconKind.Lightning;
-    public IBrush IconBrush => _database == null ? Icons.ServerBrush : Icons.DatabaseBrush;
+    public IBrush IconBrush => _database == null ? Palette.Server : Palette.Database;
     public string TabToolTip => _server.Name + (_database == null ? "" : " / " + _database)
         + " · slow queries and the indexes that would help, read from every member";
 

@@ -187,7 +187,7 @@ public sealed class CpuDiagnosisView : UserControl, ITabContent, IDisposable
 
     public string Header => $"{_server.Name} · why busy";
     public MaterialIconKind Icon => MaterialIconKind.Stethoscope;
-    public IBrush? IconBrush => Icons.ServerBrush;
+    public IBrush? IconBrush => Palette.Server;
     public string TabToolTip => $"{_server.Name} · why is the server busy";
 
     public ServerNode? Server => _server;
