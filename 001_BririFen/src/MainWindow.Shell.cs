@@ -46,6 +46,7 @@ public partial class MainWindow
 
         foreach (var connection in _repository.Connections)
             Explorer.Add(new ServerNode(connection));
+        ApplyMenuStyle();
         ShowLicense();
         UpdateCommandStates();
     }
@@ -174,6 +175,7 @@ public partial class MainWindow
     {
         var node = SelectedNode;
         StatusText.Text = node is null ? "Ready" : Describe(node);
+        UpdateCommandButtons();
     }
 
     static string Describe(ExplorerNode node) => node switch
