@@ -34,6 +34,7 @@ public partial class MainWindow
         _repository = repository;
         Instance = this;
         InitializeComponent();
+        AddConnectionCommands();
 
         _filterTimer.Tick += FilterTimer_Tick;
         Explorer.CollectionChanged += Explorer_CollectionChanged;
@@ -199,6 +200,4 @@ public partial class MainWindow
     void SaveOpenTabs()
     {
     }
-
-    Task RememberSshHostKeyAsync(string host, int port, string fingerprint) => Task.CompletedTask;
 }

@@ -35,6 +35,7 @@ public static class MongoClients
     {
         if (Leases.ContainsKey(id)) return;
         if (Clients.TryRemove(id, out var hit)) hit.Client.Dispose();
+        SshTunnels.Close(id);
     }
 
     /// <summary>Keeps the clients of these connections open until the lease is disposed.</summary>
@@ -62,6 +63,7 @@ public static class MongoClients
         settings.ConnectTimeout = connectTimeout;
         settings.ServerSelectionTimeout = connectTimeout;
         settings.ApplicationName = "BririFen";
+        if (connection.UsesSsh) SshTunnels.Apply(connection, settings);
         return settings;
     }
 
@@ -79,9 +81,17 @@ public static class MongoClients
     /// <summary>Connects with a fresh client and returns how many databases the server lists.</summary>
     public static async Task<int> TestAsync(SavedConnection connection)
     {
-        using var client = Create(CreateSettings(connection, TimeSpan.FromSeconds(8)));
-        var names = await MongoMetadata.ListDatabaseNamesAsync(client, MongoUrl.Create(connection.ConnectionString).DatabaseName);
-        return names.Count;
+        try
+        {
+            using var client = Create(CreateSettings(connection, TimeSpan.FromSeconds(8)));
+            var names = await MongoMetadata.ListDatabaseNamesAsync(client, MongoUrl.Create(connection.ConnectionString).DatabaseName);
+            return names.Count;
+        }
+        finally
+        {
+            // The test's tunnel, if any, belongs to the test's client alone.
+            SshTunnels.Close(connection.Id);
+        }
     }
 
     /// <summary>Whatever changes how the client connects; a changed fingerprint means a new client.</summary>

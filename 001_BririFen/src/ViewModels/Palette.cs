@@ -16,4 +16,12 @@ public static class Palette
     public static IBrush Warning { get; } = new SolidColorBrush(Color.FromRgb(0xE6, 0x8A, 0x00));
     public static IBrush Error { get; } = new SolidColorBrush(Color.FromRgb(0xD3, 0x2F, 0x2F));
     public static IBrush Muted { get; } = new SolidColorBrush(Color.FromRgb(0x80, 0x86, 0x8C));
+
+    /// <summary>The brush of a connection's colour.</summary>
+    public static IBrush Of(Models.ConnectionColor color) => ConnectionBrushes[(int)color];
+
+    // In the order of ConnectionColor's members.
+    static readonly IBrush[] ConnectionBrushes =
+        new[] { "#E53935", "#FB8C00", "#FDD835", "#43A047", "#00897B", "#1E88E5", "#8E24AA", "#757575" }
+            .Select(hex => (IBrush)new SolidColorBrush(Color.Parse(hex))).ToArray();
 }
