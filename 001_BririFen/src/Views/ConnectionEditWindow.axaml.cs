@@ -20,8 +20,10 @@ namespace BririFen.Views;
 public partial class ConnectionEditWindow : Window
 {
     SavedConnection _connection = new();
-    // Set while the code writes a box itself, so the host/port and connection string boxes don't echo each other.
-    bool _syncing;
+    // What the form last wrote into the boxes itself. TextChanged comes later (posted), so the
+    // handlers know their own writes by these and the boxes don't echo each other.
+    (string Host, string Port) _shownHostPort;
+    string? _writtenConnectionString;
 
     /// <summary>True when the dialog edits a saved connection; a new one or a copy gets a new id on OK.</summary>
     bool IsExisting { get; set; }
@@ -71,7 +73,7 @@ public partial class ConnectionEditWindow : Window
             _connection.Id = "test-" + Guid.NewGuid().ToString("N");
 
         // These handlers are wired after FillForm, so filling the form doesn't fire
-        // HostOrPort_TextChanged.
+        // HostOrPort_TextChanged; the events that the filling posts find the values it showed.
         HostBox.TextChanged += (_, _) => HostOrPort_TextChanged();
         PortBox.TextChanged += (_, _) => HostOrPort_TextChanged();
         ConnectionStringBox.TextChanged += (_, _) => ConnectionString_TextChanged();
@@ -112,20 +114,19 @@ public partial class ConnectionEditWindow : Window
     /// <summary>The host and port boxes stand for the first server of the connection string's host list.</summary>
     void HostOrPort_TextChanged()
     {
-        if (_syncing) return;
-        var (before, hosts, after) = SplitHosts(ConnectionStringBox.Text ?? "");
-        var list = hosts.Split(',');
         var host = (HostBox.Text ?? "").Trim();
         var port = (PortBox.Text ?? "").Trim();
+        if ((host, port) == _shownHostPort) return;
+        _shownHostPort = (host, port);
+        var (before, hosts, after) = SplitHosts(ConnectionStringBox.Text ?? "");
+        var list = hosts.Split(',');
         list[0] = port.Length > 0 ? $"{host}:{port}" : host;
-        _syncing = true;
-        ConnectionStringBox.Text = before + string.Join(",", list) + after;
-        _syncing = false;
+        ConnectionStringBox.Text = _writtenConnectionString = before + string.Join(",", list) + after;
     }
 
     void ConnectionString_TextChanged()
     {
-        if (!_syncing) ShowHostAndPort();
+        if (ConnectionStringBox.Text != _writtenConnectionString) ShowHostAndPort();
     }
 
     void ShowHostAndPort()
@@ -134,10 +135,9 @@ public partial class ConnectionEditWindow : Window
         // An IPv6 address keeps its colons inside the brackets.
         var colon = first.LastIndexOf(':');
         if (colon < first.LastIndexOf(']')) colon = -1;
-        _syncing = true;
-        HostBox.Text = colon < 0 ? first : first[..colon];
-        PortBox.Text = colon < 0 ? "" : first[(colon + 1)..];
-        _syncing = false;
+        _shownHostPort = (colon < 0 ? first : first[..colon], colon < 0 ? "" : first[(colon + 1)..]);
+        HostBox.Text = _shownHostPort.Host;
+        PortBox.Text = _shownHostPort.Port;
     }
 
     /// <summary>The connection string around its host list: scheme and credentials before, database and options after.</summary>
