@@ -31,6 +31,12 @@ public abstract partial class ExplorerNode : ObservableObject
     public virtual bool CanHaveChildren => false;
     public ObservableCollection<ExplorerNode> Children { get; } = [];
 
+    /// <summary>
+    /// A node that can hold children shows its expander before they are loaded, so the user can
+    /// open it; once loaded, only while it has any.
+    /// </summary>
+    public bool HasExpander => CanHaveChildren && (!_loaded || Children.Count > 0);
+
     /// <summary>The text shown beside the name: a load error, or nothing.</summary>
     public string? Detail => Error;
 
@@ -54,6 +60,7 @@ public abstract partial class ExplorerNode : ObservableObject
             Children.Clear();
             foreach (var child in fresh) Children.Add(child);
             Error = null;
+            OnPropertyChanged(nameof(HasExpander));
             // Children that were open stay open, and load their own children again.
             foreach (var child in Children.Where(c => expanded.Contains((c.GetType(), c.Name))))
                 child.IsExpanded = true;
@@ -81,7 +88,7 @@ public sealed class ServerNode(SavedConnection info) : ExplorerNode(info.Display
     public IMongoClient Client => MongoClients.Get(Info);
     public override ServerNode Server => this;
     public override MaterialIconKind Icon => MaterialIconKind.Server;
-    public override IBrush IconBrush => Palette.Server;
+    public override IBrush IconBrush => Info.Color is { } color ? Palette.Of(color) : Palette.Server;
     public override bool CanHaveChildren => true;
 
     /// <summary>Takes over an edited connection; the children reload through the new client.</summary>
@@ -89,6 +96,7 @@ public sealed class ServerNode(SavedConnection info) : ExplorerNode(info.Display
     {
         Info = info;
         Name = info.DisplayName;
+        OnPropertyChanged(nameof(IconBrush));
     }
 
     protected override async Task<List<ExplorerNode>> LoadChildrenAsync()
