@@ -70,7 +70,7 @@ public partial class BucketStatsViewModel : TabViewModelBase
     Task LoadAsync() => ExecuteAsync(async () =>
     {
         var db = _node.DatabaseNode.Database;
-        var summary = await Task.Run(() => GridFsStats.SummaryAsync(db, _node.Name));
+        var summary = await Task.Run(() => GridFsStats.SummaryAsync(db, _node.Name, details: true));
         Summary = summary;
 
         //the file chunks are compressed by the server as well
@@ -121,7 +121,7 @@ public partial class BucketStatsViewModel : TabViewModelBase
         Types = Groups(summary.Types);
         Months = Groups(summary.Months);
         Status = $"Loaded {DateTime.Now:T}";
-    }, busyMessage: "Loading the statistics…");
+    });
 
     /// <summary>Looks for chunks whose files_id has no file document.</summary>
     public async Task CheckOrphansAsync()
