@@ -64,7 +64,7 @@ public sealed class BucketView : UserControl, ITabContent
             SelectionMode = DataGridSelectionMode.Single,
             CanUserSortColumns = false,
         };
-        _grid.Columns.Add(new DataGridTextColumn { Header = "File name", Binding = new ReflectionBinding(nameof(FileRow.FileName)), MaxWidth = 480 });
+        _grid.Columns.Add(new DataGridTextColumn { Header = "File name", Binding = new ReflectionBinding(nameof(FileRow.FileName)), MaxWidth = 360 });
         _grid.Columns.Add(new DataGridTextColumn { Header = "Length", Binding = new ReflectionBinding(nameof(FileRow.LengthText)) });
         _grid.Columns.Add(new DataGridTextColumn { Header = "Uploaded", Binding = new ReflectionBinding(nameof(FileRow.UploadText)) });
         _grid.Columns.Add(new DataGridTextColumn { Header = "Content type", Binding = new ReflectionBinding(nameof(FileRow.ContentType)) });
@@ -73,7 +73,7 @@ public sealed class BucketView : UserControl, ITabContent
         _grid.SelectionChanged += (_, _) => _downloadButton.IsEnabled = _deleteButton.IsEnabled = _grid.SelectedItem is FileRow;
         _grid.DoubleTapped += async (_, _) => await DownloadAsync();
 
-        var header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        var header = new WrapPanel { ItemSpacing = 8, LineSpacing = 6 };
         header.Children.Add(new MaterialIcon { Kind = MaterialIconKind.Fan, Foreground = Palette.Bucket });
         header.Children.Add(new TextBlock { Text = $"GridFS files: {node.DatabaseNode.Name}.{node.Name}", FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0) });
         header.Children.Add(_filterBox);
