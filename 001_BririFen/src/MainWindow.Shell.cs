@@ -34,6 +34,7 @@ public partial class MainWindow
         _repository = repository;
         Instance = this;
         InitializeComponent();
+        AddConnectionCommands();
         AddBucketCommands();
 
         _filterTimer.Tick += FilterTimer_Tick;
@@ -200,6 +201,4 @@ public partial class MainWindow
     void SaveOpenTabs()
     {
     }
-
-    Task RememberSshHostKeyAsync(string host, int port, string fingerprint) => Task.CompletedTask;
 }
