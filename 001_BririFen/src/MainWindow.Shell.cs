@@ -35,6 +35,7 @@ public partial class MainWindow
         Instance = this;
         InitializeComponent();
         AddConnectionCommands();
+        AddBucketCommands();
 
         _filterTimer.Tick += FilterTimer_Tick;
         Explorer.CollectionChanged += Explorer_CollectionChanged;
