@@ -30,13 +30,19 @@ public class ServerStatusTests
         window.Close();
     });
 
-    [Fact]
-    public async Task Nothing_listening_is_unreachable()
+    [Theory]
+    [InlineData(true, ServerStatusLevel.Ok, "standalone · 7.0.0")]
+    [InlineData(false, ServerStatusLevel.Unreachable, "unreachable")]
+    public async Task Summarizes_a_standalone_with_its_version_and_nothing_listening_as_unreachable(
+        bool standIn, ServerStatusLevel level, string text)
     {
-        var status = await ServerStatusProbe.Get(new SavedConnection { ConnectionString = Nowhere });
-        Assert.Equal(ServerStatusLevel.Unreachable, status.Level);
-        Assert.Equal("unreachable", status.Text);
+        var status = await ServerStatusProbe.Get(new SavedConnection { ConnectionString = standIn ? StandIn.ConnectionString : Nowhere });
+        Assert.Equal((level, text), (status.Level, status.Text));
     }
+
+    [Fact]
+    public async Task A_standalone_has_no_replica_set_members()
+        => Assert.Null(await ReplicaSetInspector.ReadAsync(StandIn.Client, CancellationToken.None));
 
     [Fact]
     public async Task Same_fingerprint_reuses_the_probe_and_a_changed_one_probes_again()
