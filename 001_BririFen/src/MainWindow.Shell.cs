@@ -36,6 +36,7 @@ public partial class MainWindow
         InitializeComponent();
         AddConnectionCommands();
         AddBucketCommands();
+        StartServerStatus();
 
         _filterTimer.Tick += FilterTimer_Tick;
         Explorer.CollectionChanged += Explorer_CollectionChanged;
