@@ -15,7 +15,9 @@ public static class Ui
 
     public static Task<T> Run<T>(Func<Task<T>> action) => Session.Dispatch(action, CancellationToken.None);
 
-    public static Task Run(Func<Task> action) => Session.Dispatch(action, CancellationToken.None);
+    // The session has no overload for a plain Task: as Func<Task<T>> the test's task is awaited to
+    // its end, where Dispatch<Task> would end at the test's first await.
+    public static Task Run(Func<Task> action) => Session.Dispatch(async () => { await action(); return 0; }, CancellationToken.None);
 
     /// <summary>A data folder of the test's own, so no run reads another's settings.</summary>
     public static string NewDataDirectory()

@@ -151,6 +151,8 @@ public sealed class ArchiveDumpReader : DumpReader
         }
         catch (Exception ex)
         {
+            // A file cut inside a document ends the stream early; that is a truncated backup too.
+            if (ex is EndOfStreamException) ex = new InvalidDataException("The backup is truncated.", ex);
             failure = ExceptionDispatchInfo.Capture(ex);
             // Every consumer still waiting learns of the failure, so none is left blocked.
             foreach (var (key, channel) in open)
