@@ -37,6 +37,7 @@ public partial class MainWindow
         AddConnectionCommands();
         AddBucketCommands();
         StartServerStatus();
+        AddBackupCommands();
 
         _filterTimer.Tick += FilterTimer_Tick;
         Explorer.CollectionChanged += Explorer_CollectionChanged;
