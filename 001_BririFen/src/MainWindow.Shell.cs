@@ -34,6 +34,7 @@ public partial class MainWindow
         _repository = repository;
         Instance = this;
         InitializeComponent();
+        JoinCollectionTabs();
 
         _filterTimer.Tick += FilterTimer_Tick;
         Explorer.CollectionChanged += Explorer_CollectionChanged;
@@ -198,6 +199,10 @@ public partial class MainWindow
 
     void SaveOpenTabs()
     {
+        _repository.Settings.OpenTabs = OpenTabs.OfType<CollectionView>()
+            .Select(v => new SavedTab("collection", v.Server!.Info.Id, v.DatabaseName, v.CollectionName))
+            .ToList();
+        _repository.Save();
     }
 
     Task RememberSshHostKeyAsync(string host, int port, string fingerprint) => Task.CompletedTask;
