@@ -11,9 +11,9 @@ public partial class CollectionView
     /// <summary>The documents the user means: the table's selected rows (else the row pressed), the tree's selected documents.</summary>
     List<BsonDocument> SelectedDocuments()
     {
-        if (TreeMode.IsChecked == true)
+        if (_mode == TreeMode)
             return SelectedTreeNodes().Select(n => n.Document).Distinct().ToList();
-        if (TableMode.IsChecked != true) return [];
+        if (_mode != TableMode) return [];
         var selected = Table.SelectedItems.OfType<BsonDocument>().ToList();
         return selected.Count > 0 ? _docs.Where(selected.Contains).ToList()
             : _cellDoc is not null ? [_cellDoc] : [];
@@ -21,8 +21,8 @@ public partial class CollectionView
 
     /// <summary>The one document an edit is for: the row pressed or current, else the first selected.</summary>
     BsonDocument? TargetDocument() =>
-        TreeMode.IsChecked == true ? SelectedTreeNodes().FirstOrDefault()?.Document
-        : TableMode.IsChecked == true ? _cellDoc ?? Table.SelectedItem as BsonDocument
+        _mode == TreeMode ? SelectedTreeNodes().FirstOrDefault()?.Document
+        : _mode == TableMode ? _cellDoc ?? Table.SelectedItem as BsonDocument
         : null;
 
     static BsonValue IdOf(BsonDocument doc) =>
@@ -98,8 +98,8 @@ public partial class CollectionView
     internal async Task CopyValueAsync()
     {
         BsonValue? value = null;
-        if (TreeMode.IsChecked == true) value = SelectedTreeNodes().FirstOrDefault()?.Value;
-        else if (TableMode.IsChecked == true && _cellField is { } field) value = _cellDoc?.GetValue(field, null);
+        if (_mode == TreeMode) value = SelectedTreeNodes().FirstOrDefault()?.Value;
+        else if (_mode == TableMode && _cellField is { } field) value = _cellDoc?.GetValue(field, null);
         if (value is null) return;
         await ClipboardHelper.SetTextAsync(value is BsonString s ? s.Value : BsonFormat.ToJson(value, pretty: true));
         StatusLine.Text = "Copied the value";

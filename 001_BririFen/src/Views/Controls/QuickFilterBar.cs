@@ -2,6 +2,7 @@ using System.Text.RegularExpressions;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
+using Avalonia.Threading;
 using BririFen.Services;
 using Material.Icons;
 using Material.Icons.Avalonia;
@@ -34,7 +35,7 @@ public sealed class QuickFilterBar : UserControl
         var existing = _pins.FirstOrDefault(p => p.Field == field).Box;
         if (existing is not null)
         {
-            existing.Focus();
+            FocusLater(existing);
             return;
         }
         var box = new TextBox { Width = 180, PlaceholderText = "value, { $gt: 5 } or text" };
@@ -57,8 +58,11 @@ public sealed class QuickFilterBar : UserControl
         _pins.Add((field, box));
         _panel.Children.Add(chip);
         IsVisible = true;
-        box.Focus();
+        FocusLater(box);
     }
+
+    /// <summary>A new box takes focus once laid out, and after a closing menu has given focus back to its owner.</summary>
+    static void FocusLater(TextBox box) => Dispatcher.UIThread.Post(() => box.Focus(), DispatcherPriority.Background);
 
     public void Unpin(string field)
     {
