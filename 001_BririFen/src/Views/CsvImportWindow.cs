@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
@@ -24,7 +25,16 @@ internal sealed class CsvImportWindow : Window
             CanUserSortColumns = false,
             Columns =
             {
-                new DataGridCheckBoxColumn { Header = "Import", Binding = new Binding(nameof(CsvImportColumn.IsSelected)) },
+                // A check box of its own, so one click toggles it (a check box column waits for edit mode).
+                new DataGridTemplateColumn
+                {
+                    Header = "Import",
+                    CellTemplate = new FuncDataTemplate<CsvImportColumn>((_, _) => new CheckBox
+                    {
+                        HorizontalAlignment = HorizontalAlignment.Center,
+                        [!ToggleButton.IsCheckedProperty] = new Binding(nameof(CsvImportColumn.IsSelected)) { Mode = BindingMode.TwoWay },
+                    }),
+                },
                 new DataGridTextColumn { Header = "Column", Binding = new Binding(nameof(CsvImportColumn.Header)), IsReadOnly = true },
                 new DataGridTextColumn { Header = "Field", Binding = new Binding(nameof(CsvImportColumn.Field)), Width = new DataGridLength(160) },
                 new DataGridTemplateColumn
