@@ -34,6 +34,7 @@ public partial class MainWindow
         _repository = repository;
         Instance = this;
         InitializeComponent();
+        AddConnectionCommands();
         JoinCollectionTabs();
 
         _filterTimer.Tick += FilterTimer_Tick;
@@ -204,6 +205,4 @@ public partial class MainWindow
             .ToList();
         _repository.Save();
     }
-
-    Task RememberSshHostKeyAsync(string host, int port, string fingerprint) => Task.CompletedTask;
 }
