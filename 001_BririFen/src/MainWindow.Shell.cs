@@ -38,6 +38,7 @@ public partial class MainWindow
         AddBucketCommands();
         StartServerStatus();
         AddBackupCommands();
+        JoinCollectionTabs();
 
         _filterTimer.Tick += FilterTimer_Tick;
         Explorer.CollectionChanged += Explorer_CollectionChanged;
@@ -202,5 +203,9 @@ public partial class MainWindow
 
     void SaveOpenTabs()
     {
+        _repository.Settings.OpenTabs = OpenTabs.OfType<CollectionView>()
+            .Select(v => new SavedTab("collection", v.Server!.Info.Id, v.DatabaseName, v.CollectionName))
+            .ToList();
+        _repository.Save();
     }
 }
