@@ -1,7 +1,9 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using BririFen.ViewModels;
+using MongoDB.Bson;
 
 namespace BririFen.Views
 {
@@ -21,11 +23,24 @@ namespace BririFen.Views
 
         public CreateIndexWindow(CreateIndexViewModel model)
         {
+            // Loads the XAML; compiled bindings expect a CreateIndexViewModel as DataContext.
             InitializeComponent();
             if (model is not null)
             {
                 DataContext = model;
             }
+        }
+
+        /// <summary>
+        /// Opens the dialog for a new index on the collection, its keys filled from key (empty for
+        /// none), and returns the index document to pass to createIndexes, or null when cancelled.
+        /// The existing indexes let the dialog warn about a duplicate.
+        /// </summary>
+        public static Task<BsonDocument?> ShowAsync(Window owner, CollectionNode collection, IReadOnlyList<BsonDocument> existing, BsonDocument key)
+        {
+            var model = new CreateIndexViewModel(collection.Name, existing);
+            model.LoadKeys(key);
+            return new CreateIndexWindow(model).ShowDialog<BsonDocument?>(owner);
         }
 
         private void Ok_Click(object? sender, RoutedEventArgs e)
