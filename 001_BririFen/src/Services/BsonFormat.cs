@@ -50,12 +50,14 @@ public static class BsonFormat
         {
             return BsonDocument.Parse(text);
         }
-        catch (Exception ex) when (ex is FormatException or BsonException or ArgumentException)
+        catch (Exception ex) when (ex is FormatException or BsonException or ArgumentException or InvalidOperationException)
         {
-            // The reader speaks of its own types and tokens; these two cases are what people
-            // actually type: a bare value or array, and a document missing its closing brace.
+            // The reader speaks of its own types and tokens; these three cases are what people
+            // actually type: a bare value or array, a document missing its closing brace, and one
+            // that ends after a name (the reader's state error).
             var message = ex.Message.StartsWith("Cannot deserialize a 'BsonDocument'", StringComparison.Ordinal)
                 ? "Expected a document in braces, like { name: \"value\" }."
+                : ex is InvalidOperationException ? "The text ends before the value of a field."
                 : ex.Message.Replace("'<eof>'", "the end of the text");
             throw new FormatException(message, ex);
         }

@@ -23,6 +23,7 @@ public sealed class IndexesView : UserControl, ITabContent
     readonly Button _dropButton;
     readonly TextBlock _summaryText, _statusText;
     readonly DataGrid _grid;
+    int _loads;
 
     public IndexesView(CollectionNode node)
     {
@@ -109,6 +110,8 @@ public sealed class IndexesView : UserControl, ITabContent
     internal async Task LoadAsync()
     {
         _statusText.Text = "Loading…";
+        // A load that ends after a newer one (the first load and the one after a create) is dropped.
+        var load = ++_loads;
         try
         {
             var (specs, usage, usageError, sizes) = await Task.Run(async () =>
@@ -128,17 +131,18 @@ public sealed class IndexesView : UserControl, ITabContent
                 var stats = await MongoStats.CollectionStatsAsync(Database, _node.Name, CancellationToken.None);
                 return (specs, usage, usageError, stats.GetValue("indexSizes", new BsonDocument()) as BsonDocument ?? new BsonDocument());
             });
+            if (load != _loads) return;
             var rows = specs.Select(spec => ToRow(spec, usage, usageError, sizes)).ToList();
             var selected = SelectedIndex?.Name;
             _grid.ItemsSource = rows;
             SelectedIndex = rows.FirstOrDefault(r => r.Name == selected);
             var total = sizes.Sum(e => e.Value.IsNumeric ? e.Value.ToDouble() : 0);
-            _summaryText.Text = $"{rows.Count} indexes · {MongoStats.FormatBytes(total)}";
+            _summaryText.Text = $"{rows.Count} {(rows.Count == 1 ? "index" : "indexes")} · {MongoStats.FormatBytes(total)}";
             _statusText.Text = usageError is null ? "" : "Index usage is not available: " + usageError;
         }
         catch (Exception ex)
         {
-            _statusText.Text = MongoClients.DescribeError(ex);
+            if (load == _loads) _statusText.Text = MongoClients.DescribeError(ex);
         }
     }
 
