@@ -184,6 +184,8 @@ public sealed class IndexesView : UserControl, ITabContent
     /// <summary>Opens the New index dialog and creates the index it returns.</summary>
     internal async Task NewIndexAsync()
     {
+        // Opened from the main window with the tab, the dialog waits for the list so it can warn about a duplicate.
+        if (Rows.Count == 0) await LoadAsync();
         var spec = await CreateIndexWindow.ShowAsync(UiHelpers.GetWindow(this), _node, Rows.Select(r => r.Spec).ToList(), new BsonDocument());
         if (spec is null) return;
         var name = spec.GetValue("name", "").ToString();
