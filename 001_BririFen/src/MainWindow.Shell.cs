@@ -34,6 +34,7 @@ public partial class MainWindow
         _repository = repository;
         Instance = this;
         InitializeComponent();
+        AddExplorerCommands();
 
         _filterTimer.Tick += FilterTimer_Tick;
         Explorer.CollectionChanged += Explorer_CollectionChanged;

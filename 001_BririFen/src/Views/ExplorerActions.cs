@@ -133,8 +133,23 @@ public static class ExplorerActions
         }
         if (!confirmed) return;
 
-        // The empty filter matches every document in the collection.
-        var result = await Task.Run(() => coll.DeleteManyAsync(FilterDefinition<BsonDocument>.Empty));
+        // From SwapFrom records on, the collection is swapped for an empty copy instead of being
+        // emptied record by record, unless CannotSwapAsync names a reason against it. The swap
+        // reports no count: the estimate stands for it.
+        var db = collection.DatabaseNode.Database;
+        long deleted;
+        if (count >= CollectionEmptier.SwapFrom
+            && await Task.Run(() => CollectionEmptier.CannotSwapAsync(db, collection.Name)) is null)
+        {
+            await Task.Run(() => CollectionEmptier.EmptyBySwapAsync(db, collection.Name));
+            deleted = count.Value;
+        }
+        else
+        {
+            // The empty filter matches every document in the collection.
+            var result = await Task.Run(() => coll.DeleteManyAsync(FilterDefinition<BsonDocument>.Empty));
+            deleted = result.DeletedCount;
+        }
 
         // The open collection view must not keep showing the deleted rows.
         if (shell.ActiveTab is CollectionView view && ReferenceEquals(view.Server, collection.Server)
@@ -144,7 +159,7 @@ public static class ExplorerActions
             _ = view.ReloadAsync();
         }
 
-        await MessageDialog.ShowInfoAsync(shell.Window, $"Deleted {result.DeletedCount:N0} records from {ns}.", "Delete all records");
+        await MessageDialog.ShowInfoAsync(shell.Window, $"Deleted {deleted:N0} records from {ns}.", "Delete all records");
     }
 
     public static async Task DropBucketAsync(IShell shell, BucketNode bucket)
