@@ -16,7 +16,7 @@ namespace BririFen.Views;
 /// The users tab of a database: its users with their roles, the selected user's roles, and the
 /// form that creates a user from a name, a password and role rows. Dropping asks first.
 /// </summary>
-public sealed class UsersView : UserControl, ITabContent
+public sealed class UsersView : UserControl, ITabContent, IDisposable
 {
     readonly UsersGroupNode _group;
     readonly ListBox _list = new() { Classes = { "lined" } };
@@ -25,14 +25,16 @@ public sealed class UsersView : UserControl, ITabContent
     readonly TextBlock _detailTitle = new() { Classes = { "title" } };
     readonly StackPanel _detailRoles = new() { Spacing = 4 };
     readonly StackPanel _details;
-    readonly TextBox _nameBox = new() { PlaceholderText = "User name", MinWidth = 260 };
-    readonly TextBox _passwordBox = new() { PlaceholderText = "Password", PasswordChar = '•', Classes = { "revealPasswordButton" }, MinWidth = 260 };
+    readonly TextBox _nameBox = new() { PlaceholderText = "User name", Width = 360, HorizontalAlignment = HorizontalAlignment.Left };
+    readonly TextBox _passwordBox = new() { PlaceholderText = "Password", PasswordChar = '•', Classes = { "revealPasswordButton" }, Width = 360, HorizontalAlignment = HorizontalAlignment.Left };
     readonly ObservableCollection<RoleRow> _roles = [];
     readonly Button _createButton = new() { Content = UiHelpers.IconText(MaterialIconKind.AccountPlus, "Create user"), Classes = { "accent" } };
     readonly StackPanel _form;
     // A user asked for (SelectUser) before the list has loaded is selected once it has.
     string? _pendingUser;
     bool _loading;
+    // While the tab creates or drops a user it reloads itself after refreshing the explorer.
+    bool _changing;
 
     public UsersView(UsersGroupNode group)
     {
@@ -133,8 +135,17 @@ public sealed class UsersView : UserControl, ITabContent
         DockPanel.SetDock(toolbar, Dock.Top);
         DockPanel.SetDock(_status, Dock.Bottom);
         Content = new DockPanel { Children = { toolbar, _status, body } };
+        _group.PropertyChanged += Group_PropertyChanged;
         _ = LoadAsync();
     }
+
+    /// <summary>When the explorer has reloaded the users (a drop there, a refresh), the tab follows.</summary>
+    void Group_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(ExplorerNode.IsLoading) && !_group.IsLoading && !_changing) _ = LoadAsync();
+    }
+
+    public void Dispose() => _group.PropertyChanged -= Group_PropertyChanged;
 
     public string Header => $"{DatabaseName} · users";
     public MaterialIconKind Icon => MaterialIconKind.AccountMultiple;
@@ -233,6 +244,7 @@ public sealed class UsersView : UserControl, ITabContent
             return;
         }
         _createButton.IsEnabled = false;
+        _changing = true;
         try
         {
             var db = _group.DatabaseNode.Database;
@@ -250,6 +262,7 @@ public sealed class UsersView : UserControl, ITabContent
         finally
         {
             _createButton.IsEnabled = true;
+            _changing = false;
         }
     }
 
@@ -259,6 +272,7 @@ public sealed class UsersView : UserControl, ITabContent
         if (!await MessageDialog.ConfirmAsync(UiHelpers.GetWindow(this),
                 $"Drop user {user.Name} from database {DatabaseName}?", "Drop", "Drop"))
             return;
+        _changing = true;
         try
         {
             var db = _group.DatabaseNode.Database;
@@ -270,6 +284,10 @@ public sealed class UsersView : UserControl, ITabContent
         catch (Exception ex)
         {
             _status.Text = MongoClients.DescribeError(ex);
+        }
+        finally
+        {
+            _changing = false;
         }
     }
 
