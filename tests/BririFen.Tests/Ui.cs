@@ -15,7 +15,8 @@ public static class Ui
 
     public static Task<T> Run<T>(Func<Task<T>> action) => Session.Dispatch(action, CancellationToken.None);
 
-    public static Task Run(Func<Task> action) => Session.Dispatch(action, CancellationToken.None);
+    // Through the Func<Task<T>> overload: Dispatch(Func<T>) with T = Task would end at the first await.
+    public static Task Run(Func<Task> action) => Session.Dispatch(async () => { await action(); return true; }, CancellationToken.None);
 
     /// <summary>A data folder of the test's own, so no run reads another's settings.</summary>
     public static string NewDataDirectory()
