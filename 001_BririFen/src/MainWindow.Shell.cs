@@ -34,6 +34,9 @@ public partial class MainWindow
         _repository = repository;
         Instance = this;
         InitializeComponent();
+        AddConnectionCommands();
+        AddBucketCommands();
+        StartServerStatus();
         AddExplorerCommands();
 
         _filterTimer.Tick += FilterTimer_Tick;
@@ -200,6 +203,4 @@ public partial class MainWindow
     void SaveOpenTabs()
     {
     }
-
-    Task RememberSshHostKeyAsync(string host, int port, string fingerprint) => Task.CompletedTask;
 }

@@ -116,7 +116,9 @@ public class ExplorerCommandTests
         {
             window.ExplorerList.SelectedItems!.Clear();
             foreach (var node in selection) window.ExplorerList.SelectedItems.Add(node);
-            return window.RibbonPanel.GetLogicalDescendants().OfType<Button>().Where(b => b.IsEnabled)
+            var group = window.RibbonPanel.Children.OfType<StackPanel>()
+                .Single(g => g.Children.OfType<TextBlock>().Any(t => t.Text == "Explorer"));
+            return group.GetLogicalDescendants().OfType<Button>().Where(b => b.IsEnabled)
                 .Select(b => b.GetLogicalDescendants().OfType<TextBlock>().Single().Text!).ToArray();
         }
 
