@@ -37,6 +37,8 @@ public partial class MainWindow
         AddConnectionCommands();
         AddBucketCommands();
         StartServerStatus();
+        AddBackupCommands();
+        JoinCollectionTabs();
         AddExplorerCommands();
 
         _filterTimer.Tick += FilterTimer_Tick;
@@ -202,5 +204,9 @@ public partial class MainWindow
 
     void SaveOpenTabs()
     {
+        _repository.Settings.OpenTabs = OpenTabs.OfType<CollectionView>()
+            .Select(v => new SavedTab("collection", v.Server!.Info.Id, v.DatabaseName, v.CollectionName))
+            .ToList();
+        _repository.Save();
     }
 }

@@ -21,6 +21,8 @@ public class ConnectionTests
         var dialog = await OpenDialogAsync(window, "New");
         dialog.NameBox.Text = "local";
         dialog.PortBox.Text = "27999";
+        // TextChanged is posted: let it rewrite the connection string before OK reads the form.
+        Dispatcher.UIThread.RunJobs();
         ((RadioButton)dialog.ColorPanel.Children[2]).IsChecked = true;
         Click(dialog.OkButton);
         var node = await Until(() => window.Explorer.OfType<ServerNode>().SingleOrDefault());
@@ -128,7 +130,11 @@ public class ConnectionTests
     static async Task<ConnectionEditWindow> OpenDialogAsync(MainWindow window, string command)
     {
         Click(Button(window.RibbonPanel, command));
-        return await Until(() => window.OwnedWindows.OfType<ConnectionEditWindow>().FirstOrDefault());
+        var dialog = await Until(() => window.OwnedWindows.OfType<ConnectionEditWindow>().FirstOrDefault());
+        // The filled form's TextChanged events are posted; they run before the test types, as
+        // they do before a user can.
+        Dispatcher.UIThread.RunJobs();
+        return dialog;
     }
 
     static Button Button(ILogical root, string text) => root.GetLogicalDescendants().OfType<Button>()
