@@ -81,8 +81,7 @@ public class CollectionViewTests
         await edit;
         Assert.Equal(new BsonDocument { ["_id"] = 3, ["name"] = "edited" }, await items.Find(new BsonDocument("_id", 3)).SingleAsync());
 
-        view.Table.SelectedItem = Items(view)[0];
-        view.Table.CurrentColumn = view.Table.Columns.First(c => (string)c.Header! == "name");
+        SetCell(view, "name");
         var cell = view.EditCellAsync();
         var prompt = await Until(() => window.OwnedWindows.OfType<InputWindow>().FirstOrDefault());
         Assert.Equal("\"a\"", prompt.GetLogicalDescendants().OfType<TextBox>().First().Text);
