@@ -38,6 +38,7 @@ public partial class MainWindow
         AddBucketCommands();
         StartServerStatus();
         AddBackupCommands();
+        AddDiagnosisCommands();
         JoinCollectionTabs();
 
         _filterTimer.Tick += FilterTimer_Tick;
