@@ -38,8 +38,9 @@ public partial class MainWindow
         AddBucketCommands();
         StartServerStatus();
         AddBackupCommands();
-        AddDiagnosisCommands();
         JoinCollectionTabs();
+        AddExplorerCommands();
+        AddDiagnosisCommands();
 
         _filterTimer.Tick += FilterTimer_Tick;
         Explorer.CollectionChanged += Explorer_CollectionChanged;
