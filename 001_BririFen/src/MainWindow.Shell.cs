@@ -41,6 +41,7 @@ public partial class MainWindow
         AddIndexCommands();
         JoinCollectionTabs();
         AddExplorerCommands();
+        AddDiagnosisCommands();
 
         _filterTimer.Tick += FilterTimer_Tick;
         Explorer.CollectionChanged += Explorer_CollectionChanged;
