@@ -48,10 +48,12 @@ public sealed class MessageDialog : Window
         };
     }
 
-    /// <summary>True when the user chose the confirming button.</summary>
-    public static async Task<bool> ConfirmAsync(Window owner, string message, string title, string yes)
+    /// <summary>True when the user chose the confirming button; a destructive one shows the question in the error colour.</summary>
+    public static async Task<bool> ConfirmAsync(Window owner, string message, string title, string yes, string no = "Cancel", bool destructive = false)
     {
-        var dialog = new MessageDialog(message, title, MaterialIconKind.HelpCircleOutline, Palette.Warning, yes, "Cancel");
+        var dialog = destructive
+            ? new MessageDialog(message, title, MaterialIconKind.AlertOutline, Palette.Error, yes, no)
+            : new MessageDialog(message, title, MaterialIconKind.HelpCircleOutline, Palette.Warning, yes, no);
         await dialog.ShowDialogAsync(owner);
         return dialog._confirmed;
     }
