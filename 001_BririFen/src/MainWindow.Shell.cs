@@ -85,7 +85,7 @@ public partial class MainWindow
         return (ITabContent)item.Content!;
     }
 
-    public void AskAi(string text) => throw new NotImplementedException("The AI assistant comes with its own issue.");
+    public void AskAi(string text) => OpenAiChat(text);
 
     public void CloseTabs(Func<ITabContent, bool> match)
     {
@@ -198,6 +198,7 @@ public partial class MainWindow
     void UpdateAiContext()
     {
         RefreshTabHeaders();
+        FollowAiContext();
     }
 
     void ShowLicense() => LicenseText.Text = AppLicense.StateText;

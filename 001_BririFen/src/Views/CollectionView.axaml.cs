@@ -53,6 +53,7 @@ public partial class CollectionView : UserControl, ITabContent, ICollectionAiHos
     internal Border BusyOverlay = null!;
     internal GridSplitter AiSplitter = null!;
     internal AiChatPanel AiPanel = null!;
+    internal ToggleButton AiToggle = null!;
 
     /// <summary>
     /// Builds the whole view in code instead of loading markup; each field marked null! is assigned
@@ -178,6 +179,13 @@ public partial class CollectionView : UserControl, ITabContent, ICollectionAiHos
             Content = IconLabel(MaterialIconKind.Pin, "Quick filter")
         }, QuickFilter_Click), "QuickFilterButton");
 
+        AiToggle = Named(scope, new ToggleButton
+        {
+            Margin = new Thickness(6, 0, 0, 0),
+            [ToolTip.TipProperty] = "Show the AI assistant's chat about this collection",
+            Content = IconLabel(MaterialIconKind.Creation, "AI")
+        }, "AiToggle");
+
         var csvButton = new Button
         {
             [DockPanel.DockProperty] = Dock.Right,
@@ -223,6 +231,7 @@ public partial class CollectionView : UserControl, ITabContent, ICollectionAiHos
                 },
                 new Border { Classes = { "vseparator" } },
                 QuickFilterButton,
+                AiToggle,
                 ToolbarButton("CopyCollection",
                     "Copy the collection (or documents matching the filter) to another collection / database / server",
                     MaterialIconKind.DatabaseExport, "Copy collection to…", CopyCollection_Click),
