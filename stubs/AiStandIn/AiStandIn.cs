@@ -114,7 +114,8 @@ public sealed partial class AiStandIn : IDisposable
         var answer = new StringBuilder($"You asked about: {(question.Length > 80 ? question[..80] : question)}");
         var contextLine = system.Split('\n').FirstOrDefault(l => l.StartsWith("[Context:")) ?? system.Split('\n')[0];
         answer.Append($"\nContext received: {(contextLine.Length > 0 ? contextLine : "(none)")}");
-        foreach (Match block in JsonBlock().Matches(question)) answer.Append('\n').Append(block.Value);
+        // A block of the question comes back fenced on lines of its own, as a provider writes one.
+        foreach (Match block in JsonBlock().Matches(question)) answer.Append("\n```json\n").Append(block.Groups[1].Value.Trim()).Append("\n```");
         var text = answer.ToString();
         var id = Interlocked.Increment(ref _served);
         var model = (string?)body["model"];
@@ -147,7 +148,7 @@ public sealed partial class AiStandIn : IDisposable
         _ => "",
     };
 
-    [GeneratedRegex(@"```json\s*[\s\S]*?```")]
+    [GeneratedRegex(@"```json\s*([\s\S]*?)```")]
     private static partial Regex JsonBlock();
 
     public static int Main(string[] args)

@@ -1,5 +1,7 @@
 using AiProviderStandIn;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using BririFen.Services;
@@ -46,16 +48,22 @@ public class AiTests
         window.OpenTab(view);
         Assert.False(view.AiPanel.IsVisible);
 
-        window.AskAi("Which are even? ```json {filter: {group: 'even'}, sort: {n: -1}}```");
+        window.AskAi("Which of the documents in this collection are even? ```json {filter: {group: 'even'}, sort: {n: -1}}```");
         var answer = await Answer(view.AiPanel, 1);
         Assert.True(view.AiToggle.IsChecked == true && view.AiPanel.IsVisible);
-        Assert.StartsWith("You asked about: Which are even?", answer);
+        Assert.StartsWith("You asked about: Which of the documents in this collection are even?", answer);
         Assert.Contains($"Context received: [Context: server \"standin\", database \"{db}\", collection \"items\"]", answer);
 
         var run = view.AiPanel.Messages.GetLogicalDescendants().OfType<Button>().Single();
         run.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.Equal(("{ \"group\" : \"even\" }", "{ \"n\" : -1 }"), (view.FilterBox.Json, view.SortBox.Json));
         await PluginTests.Until(() => view.PageInfo.Text == "1-1 of 1" ? "" + true : null);
+
+        // Enter in the chat's box sends the question; it does not run the tab's query.
+        view.AiPanel.Input.Focus();
+        view.AiPanel.Input.Text = "And the odd ones?";
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        Assert.StartsWith("You asked about: And the odd ones?", await Answer(view.AiPanel, 2));
         window.Close();
     });
 
