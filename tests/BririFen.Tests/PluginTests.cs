@@ -52,13 +52,13 @@ public class PluginTests
     [Fact]
     public Task Loads_plugins_from_the_folder_runs_their_commands_and_lists_the_failures() => Ui.Run(async () =>
     {
-        var dir = Ui.NewDataDirectory();
-        var plugins = Directory.CreateDirectory(PluginHost.PluginsFolderPath).FullName;
-        var own = typeof(PluginTests).Assembly.Location;
-        File.Copy(own, Path.Combine(plugins, "sample" + PluginHost.PluginFileExtension));
-        File.WriteAllText(Path.Combine(plugins, "broken.dll"), "not an assembly");
         var db = StandIn.NewDatabaseName();
         await StandIn.Client.GetDatabase(db).GetCollection<BsonDocument>("items").InsertManyAsync([new BsonDocument("a", 1), new BsonDocument("a", 2)]);
+        // From here to the window, no await: another test's data folder can't come between.
+        var dir = Ui.NewDataDirectory();
+        var plugins = Directory.CreateDirectory(PluginHost.PluginsFolderPath).FullName;
+        File.Copy(typeof(PluginTests).Assembly.Location, Path.Combine(plugins, "sample" + PluginHost.PluginFileExtension));
+        File.WriteAllText(Path.Combine(plugins, "broken.dll"), "not an assembly");
         var repository = new ConnectionRepository(Path.Combine(dir, "settings.json"));
         repository.Connections.Add(StandIn.Connection("local"));
 
