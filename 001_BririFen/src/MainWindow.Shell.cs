@@ -38,7 +38,9 @@ public partial class MainWindow
         AddBucketCommands();
         StartServerStatus();
         AddBackupCommands();
+        AddIndexCommands();
         JoinCollectionTabs();
+        AddExplorerCommands();
         AddPluginCommands();
 
         _filterTimer.Tick += FilterTimer_Tick;
