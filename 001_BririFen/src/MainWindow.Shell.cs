@@ -42,6 +42,7 @@ public partial class MainWindow
         JoinCollectionTabs();
         AddExplorerCommands();
         AddDiagnosisCommands();
+        AddPluginCommands();
 
         _filterTimer.Tick += FilterTimer_Tick;
         Explorer.CollectionChanged += Explorer_CollectionChanged;
@@ -87,7 +88,7 @@ public partial class MainWindow
         return (ITabContent)item.Content!;
     }
 
-    public void AskAi(string text) => throw new NotImplementedException("The AI assistant comes with its own issue.");
+    public void AskAi(string text) => OpenAiChat(text);
 
     public void CloseTabs(Func<ITabContent, bool> match)
     {
@@ -200,6 +201,7 @@ public partial class MainWindow
     void UpdateAiContext()
     {
         RefreshTabHeaders();
+        FollowAiContext();
     }
 
     void ShowLicense() => LicenseText.Text = AppLicense.StateText;
