@@ -12,7 +12,7 @@ namespace BririFen.Views
     // collision in the same run.
     public partial class CollisionWindow : Window
     {
-        private CollisionDecision _decision;
+        private CollisionDecision? _decision;
 
         public CollisionWindow()
         {
@@ -43,12 +43,12 @@ namespace BririFen.Views
                                     $"collection{(collision.RemainingCollisions == 1 ? "" : "s")})";
         }
 
-        public static async Task<CollisionDecision> AskAsync(Window owner, CopyCollision collision)
+        public static async Task<CollisionDecision?> AskAsync(Window owner, CopyCollision collision)
         {
             var window = new CollisionWindow(collision);
             await window.ShowDialogAsync(owner);
             // Cancel, Escape (via IsCancel) and the title-bar close never assign _decision, so
-            // AskAsync then returns its default value.
+            // AskAsync then returns null, which cancels the job.
             return window._decision;
         }
 

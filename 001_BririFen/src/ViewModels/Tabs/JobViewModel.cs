@@ -205,7 +205,7 @@ public abstract partial class JobViewModel : ObservableObject
 
 	/// Progress callback that shows a message on the entry while it is running.
 	protected static Action<string> ShowRetrying(JobLogEntry entry) =>
-		new Progress<string>(message => { if (entry.Status == JobEntryStatus.Running) entry.Message = message ?? ""; }).Report;
+		((IProgress<string>)new Progress<string>(message => { if (entry.Status == JobEntryStatus.Running) entry.Message = message ?? ""; })).Report;
 
 	/// Marks every still-active entry cancelled — a cancelled job leaves nothing in progress —
 	/// and selects the first failure when there is one.
