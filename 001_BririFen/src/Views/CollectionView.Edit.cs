@@ -136,8 +136,6 @@ public partial class CollectionView
     void CopyPage_Click(object? sender, RoutedEventArgs e) => Do(CopyPageAsync);
     void CopyKey_Click(object? sender, RoutedEventArgs e) => Do(CopyKeyAsync);
 
-    void CopyCollection_Click(object? sender, RoutedEventArgs e)
-    {
-        // joined by the copy job
-    }
+    void CopyCollection_Click(object? sender, RoutedEventArgs e) =>
+        Do(() => CopyCollectionWindow.ShowAsync(_shell ?? throw new InvalidOperationException("The tab has no main window."), Node, Filter()));
 }

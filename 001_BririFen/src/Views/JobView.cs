@@ -140,12 +140,13 @@ public sealed class JobView : UserControl, ITabContent
     //                              Rows
     // ------------------------------------------------------------------
 
-    // Status, source, target, action, documents, [size], [inserted, replaced, skipped], [deleted], time, message, buttons.
-    string Columns => "28,200,200,110,130"
+    // Status, source, target, action, documents, [size], [inserted, replaced, skipped], [deleted], time, buttons;
+    // the message goes on a line of its own under the row, where it has the width.
+    string Columns => "28,*,*,125,110"
                       + (Job.ShowSize ? ",90" : "")
-                      + (Job.ShowWriteCounts ? ",80,80,80" : "")
-                      + (Job.ShowDeleted ? ",80" : "")
-                      + ",80,*,Auto";
+                      + (Job.ShowWriteCounts ? ",75,75,75" : "")
+                      + (Job.ShowDeleted ? ",75" : "")
+                      + ",70,Auto";
 
     Control ColumnHeaders()
     {
@@ -153,7 +154,7 @@ public sealed class JobView : UserControl, ITabContent
         if (Job.ShowSize) cells.Add("Size");
         if (Job.ShowWriteCounts) cells.AddRange(["Inserted", "Replaced", "Skipped"]);
         if (Job.ShowDeleted) cells.Add("Deleted");
-        cells.AddRange(["Time", "Message"]);
+        cells.Add("Time");
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions(Columns), Margin = new Thickness(12, 6, 4, 0) };
         for (var i = 0; i < cells.Count; i++)
         {
@@ -166,7 +167,7 @@ public sealed class JobView : UserControl, ITabContent
 
     Control Row(JobLogEntry entry)
     {
-        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions(Columns), DataContext = entry };
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions(Columns), RowDefinitions = new RowDefinitions("Auto,Auto"), DataContext = entry };
         var column = 0;
         var icon = new MaterialIcon { Width = 16, Height = 16, HorizontalAlignment = HorizontalAlignment.Left };
         Add(icon);
@@ -184,8 +185,12 @@ public sealed class JobView : UserControl, ITabContent
         if (Job.ShowDeleted) Add(Bound(nameof(JobLogEntry.Deleted), "{0:N0}"));
         Add(Bound(nameof(JobLogEntry.Duration)));
         var message = Bound(nameof(JobLogEntry.MessageLine));
+        message.Classes.AddRange(["muted", "small"]);
         message[!ToolTip.TipProperty] = new ReflectionBinding(nameof(JobLogEntry.Message));
-        Add(message);
+        Grid.SetRow(message, 1);
+        Grid.SetColumn(message, 1);
+        Grid.SetColumnSpan(message, grid.ColumnDefinitions.Count - 1);
+        grid.Children.Add(message);
 
         var pause = EntryButton(MaterialIconKind.Pause, "Pause", () => Job.Pause(entry));
         var resume = EntryButton(MaterialIconKind.Play, "Resume", () => Job.Resume(entry));
@@ -202,10 +207,11 @@ public sealed class JobView : UserControl, ITabContent
             pause.IsVisible = Job.CanPause(entry);
             resume.IsVisible = Job.CanResume(entry);
             stop.IsVisible = Job.CanCancelEntry(entry);
+            message.IsVisible = entry.Message.Length > 0;
         }
         void Changed(object? sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(JobLogEntry.Status)) Refresh();
+            if (e.PropertyName is nameof(JobLogEntry.Status) or nameof(JobLogEntry.Message)) Refresh();
         }
         entry.PropertyChanged += Changed;
         grid.DetachedFromLogicalTree += (_, _) => entry.PropertyChanged -= Changed;
