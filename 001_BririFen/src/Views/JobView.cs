@@ -142,7 +142,7 @@ public sealed class JobView : UserControl, ITabContent
 
     // Status, source, target, action, documents, [size], [inserted, replaced, skipped], [deleted], time, buttons;
     // the message goes on a line of its own under the row, where it has the width.
-    string Columns => "28,*,*,125,110"
+    string Columns => "28,*,*,115,145"
                       + (Job.ShowSize ? ",90" : "")
                       + (Job.ShowWriteCounts ? ",75,75,75" : "")
                       + (Job.ShowDeleted ? ",75" : "")

@@ -55,10 +55,10 @@ public sealed class CopyJobViewModel : JobViewModel
 
     protected override bool SupportsRetry => true;
 
-    /// <summary>The failed and cancelled collections again, with the same settings.</summary>
+    /// <summary>The failed and cancelled collections again, with the same settings and the same collision prompt.</summary>
     protected override JobViewModel CreateRetryJob() => new CopyJobViewModel(
         _requests.Where((_, i) => Log[i].Status is JobEntryStatus.Failed or JobEntryStatus.Cancelled).ToList(),
-        _filter, _copyIndexes, _dropTarget);
+        _filter, _copyIndexes, _dropTarget) { ResolveCollision = ResolveCollision };
 
     /// <summary>What all entries copied, once the job has finished.</summary>
     public CopyResult Result { get; private set; } = new(0, 0, 0);
