@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using BririFen.PluginSdk;
 using BririFen.Services;
 using BririFen.ViewModels;
+using BririFen.ViewModels.Tabs;
 using BririFen.Views;
 using Material.Icons;
 using MongoDB.Driver;
@@ -93,10 +94,21 @@ public partial class MainWindow
         public void OpenTab(Control content, string header, MaterialIconKind icon, string? toolTip = null) =>
             window.OpenTab(new PluginTab(content, header, icon, toolTip));
 
-        public void StartCopy(IReadOnlyList<PluginCopyRequest> requests, PluginCollision collision, bool copyIndexes) =>
-            // The copy jobs (CopyOptions, JobViewModel) are not in this build yet; the plugin's
-            // command fails with this message until they are.
-            throw new InvalidOperationException("Copying collections is not available in this build.");
+        public void StartCopy(IReadOnlyList<PluginCopyRequest> requests, PluginCollision collision, bool copyIndexes)
+        {
+            // Each collection keeps its name in the target database; Ask leaves the choice to the collision window.
+            var copies = requests.Select(r => new CopyRequest(Server(r.SourceConnectionId).Info, r.SourceDatabase, r.SourceCollection,
+                Server(r.TargetConnectionId).Info, r.TargetDatabase, r.SourceCollection)).ToList();
+            var job = new CopyJobViewModel(copies, [], copyIndexes, dropTarget: false, collision switch
+            {
+                PluginCollision.Replace => CollisionAction.Replace,
+                PluginCollision.Update => CollisionAction.UpdateExisting,
+                PluginCollision.AddNew => CollisionAction.AddNew,
+                PluginCollision.Skip => CollisionAction.Skip,
+                _ => null,
+            }) { ResolveCollision = c => CollisionWindow.AskAsync(window, c) };
+            JobView.Start(window, job);
+        }
 
         public async Task RefreshExplorerAsync(string connectionId, string? database = null)
         {
