@@ -15,13 +15,16 @@ public partial class MainWindow
         SshTunnels.UnknownHostKey = PostRememberSshHostKey;
         AddCommandGroup("Connection",
             new Command("New", MaterialIconKind.ServerPlus, NewConnectionAsync, null),
-            new Command("Edit", MaterialIconKind.Pencil, EditConnectionAsync, HasSelectedServer),
+            new Command("Edit", MaterialIconKind.Pencil, EditConnectionAsync, HasSelectedLocalServer),
             new Command("Duplicate", MaterialIconKind.ContentCopy, DuplicateConnectionAsync, HasSelectedServer),
-            new Command("Delete", MaterialIconKind.ServerRemove, DeleteConnectionAsync, HasSelectedServer));
+            new Command("Delete", MaterialIconKind.ServerRemove, DeleteConnectionAsync, HasSelectedLocalServer));
     }
 
     /// <summary>Edit, Duplicate and Delete act on the server of the selected node.</summary>
     bool HasSelectedServer() => SelectedNode?.Server is not null;
+
+    /// <summary>The shared store's connections are read-only here.</summary>
+    bool HasSelectedLocalServer() => SelectedNode?.Server is { IsShared: false };
 
     async Task NewConnectionAsync() => AddConnection(await ConnectionEditWindow.ShowAsync(this, null));
 

@@ -11,6 +11,7 @@ public sealed class LocalSettings
     public ConnectionStoreData Local { get; set; } = new();
     public AiSettings Ai { get; set; } = new();
     public Preferences Preferences { get; set; } = new();
+    public SharedStoreSettings Shared { get; set; } = new();
     /// <summary>The tabs open at the last close, reopened at the next start.</summary>
     public List<SavedTab> OpenTabs { get; set; } = [];
 }
@@ -18,7 +19,10 @@ public sealed class LocalSettings
 /// <summary>A tab to reopen: its kind and what it showed.</summary>
 public sealed record SavedTab(string Kind, string ConnectionId, string? Database, string? Collection);
 
-/// <summary>The local settings file (settings.json under the data folder).</summary>
+/// <summary>
+/// The local settings file (settings.json under the data folder), encrypted while a password
+/// protects it (PasswordService).
+/// </summary>
 public sealed class ConnectionRepository
 {
     internal static readonly JsonSerializerOptions Json = new()
@@ -29,11 +33,17 @@ public sealed class ConnectionRepository
 
     public ConnectionRepository(string? path = null)
     {
-        FilePath = path ?? Path.Combine(AppPaths.DataDirectory, "settings.json");
-        Settings = File.Exists(FilePath)
-            ? JsonSerializer.Deserialize<LocalSettings>(File.ReadAllText(FilePath), Json) ?? new()
+        FilePath = path ?? DefaultPath;
+        Settings = PasswordService.ReadSettings(FilePath) is { } json
+            ? JsonSerializer.Deserialize<LocalSettings>(json, Json) ?? new()
             : new();
+        Current = this;
     }
+
+    public static string DefaultPath => Path.Combine(AppPaths.DataDirectory, "settings.json");
+
+    /// <summary>The local settings the program runs on: the last opened.</summary>
+    public static ConnectionRepository Current { get; private set; } = null!;
 
     public string FilePath { get; }
     public LocalSettings Settings { get; private set; }
@@ -43,7 +53,7 @@ public sealed class ConnectionRepository
     public void Save()
     {
         var temp = FilePath + ".tmp";
-        File.WriteAllText(temp, JsonSerializer.Serialize(Settings, Json));
+        File.WriteAllText(temp, PasswordService.Protect(JsonSerializer.Serialize(Settings, Json)));
         File.Move(temp, FilePath, overwrite: true);
     }
 }

@@ -85,9 +85,11 @@ public abstract partial class ExplorerNode : ObservableObject
 public sealed class ServerNode(SavedConnection info) : ExplorerNode(info.DisplayName)
 {
     public SavedConnection Info { get; private set; } = info;
+    /// <summary>A connection of the shared store: shown, not edited or deleted here.</summary>
+    public bool IsShared { get; init; }
     public IMongoClient Client => MongoClients.Get(Info);
     public override ServerNode Server => this;
-    public override MaterialIconKind Icon => MaterialIconKind.Server;
+    public override MaterialIconKind Icon => IsShared ? MaterialIconKind.ServerNetwork : MaterialIconKind.Server;
     public override IBrush IconBrush => Info.Color is { } color ? Palette.Of(color) : Palette.Server;
     public override bool CanHaveChildren => true;
 

@@ -14,7 +14,9 @@ public enum PasswordMode
     /// <summary>The current team password, after the saved one no longer matches the shared connection store.</summary>
     Enter,
     /// <summary>The password once more, before its key is handed to the system key store.</summary>
-    Confirm
+    Confirm,
+    /// <summary>The local password at start, before the encrypted settings are read.</summary>
+    Unlock
 }
 
 /// <summary>The start-up password prompt, styled like the rest of the app.</summary>
@@ -41,6 +43,8 @@ public partial class PasswordWindow : Window
             PasswordMode.Confirm => ("Confirm your password",
                 "Enter your password once more. BsonJet will then open without it. The key is kept by "
                 + Services.SystemKeyStore.AccountName + ", so anyone signed in as you can open your connections."),
+            PasswordMode.Unlock => ("Enter your password",
+                "Your local settings and saved connections are encrypted. Enter your password to open them."),
             _ => ("Team password", "The saved team password does not match the shared connection store. A colleague "
                 + "has probably changed it. Enter the current team password; it will be saved to your settings.")
         };
@@ -59,6 +63,19 @@ public partial class PasswordWindow : Window
         var window = new PasswordWindow(mode, verify);
         await UiHelpers.ShowDialogAsync(window, owner);
         return window;
+    }
+
+    /// <summary>
+    /// Asks for the local password before any other window is open; true when it opened the
+    /// settings, false when the user cancelled.
+    /// </summary>
+    public static Task<bool> AskAtStartAsync(Func<string, Task> verify)
+    {
+        var window = new PasswordWindow(PasswordMode.Unlock, verify) { WindowStartupLocation = WindowStartupLocation.CenterScreen };
+        var done = new TaskCompletionSource<bool>();
+        window.Closed += (_, _) => done.TrySetResult(window.Confirmed);
+        window.Show();
+        return done.Task;
     }
 
     private async void Ok_Click(object? sender, RoutedEventArgs e)

@@ -13,17 +13,20 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Threading;
-using BsonJet.Ai;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using BririFen.Models;
 using BririFen.Services;
+using BririFen.Services.Ai;
 
 namespace BririFen.Views;
 
+/// <summary>The pages of the settings window, in the order of its side list.</summary>
+public enum SettingsPage { Appearance, Ai, Shared, Plugins, Security, Backup }
+
 public partial class SettingsWindow : Window
 {
-    private readonly AISettings _ai;
+    private readonly AiSettings _ai;
     private readonly string _workDataFolderPath;
 
     private TextBlock ErrorText = null!;
@@ -72,7 +75,7 @@ public partial class SettingsWindow : Window
     private TextBlock ProtectionNoteText = null!;
     private Border BackupPage = null!;
 
-    public SettingsWindow(AISettings ai, string workDataFolderPath)
+    public SettingsWindow(AiSettings ai, string workDataFolderPath)
     {
         InitializeComponent();
         _ai = ai;
@@ -112,431 +115,34 @@ public partial class SettingsWindow : Window
         SharedPasswordBox.Text = shared.TeamPassword;
         SharedCaFileBox.Text = shared.CaFilePath;
         SharedInsecureBox.IsChecked = shared.TlsInsecure;
+        ShowProtection();
     }
 
-    private void InitializeComponent()
+    /// <summary>The appearance part of the local settings; Save writes the menu, start and status choices into it.</summary>
+    private static Preferences Appearance => ConnectionRepository.Current.Settings.Preferences;
+
+    /// <summary>Fills the security page from the protection state: what protects the settings, and the switch's text.</summary>
+    private void ShowProtection()
     {
-        Title = "Settings";
-        Width = 880;
-        Height = 640;
-        CanResize = false;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-
-        // footer: the error line, the version and the dialog buttons
-        ErrorText = Named(new TextBlock { Classes = { "error" } }, "ErrorText");
-        VersionText = Named(new TextBlock
-        {
-            [DockPanel.DockProperty] = Dock.Left,
-            Classes = { "muted" },
-            VerticalAlignment = VerticalAlignment.Center,
-        }, "VersionText");
-        var saveButton = WithId(new Button { Content = "Save", IsDefault = true, Classes = { "dialog", "accent" } }, "Save");
-        saveButton.Click += Save_Click;
-        var cancelButton = WithId(new Button { Content = "Cancel", IsCancel = true, Classes = { "dialog" } }, "Cancel");
-        cancelButton.Click += Cancel_Click;
-        var footer = new StackPanel
-        {
-            [DockPanel.DockProperty] = Dock.Bottom,
-            Margin = new Thickness(18, 10, 18, 18),
-            Spacing = 10,
-            Children =
-            {
-                ErrorText,
-                new DockPanel
-                {
-                    Children =
-                    {
-                        VersionText,
-                        new StackPanel { Classes = { "buttons" }, Children = { saveButton, cancelButton } },
-                    },
-                },
-            },
-        };
-
-        // sidebar with the pages
-        PageList = Named(new ListBox
-        {
-            Classes = { "helptopics" },
-            Background = Brushes.Transparent,
-            SelectionMode = SelectionMode.Single,
-            Items =
-            {
-                PageItem(SettingsPage.Appearance, MaterialIconKind.Tune, "General"),
-                PageItem(SettingsPage.Ai, MaterialIconKind.Creation, "AI assistant"),
-                PageItem(SettingsPage.Shared, MaterialIconKind.CloudSync, "Shared store"),
-                PageItem(SettingsPage.Plugins, MaterialIconKind.Puzzle, "Plugins"),
-                PageItem(SettingsPage.Security, MaterialIconKind.ShieldLock, "Security"),
-                PageItem(SettingsPage.Backup, MaterialIconKind.SwapHorizontal, "Backup & transfer"),
-            },
-        }, "PageList");
-        PageList.SelectionChanged += Page_Changed;
-        var sidebar = new Border
-        {
-            [DockPanel.DockProperty] = Dock.Left,
-            Width = 210,
-            Padding = new Thickness(0, 10, 0, 10),
-            Child = PageList,
-        };
-        BindResource(sidebar, Border.BackgroundProperty, "SidebarBackgroundBrush");
-
-        // general
-        ThemeSystem = Radio("ThemeSystem", "theme", IconText(MaterialIconKind.ThemeLightDark, "Auto (system)", 6), Theme_Changed);
-        ThemeLight = Radio("ThemeLight", "theme", IconText(MaterialIconKind.WeatherSunny, "Light", 6), Theme_Changed);
-        ThemeDark = Radio("ThemeDark", "theme", IconText(MaterialIconKind.WeatherNight, "Dark", 6), Theme_Changed);
-        FontNormal = Radio("FontNormal", "font", "Normal", Font_Changed);
-        FontLarge = Radio("FontLarge", "font", "Large", Font_Changed);
-        FontExtraLarge = Radio("FontExtraLarge", "font", "Extra large", Font_Changed);
-        MenuRibbon = Radio("MenuRibbon", "menu", IconText(MaterialIconKind.DockTop, "Ribbon", 6), null);
-        MenuClassic = Radio("MenuClassic", "menu", IconText(MaterialIconKind.Menu, "Classic compact menu", 6), null);
-        SkipSessionRestoreBox = Named(new CheckBox
-        {
-            [Grid.RowProperty] = 3,
-            [Grid.ColumnProperty] = 1,
-            Content = "Do not reopen the connections and tabs of the last session",
-            [ToolTip.TipProperty] = "The application starts empty. Connect with Connect (Ctrl+O)",
-        }, "SkipSessionRestoreBox");
-        CheckServerStatusBox = Named(new CheckBox
-        {
-            [Grid.RowProperty] = 4,
-            [Grid.ColumnProperty] = 1,
-            Content = "Show the state of the servers in the connection manager",
-            [ToolTip.TipProperty] = "Whether each server responds, its replica set members and version, found out without logging in",
-        }, "CheckServerStatusBox");
-        AppearancePage = Card("AppearancePage", 10,
-            PageTitle(MaterialIconKind.Tune, "General"),
-            new Grid
-            {
-                ColumnDefinitions = new ColumnDefinitions("110,*"),
-                RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto,Auto"),
-                RowSpacing = 10,
-                Children =
-                {
-                    FieldLabel("Theme", 0),
-                    OptionRow(0, ThemeSystem, ThemeLight, ThemeDark),
-                    FieldLabel("Font size", 1),
-                    OptionRow(1, FontNormal, FontLarge, FontExtraLarge),
-                    FieldLabel("Menu", 2),
-                    OptionRow(2, MenuRibbon, MenuClassic),
-                    FieldLabel("On start", 3),
-                    SkipSessionRestoreBox,
-                    FieldLabel("Connections", 4),
-                    CheckServerStatusBox,
-                },
-            });
-
-        // AI assistant
-        AiAnthropic = Radio("AiAnthropic", "aiprovider", "Anthropic (Claude)", AiProvider_Changed);
-        AiOpenAi = Radio("AiOpenAi", "aiprovider", "OpenAI", AiProvider_Changed);
-        AiRevealKey = Named(new ToggleButton
-        {
-            Classes = { "icon" },
-            Padding = new Thickness(4),
-            Background = Brushes.Transparent,
-            BorderThickness = new Thickness(0),
-            [ToolTip.TipProperty] = "Show / hide the key",
-            Content = new MaterialIcon { Kind = MaterialIconKind.Eye, Width = 14, Height = 14 },
-        }, "AiRevealKey");
-        AiRevealKey.IsCheckedChanged += AiRevealKey_Changed;
-        AiKeyBox = Named(new TextBox
-        {
-            [Grid.RowProperty] = 1,
-            [Grid.ColumnProperty] = 1,
-            Classes = { "mono" },
-            PasswordChar = '•',
-            PlaceholderText = "Paste the API key of the provider",
-            InnerRightContent = AiRevealKey,
-        }, "AiKeyBox");
-        AiLoadModelsButton = Named(new Button
-        {
-            [DockPanel.DockProperty] = Dock.Right,
-            Margin = new Thickness(6, 0, 0, 0),
-            [ToolTip.TipProperty] = "Load the models available for this API key from the provider",
-            Content = IconText(MaterialIconKind.Refresh, "Load models", 6),
-        }, "AiLoadModelsButton");
-        AiLoadModelsButton.Click += AiLoadModels_Click;
-        AiModelBox = Named(new ComboBox { IsEditable = true, HorizontalAlignment = HorizontalAlignment.Stretch }, "AiModelBox");
-        BindResource(AiModelBox, TemplatedControl.FontFamilyProperty, "MonoFont");
-        AiEffortBox = Named(new ComboBox
-        {
-            [DockPanel.DockProperty] = Dock.Left,
-            Width = 160,
-            [ToolTip.TipProperty] = "How much the model thinks before answering: higher = better answers to hard questions, but slower and more expensive",
-        }, "AiEffortBox");
-        AiStatus = Named(new TextBlock
-        {
-            Margin = new Thickness(10, 0, 0, 0),
-            VerticalAlignment = VerticalAlignment.Center,
-            TextWrapping = TextWrapping.Wrap,
-        }, "AiStatus");
-        AiPage = Card("AiPage", 10,
-            PageTitle(MaterialIconKind.Creation, "AI assistant"),
-            new Grid
-            {
-                ColumnDefinitions = new ColumnDefinitions("110,*"),
-                RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto"),
-                RowSpacing = 10,
-                Children =
-                {
-                    FieldLabel("Provider", 0),
-                    OptionRow(0, AiAnthropic, AiOpenAi),
-                    FieldLabel("API key", 1),
-                    AiKeyBox,
-                    FieldLabel("Model", 2),
-                    new DockPanel { [Grid.RowProperty] = 2, [Grid.ColumnProperty] = 1, Children = { AiLoadModelsButton, AiModelBox } },
-                    FieldLabel("Effort", 3),
-                    new DockPanel { [Grid.RowProperty] = 3, [Grid.ColumnProperty] = 1, Children = { AiEffortBox, AiStatus } },
-                },
-            },
-            new TextBlock
-            {
-                Classes = { "muted", "small" },
-                TextWrapping = TextWrapping.Wrap,
-                Text = "The API key is stored encrypted with your password. The assistant only reads data (find, aggregate, count, distinct); changes it only proposes as a command you run yourself. Your questions and collection schemas (field names and types) are sent to the provider; documents and values only after you allow it in the chat.",
-            });
-
-        // shared store
-        SharedEnabledBox = Named(new CheckBox
-        {
-            Content = "Store and load shared connections in MongoDB",
-            Margin = new Thickness(0, 0, 0, 6),
-        }, "SharedEnabledBox");
-        SharedConnectionStringBox = Named(new TextBox
-        {
-            Classes = { "mono" },
-            TextWrapping = TextWrapping.Wrap,
-            MinHeight = 44,
-            Margin = new Thickness(0, 0, 0, 6),
-        }, "SharedConnectionStringBox");
-        SharedDatabaseBox = Named(new TextBox(), "SharedDatabaseBox");
-        SharedCollectionBox = Named(new TextBox(), "SharedCollectionBox");
-        ChangeTeamPasswordButton = Named(new Button
-        {
-            [DockPanel.DockProperty] = Dock.Right,
-            Content = "Change…",
-            Margin = new Thickness(6, 0, 0, 0),
-            [ToolTip.TipProperty] = "Re-encrypt the shared store with a new team password (requires a loaded shared store)",
-        }, "ChangeTeamPasswordButton");
-        ChangeTeamPasswordButton.Click += ChangeTeamPassword_Click;
-        SharedPasswordBox = Named(new TextBox { PasswordChar = '•', Classes = { "revealPasswordButton" } }, "SharedPasswordBox");
-        var browseCaButton = WithId(new Button
-        {
-            [DockPanel.DockProperty] = Dock.Right,
-            Content = "Browse…",
-            Margin = new Thickness(6, 0, 0, 0),
-        }, "BrowseCa");
-        browseCaButton.Click += BrowseCa_Click;
-        SharedCaFileBox = Named(new TextBox(), "SharedCaFileBox");
-        SharedInsecureBox = Named(new CheckBox
-        {
-            Content = "TLS: do not validate the server certificate (tlsInsecure)",
-            Margin = new Thickness(0, 0, 0, 6),
-        }, "SharedInsecureBox");
-        TestButton = Named(new Button
-        {
-            [DockPanel.DockProperty] = Dock.Left,
-            Content = IconText(MaterialIconKind.LanConnect, "Test", 6),
-        }, "TestButton");
-        TestButton.Click += Test_Click;
-        TestResult = Named(new TextBlock
-        {
-            Margin = new Thickness(10, 0, 0, 0),
-            VerticalAlignment = VerticalAlignment.Center,
-            TextWrapping = TextWrapping.Wrap,
-        }, "TestResult");
-        var sharedFields = new StackPanel
-        {
-            Spacing = 4,
-            Children =
-            {
-                FieldCaption("Connection string"),
-                SharedConnectionStringBox,
-                new Grid
-                {
-                    ColumnDefinitions = new ColumnDefinitions("*,12,*"),
-                    Margin = new Thickness(0, 0, 0, 6),
-                    Children =
-                    {
-                        new StackPanel { Children = { FieldCaption("Database"), SharedDatabaseBox } },
-                        new StackPanel { [Grid.ColumnProperty] = 2, Children = { FieldCaption("Collection"), SharedCollectionBox } },
-                    },
-                },
-                FieldCaption("Team password"),
-                new DockPanel { Margin = new Thickness(0, 0, 0, 6), Children = { ChangeTeamPasswordButton, SharedPasswordBox } },
-                FieldCaption("CA certificate (PEM, optional)"),
-                new DockPanel { Margin = new Thickness(0, 0, 0, 6), Children = { browseCaButton, SharedCaFileBox } },
-                SharedInsecureBox,
-                new DockPanel { Children = { TestButton, TestResult } },
-                new TextBlock
-                {
-                    Classes = { "muted", "small" },
-                    TextWrapping = TextWrapping.Wrap,
-                    Margin = new Thickness(0, 8, 0, 0),
-                    Text = "Shared connections are fully encrypted in MongoDB with the team password (AES-256-GCM). The team password is saved in your local settings, encrypted with your password. An empty store is initialized with the team password on first use.",
-                },
-            },
-        };
-        // the fields are only editable while the shared store is switched on
-        sharedFields[!InputElement.IsEnabledProperty] = SharedEnabledBox[!ToggleButton.IsCheckedProperty];
-        var sharedTitle = PageTitle(MaterialIconKind.CloudSync, "Shared connection store (MongoDB)");
-        sharedTitle.Margin = new Thickness(0, 0, 0, 6);
-        SharedPage = Card("SharedPage", 4, sharedTitle, SharedEnabledBox, sharedFields);
-
-        // plugins
-        PluginsFolderText = Named(new TextBlock { Classes = { "muted", "small" }, TextWrapping = TextWrapping.Wrap }, "PluginsFolderText");
-        PluginsPanel = Named(new StackPanel { Spacing = 10 }, "PluginsPanel");
-        PluginsPage = Card("PluginsPage", 8, PageTitle(MaterialIconKind.Puzzle, "Plugins"), PluginsFolderText, PluginsPanel);
-
-        // security
-        SecurityText = Named(new TextBlock { Classes = { "muted" }, TextWrapping = TextWrapping.Wrap }, "SecurityText");
-        ChangePasswordButton = Named(new Button { Content = "Change password…" }, "ChangePasswordButton");
-        ChangePasswordButton.Click += ChangePassword_Click;
-        SwitchProtectionButton = Named(new Button(), "SwitchProtectionButton");
-        SwitchProtectionButton.Click += SwitchProtection_Click;
-        ProtectionNoteText = Named(new TextBlock { TextWrapping = TextWrapping.Wrap }, "ProtectionNoteText");
-        ProtectionNote = Named(new Border
-        {
-            Classes = { "frame" },
-            Padding = new Thickness(10, 8, 10, 8),
-            IsVisible = false,
-            Child = new DockPanel
-            {
-                Children =
-                {
-                    new MaterialIcon
-                    {
-                        [DockPanel.DockProperty] = Dock.Left,
-                        Kind = MaterialIconKind.InformationOutline,
-                        VerticalAlignment = VerticalAlignment.Top,
-                        Margin = new Thickness(0, 1, 8, 0),
-                    },
-                    ProtectionNoteText,
-                },
-            },
-        }, "ProtectionNote");
-        SecurityPage = Card("SecurityPage", 8,
-            PageTitle(MaterialIconKind.ShieldLock, "Security"),
-            SecurityText,
-            new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { ChangePasswordButton, SwitchProtectionButton } },
-            ProtectionNote);
-
-        // backup and transfer
-        var exportButton = WithId(new Button { Content = IconText(MaterialIconKind.FileExport, "Export settings…", 6) }, "ExportSettings");
-        exportButton.Click += ExportSettings_Click;
-        var importButton = WithId(new Button { Content = IconText(MaterialIconKind.FileImport, "Import settings…", 6) }, "ImportSettings");
-        importButton.Click += ImportSettings_Click;
-        BackupPage = Card("BackupPage", 10,
-            PageTitle(MaterialIconKind.SwapHorizontal, "Backup & transfer"),
-            new TextBlock
-            {
-                TextWrapping = TextWrapping.Wrap,
-                Text = "Save the settings into one encrypted file, as a backup or a transfer to another computer. It holds the local connections and folders, the shared store settings (incl. the team password), a copy of the shared connections, the AI assistant (incl. the API key) and the preferences.",
-            },
-            new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { exportButton, importButton } },
-            new TextBlock
-            {
-                Classes = { "muted", "small" },
-                TextWrapping = TextWrapping.Wrap,
-                Text = "The export contains the saved settings. Save your changes in this window first. An import is saved right away and shown here.",
-            });
-
-        PageScroll = Named(new ScrollViewer
-        {
-            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
-            Content = new Panel
-            {
-                Margin = new Thickness(18, 18, 18, 0),
-                Children = { AppearancePage, AiPage, SharedPage, PluginsPage, SecurityPage, BackupPage },
-            },
-        }, "PageScroll");
-
-        Content = new DockPanel { Children = { footer, sidebar, PageScroll } };
+        SecurityText.Text = PasswordService.CurrentDigest is null
+            ? "Your local settings and saved connections are not encrypted. Set a password to encrypt them."
+            : PasswordService.AnyConfigured
+                ? "Your local settings and saved connections are encrypted with your password, which is asked at every start."
+                : "Your local settings and saved connections are encrypted; the key is kept by " + SystemKeyStore.AccountName + ", so BririFen opens without the password.";
+        ChangePasswordButton.Content = PasswordService.CurrentDigest is null ? "Set password…" : "Change password…";
+        SwitchProtectionButton.Content = PasswordService.AnyConfigured ? "Open without the password" : "Ask for the password at start";
     }
 
-    private static T Named<T>(T control, string name) where T : Control
+    /// <summary>A new team password, or null when cancelled or left empty.</summary>
+    private async System.Threading.Tasks.Task<string?> AskTeamPasswordAsync(string title, string prompt)
     {
-        control.Name = name;
-        // the name and automation id are the same string, so automation tools find a control under
-        // its field name.
-        AutomationProperties.SetAutomationId(control, name);
-        return control;
+        var dialog = new PasswordDialog(title, prompt);
+        return await dialog.ShowDialog<bool>(this) && dialog.Password.Length > 0 ? dialog.Password : null;
     }
 
-    private static T WithId<T>(T control, string automationId) where T : Control
-    {
-        // sets only the automation id; the control gets no Name.
-        AutomationProperties.SetAutomationId(control, automationId);
-        return control;
-    }
-
-    // binds a property to a theme resource; a color resource is turned into a brush
-    private static void BindResource(Control control, AvaloniaProperty property, string key)
-    {
-        control.Bind(property, control.GetResourceObservable(key, value => value is Color color ? (object)new ImmutableSolidColorBrush(color) : value));
-    }
-
-    private static StackPanel IconText(MaterialIconKind kind, string text, double spacing)
-    {
-        return new StackPanel
-        {
-            Orientation = Orientation.Horizontal,
-            Spacing = spacing,
-            Children = { new MaterialIcon { Kind = kind }, new TextBlock { Text = text } },
-        };
-    }
-
-    private static ListBoxItem PageItem(SettingsPage page, MaterialIconKind kind, string text)
-    {
-        return new ListBoxItem { Tag = page, Content = IconText(kind, text, 8) };
-    }
-
-    // the heading of a page: the icon in the accent color and the title
-    private static StackPanel PageTitle(MaterialIconKind kind, string title)
-    {
-        var icon = new MaterialIcon { Kind = kind };
-        BindResource(icon, TemplatedControl.ForegroundProperty, "SystemAccentColor");
-        return new StackPanel
-        {
-            Orientation = Orientation.Horizontal,
-            Spacing = 8,
-            Children = { icon, new TextBlock { Text = title, Classes = { "title" } } },
-        };
-    }
-
-    private static Border Card(string name, double spacing, params Control[] children)
-    {
-        var content = new StackPanel { Spacing = spacing };
-        content.Children.AddRange(children);
-        return Named(new Border { Classes = { "card" }, VerticalAlignment = VerticalAlignment.Top, Child = content }, name);
-    }
-
-    private static TextBlock FieldLabel(string text, int row)
-    {
-        return new TextBlock { [Grid.RowProperty] = row, Text = text, Classes = { "label" } };
-    }
-
-    private static TextBlock FieldCaption(string text)
-    {
-        return new TextBlock { Text = text, Classes = { "field" } };
-    }
-
-    private static StackPanel OptionRow(int row, params Control[] options)
-    {
-        var panel = new StackPanel { [Grid.RowProperty] = row, [Grid.ColumnProperty] = 1, Orientation = Orientation.Horizontal, Spacing = 18 };
-        panel.Children.AddRange(options);
-        return panel;
-    }
-
-    private static RadioButton Radio(string name, string group, object content, EventHandler<RoutedEventArgs>? changed)
-    {
-        var radio = Named(new RadioButton { GroupName = group, Content = content }, name);
-        // the menu radios pass null because the menu style is read only in Save_Click.
-        if (changed != null)
-        {
-            radio.IsCheckedChanged += changed;
-        }
-
-        return radio;
-    }
+    /// <summary>A file chosen in the picker, filtered by one pattern under the given name; null when none.</summary>
+    private System.Threading.Tasks.Task<string?> PluginsFolder_pickFileAsync(string name, string pattern, string title) =>
+        UiHelpers.PickFileAsync(this, title, new Avalonia.Platform.Storage.FilePickerFileType(name) { Patterns = [pattern] });
 
     private void Page_Changed(object? sender, SelectionChangedEventArgs e)
     {
@@ -679,6 +285,7 @@ public partial class SettingsWindow : Window
         ProtectionNoteText.Text = PasswordService.AnyConfigured
             ? "Password protection is now enabled in client settings. When you close this dialog you must select a password from the list of configured passwords for this to take effect."
             : "Password protection is now disabled in client settings. When you close this dialog you must unselect the password for this to take effect.";
+        ShowProtection();
     }
 
     private void BrowseCa_Click(object? sender, RoutedEventArgs e)
@@ -799,15 +406,15 @@ public partial class SettingsWindow : Window
     {
         if (FontNormal.IsChecked == true)
         {
-            InterfaceFont.Size = FontSize.Normal;
+            InterfaceFont.Size = BririFen.Services.FontSize.Normal;
         }
         else if (FontLarge.IsChecked == true)
         {
-            InterfaceFont.Size = FontSize.Large;
+            InterfaceFont.Size = BririFen.Services.FontSize.Large;
         }
         else if (FontExtraLarge.IsChecked == true)
         {
-            InterfaceFont.Size = FontSize.XLarge;
+            InterfaceFont.Size = BririFen.Services.FontSize.XLarge;
         }
     }
 
@@ -821,8 +428,8 @@ public partial class SettingsWindow : Window
         }
         switch (InterfaceFont.Size)
         {
-            case FontSize.Large: FontLarge.IsChecked = true; break;
-            case FontSize.XLarge: FontExtraLarge.IsChecked = true; break;
+            case BririFen.Services.FontSize.Large: FontLarge.IsChecked = true; break;
+            case BririFen.Services.FontSize.XLarge: FontExtraLarge.IsChecked = true; break;
             default: FontNormal.IsChecked = true; break;
         }
 
@@ -871,7 +478,7 @@ public partial class SettingsWindow : Window
                     // first returned. With the saved id absent and the default present, the
                     // default is selected.
                     AiModelBox.SelectedItem = models.FirstOrDefault(m => string.Equals(m.Id, _ai.Model, StringComparison.Ordinal))
-                        ?? models.FirstOrDefault(m => string.Equals(m.Id, AISettings.DefaultModels[_ai.Provider], StringComparison.Ordinal))
+                        ?? models.FirstOrDefault(m => string.Equals(m.Id, AiSettings.DefaultModels[_ai.Provider], StringComparison.Ordinal))
                         ?? models[0];
                     AiStatus.Text = models.Count + " models loaded.";
                 });
@@ -911,7 +518,7 @@ public partial class SettingsWindow : Window
         }
 
         // the font is set again from the radios, though Font_Changed already applied it.
-        InterfaceFont.Size = FontNormal.IsChecked == true ? FontSize.Normal : (FontLarge.IsChecked == true ? FontSize.Large : FontSize.XLarge);
+        InterfaceFont.Size = FontNormal.IsChecked == true ? BririFen.Services.FontSize.Normal : (FontLarge.IsChecked == true ? BririFen.Services.FontSize.Large : BririFen.Services.FontSize.XLarge);
         // every control is read here on the UI thread, before Task.Run; the team password is not
         // trimmed, so a trailing space counts as a different password.
         var sharedEnabled = SharedEnabledBox.IsChecked == true;
@@ -987,14 +594,15 @@ public partial class SettingsWindow : Window
         });
     }
 
-    private void ChangePassword_Click(object? sender, RoutedEventArgs e)
+    private async void ChangePassword_Click(object? sender, RoutedEventArgs e)
     {
         var dialog = new PasswordDialog("New password");
         // an empty password is ignored; only its digest is kept.
-        if (dialog.ShowDialog() && dialog.Password.Length > 0)
+        if (await dialog.ShowDialog<bool>(this) && dialog.Password.Length > 0)
         {
             PasswordService.CurrentDigest = PasswordHasher.Digest256(dialog.Password);
             ErrorText.Text = "";
+            ShowProtection();
         }
     }
 
