@@ -239,8 +239,12 @@ public static class SharedStoreService
     }
 
     /// <summary>The store's salt, read without the password; null for an empty or unreachable store.</summary>
-    public static ReadOnlyMemory<byte>? PeekSalt(SharedStoreSettings settings) =>
-        SharedStoreClient.ReadSalt(settings) is { } salt ? salt : null;
+    public static ReadOnlyMemory<byte>? PeekSalt(SharedStoreSettings settings)
+    {
+        // Not "salt ?? null": a null array would turn into an empty memory, not into no salt.
+        if (SharedStoreClient.ReadSalt(settings) is { } salt) return salt;
+        return null;
+    }
 
     static bool Opens(SharedStoreSettings settings, string password)
     {
