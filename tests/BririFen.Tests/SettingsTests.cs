@@ -61,6 +61,8 @@ public class SettingsTests
         var settings = SharedSettings("team-1");
         Assert.Null(SharedStoreService.PeekSalt(settings));
         var store = SharedStoreClient.Open(settings, "team-1");
+        // Loaded before the save, as the program holds a store: its change must keep what was saved since.
+        var loadedEarlier = SharedStoreClient.Open(settings, "team-1");
         store.Save([new SavedConnection { Name = "a", ConnectionString = "mongodb://secret-host:1" }, new SavedConnection { Name = "b" }]);
 
         var raw = StandIn.Client.GetDatabase(settings.Database).GetCollection<BsonDocument>(settings.CollectionName).Find(FilterDefinition<BsonDocument>.Empty).Single();
@@ -69,7 +71,7 @@ public class SettingsTests
         Assert.Equal(["a", "b"], SharedStoreClient.Open(settings, "team-1").Connections.Select(c => c.Name));
         Assert.Throws<WrongPasswordException>(() => SharedStoreClient.Open(settings, "team-2"));
 
-        store.ChangeTeamPassword("team-2");
+        loadedEarlier.ChangeTeamPassword("team-2");
         Assert.Throws<WrongPasswordException>(() => SharedStoreClient.Open(settings, "team-1"));
         Assert.Equal(["a", "b"], SharedStoreClient.Open(settings, "team-2").Connections.Select(c => c.Name));
         Assert.NotEqual(raw["salt"].AsByteArray, SharedStoreService.PeekSalt(settings)!.Value.ToArray());

@@ -48,18 +48,21 @@ public sealed class SharedStoreClient
     public static SharedStoreClient Open(SharedStoreSettings settings, string password)
     {
         var collection = Collection(settings);
+        if (Read(collection, password) is { } stored) return new SharedStoreClient(collection, stored.Salt, password, stored.Connections);
+        if (password.Length == 0) throw new InvalidOperationException("Enter a team password: it initializes the empty shared store.");
+        var created = new SharedStoreClient(collection, SecretBox.NewSalt(), password, []);
+        created.Write(created._salt, password, []);
+        return created;
+    }
+
+    /// <summary>The stored salt and connections, decrypted with the password; null for an empty store.</summary>
+    static (byte[] Salt, List<SavedConnection> Connections)? Read(IMongoCollection<BsonDocument> collection, string password)
+    {
         var document = collection.Find(StoreDocument).FirstOrDefault();
-        if (document is null)
-        {
-            if (password.Length == 0) throw new InvalidOperationException("Enter a team password: it initializes the empty shared store.");
-            var created = new SharedStoreClient(collection, SecretBox.NewSalt(), password, []);
-            created.Write(created._salt, password, []);
-            return created;
-        }
+        if (document is null) return null;
         var salt = document["salt"].AsByteArray;
         var json = SecretBox.Decrypt(SecretBox.DeriveKey(password, salt), document["data"].AsByteArray);
-        var data = JsonSerializer.Deserialize<ConnectionStoreData>(json, ConnectionRepository.Json) ?? new();
-        return new SharedStoreClient(collection, salt, password, data.Connections);
+        return (salt, (JsonSerializer.Deserialize<ConnectionStoreData>(json, ConnectionRepository.Json) ?? new()).Connections);
     }
 
     /// <summary>The salt stored beside the connections, read without the password; null for an empty or unreachable store.</summary>
@@ -87,6 +90,8 @@ public sealed class SharedStoreClient
     /// <summary>Re-encrypts the stored connections with a new team password and a new salt.</summary>
     public void ChangeTeamPassword(string newPassword)
     {
+        // Read again first: connections saved since this store was loaded must not be lost.
+        Connections = Read(_collection, _password)?.Connections ?? [];
         var salt = SecretBox.NewSalt();
         Write(salt, newPassword, Connections);
         (_salt, _password) = (salt, newPassword);
