@@ -38,7 +38,10 @@ public partial class MainWindow
         AddBucketCommands();
         StartServerStatus();
         AddBackupCommands();
+        AddIndexCommands();
         JoinCollectionTabs();
+        AddExplorerCommands();
+        AddDiagnosisCommands();
         AddSettingsCommands();
 
         _filterTimer.Tick += FilterTimer_Tick;
