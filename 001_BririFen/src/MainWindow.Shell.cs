@@ -43,6 +43,7 @@ public partial class MainWindow
         AddExplorerCommands();
         AddDiagnosisCommands();
         AddPluginCommands();
+        AddSettingsCommands();
 
         _filterTimer.Tick += FilterTimer_Tick;
         Explorer.CollectionChanged += Explorer_CollectionChanged;
