@@ -39,6 +39,7 @@ public partial class MainWindow
         StartServerStatus();
         AddBackupCommands();
         JoinCollectionTabs();
+        AddAdvisorCommands();
 
         _filterTimer.Tick += FilterTimer_Tick;
         Explorer.CollectionChanged += Explorer_CollectionChanged;

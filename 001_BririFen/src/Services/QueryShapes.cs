@@ -51,10 +51,10 @@ public sealed class QueryShape
                 if (Sort.ElementCount > 0)
                     parts.Add("sort " + QueryShapes.Display(Sort));
                 // These fields are shown in this fixed order when the command has them.
-                foreach (var field in new[] { "projection", "limit", "key" })
+                foreach (var name in new[] { "projection", "limit", "key" })
                 {
-                    if (Command.TryGetValue(field, out var v))
-                        parts.Add(field + " " + QueryShapes.Display(v));
+                    if (Command.TryGetValue(name, out var v))
+                        parts.Add(name + " " + QueryShapes.Display(v));
                 }
             }
             return string.Join(" ", parts);

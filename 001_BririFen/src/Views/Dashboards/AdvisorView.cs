@@ -183,7 +183,7 @@ public sealed class AdvisorView : UserControl, ITabContent, IDisposable
 
         FontWeight = FontWeight.Regular;
         var toolbar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        toolbar.Children.Add(new MaterialIcon { Kind = MaterialIconKind.Lightning, Foreground = database == null ? Palette.Server : Palette.Database });
+        toolbar.Children.Add(new MaterialIcon { Kind = MaterialIconKind.Flash, Foreground = database == null ? Palette.Server : Palette.Database });
         var title = DashboardUi.Text("Query advisor: " + (database ?? server.Name));
         title.FontWeight = FontWeight.SemiBold;
         toolbar.Children.Add(title);
@@ -501,7 +501,7 @@ public sealed class AdvisorView : UserControl, ITabContent, IDisposable
     }
 
     public string Header => (_database ?? _server.Name) + " · query advisor";
-    public MaterialIconKind Icon => MaterialIconKind.Lightning;
+    public MaterialIconKind Icon => MaterialIconKind.Flash;
     public IBrush IconBrush => _database == null ? Palette.Server : Palette.Database;
     public string TabToolTip => _server.Name + (_database == null ? "" : " / " + _database)
         + " · slow queries and the indexes that would help, read from every member";
@@ -859,7 +859,7 @@ public sealed class AdvisorView : UserControl, ITabContent, IDisposable
             return;
         }
         // If the indexes could not be read, the editor gets an empty list rather than null.
-        var existing = _session.IndexesOf(row.Collection) ?? Array.Empty<BsonDocument>();
+        var existing = _session.IndexesOf(row.Stats.Shape.Namespace) ?? Array.Empty<BsonDocument>();
         var spec = await CreateIndexWindow.ShowAsync(UiHelpers.GetWindow(this), collection, existing, key);
         if (spec is null)
         {
@@ -877,7 +877,7 @@ public sealed class AdvisorView : UserControl, ITabContent, IDisposable
             await Task.Run(() => database.RunCommandAsync<BsonDocument>(command));
             // The cached indexes are dropped before the refresh so that the advice is judged
             // against the new index.
-            _session.InvalidateIndexes(row.Collection);
+            _session.InvalidateIndexes(row.Stats.Shape.Namespace);
             _statusText.Text = $"Index {spec.GetValue("name", "")} created on {row.Collection}. Refresh re-reads the advice.";
             _statusText.Foreground = Palette.Success;
             await RefreshAsync();
