@@ -40,6 +40,8 @@ public partial class MainWindow
         AddBackupCommands();
         AddIndexCommands();
         JoinCollectionTabs();
+        AddExplorerCommands();
+        AddDiagnosisCommands();
         AddAdvisorCommands();
 
         _filterTimer.Tick += FilterTimer_Tick;
