@@ -44,6 +44,7 @@ public partial class MainWindow
         AddDiagnosisCommands();
         AddPluginCommands();
         AddSettingsCommands();
+        AddAdvisorCommands();
 
         _filterTimer.Tick += FilterTimer_Tick;
         Explorer.CollectionChanged += Explorer_CollectionChanged;
