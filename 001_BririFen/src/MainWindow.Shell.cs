@@ -35,16 +35,16 @@ public partial class MainWindow
         Instance = this;
         InitializeComponent();
         AddConnectionCommands();
-        AddBucketCommands();
-        StartServerStatus();
-        AddBackupCommands();
-        AddIndexCommands();
-        JoinCollectionTabs();
         AddExplorerCommands();
+        AddIndexCommands();
+        AddBucketCommands();
+        AddAdvisorCommands();
         AddDiagnosisCommands();
+        AddBackupCommands();
         AddPluginCommands();
         AddSettingsCommands();
-        AddAdvisorCommands();
+        StartServerStatus();
+        JoinCollectionTabs();
 
         _filterTimer.Tick += FilterTimer_Tick;
         Explorer.CollectionChanged += Explorer_CollectionChanged;
