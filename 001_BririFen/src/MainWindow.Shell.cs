@@ -40,6 +40,7 @@ public partial class MainWindow
         AddBackupCommands();
         JoinCollectionTabs();
         AddExplorerCommands();
+        AddCompareCommands();
 
         _filterTimer.Tick += FilterTimer_Tick;
         Explorer.CollectionChanged += Explorer_CollectionChanged;

@@ -169,8 +169,8 @@ public sealed class ResumableReader<TDocument>
             ct: ct,
 
             // Once has no resume point, so a rerun after a pass would pass the start again.
-            canResume:   () => _order != ReadOrder.Once || _passed == 0,
-            passesSoFar: () => _passed);
+            canRetry:    () => _order != ReadOrder.Once || _passed == 0,
+            progress:    () => _passed);
 
         // Called only with a non-empty batch, since batch[^1] needs one.
         async Task DispatchBatchAsync(List<TDocument> batch) {

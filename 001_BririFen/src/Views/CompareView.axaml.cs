@@ -108,7 +108,8 @@ public partial class CompareView : UserControl, ITabContent
         try
         {
             var client = MongoClients.Get(connection);
-            var databases = await Task.Run(() => MongoMetadata.ListDatabaseNamesAsync(client));
+            var databases = await Task.Run(() => MongoMetadata.ListDatabaseNamesAsync(client,
+                MongoDB.Driver.MongoUrl.Create(connection.ConnectionString).DatabaseName));
             // The user may have picked another connection while listing ran; a stale result is
             // dropped.
             if (RightConnection != connection)

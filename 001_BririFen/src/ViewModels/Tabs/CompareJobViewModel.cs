@@ -32,6 +32,13 @@ public sealed class CompareJobViewModel : JobViewModel
 
   public long TotalDifferences => Items.Sum(i => i.Differences);
 
+  /// <summary>At most <paramref name="parallelism"/> collections are compared at once.</summary>
+  public CompareJobViewModel(CompareRequest request, int parallelism = DefaultParallelism)
+  {
+    Request = request;
+    _parallelism = parallelism;
+  }
+
   protected override async Task ExecuteAsync()
   {
     // A fresh token is used for every run. The state is reset before any await so the view shows
@@ -118,7 +125,7 @@ public sealed class CompareJobViewModel : JobViewModel
       FinishLog();
       // Collections stay pending only when cancelled; there is nothing more to do for them.
       foreach (var item in Items.Where(i => i.Outcome == CompareOutcome.Pending))
-        item.Outcome = item.Entry.Status == JobEntryStatus.Failed ? CompareOutcome.Failed : CompareOutcome.Unknown;
+        item.Outcome = item.Entry.Status == JobEntryStatus.Failed ? CompareOutcome.Failed : CompareOutcome.Pending;
 
       // The |= keeps any failure already flagged for a single collection during the run.
       HasErrors |= fatal is not null;
@@ -257,8 +264,8 @@ public sealed class CompareJobViewModel : JobViewModel
     }
     catch (OperationCanceledException)
     {
-      // A cancelled collection keeps Outcome Pending. The finally block in ExecuteAsync later
-      // turns it into Unknown.
+      // A cancelled collection keeps Outcome Pending, which the finally block in ExecuteAsync
+      // leaves as it is.
       entry.Status = JobEntryStatus.Cancelled;
       entry.Message = "Cancelled. The counts cover the part compared so far.";
     }

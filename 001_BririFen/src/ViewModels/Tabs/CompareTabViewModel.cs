@@ -8,7 +8,7 @@ using BririFen.Services;
 namespace BririFen.ViewModels.Tabs;
 
 /// <summary>One side of a comparison: a connection, database and collection.</summary>
-public sealed record CompareSide(SavedConnection Connection, string Database, string Collection)
+public sealed record CompareSide(SavedConnection Connection, string Database, string? Collection)
 {
     /// <summary>
     /// When Collection is null, the display shows just the connection and database.

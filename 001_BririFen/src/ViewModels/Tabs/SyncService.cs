@@ -41,6 +41,9 @@ public sealed class SyncJobViewModel : JobViewModel
     public override MaterialIconKind Icon => MaterialIconKind.Sync;
     public override bool ShowDeleted => true;
 
+    /// <summary>The requests run one after the other, each with its own log entry.</summary>
+    public SyncJobViewModel(IReadOnlyList<SyncRequest> requests) => Requests = requests;
+
     protected override IEnumerable<string> ConnectionIds =>
         Requests.SelectMany(r => new[] { r.Source.Connection.Id, r.Target.Connection.Id });
 
