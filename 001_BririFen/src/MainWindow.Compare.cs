@@ -17,16 +17,13 @@ public partial class MainWindow
             new Command("Compare…", MaterialIconKind.CompareHorizontal, () =>
             {
                 var view = new CompareView(SingleNode!, _repository.Connections);
-                view.Started += (_, request) => StartCompare(request);
+                view.Started += (_, request) =>
+                {
+                    var job = new CompareJobViewModel(request);
+                    JobView.Start(this, job).Extra = new CompareResultsView(job, this);
+                };
                 OpenTab(view);
                 return Task.CompletedTask;
             }, () => SingleNode is CollectionNode or DatabaseNode));
-    }
-
-    async void StartCompare(CompareRequest request)
-    {
-        var job = new CompareJobViewModel(request);
-        OpenTab(new JobView(job, new CompareResultsView(job, this)));
-        await job.RunAsync();
     }
 }

@@ -171,20 +171,19 @@ public class CompareTests
         BsonValue[] ids = [BsonNull.Value, 1, 2.5, 3L, "a", "b", new BsonDocument("k", 1), new ObjectId("5f0000000000000000000001"), true, new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc)];
         var collection = StandIn.Client.GetDatabase(StandIn.NewDatabaseName()).GetCollection<BsonDocument>("ids");
         await collection.InsertManyAsync(ids.Select(id => new BsonDocument("_id", id)));
-        async Task<int[]> Matching(BsonDocument filter) =>
-            (await collection.Find(filter).ToListAsync()).Select(d => Array.FindIndex(ids, id => id.Equals(d["_id"]))).Order().ToArray();
+        async Task<string> Matching(BsonDocument filter) => string.Join(",",
+            (await collection.Find(filter).ToListAsync()).Select(d => Array.FindIndex(ids, id => id.Equals(d["_id"]))).Order());
 
-        Assert.Equal([4, 5, 6, 7, 8, 9], await Matching(IdOrder.After(3L)));
-        Assert.Equal([0, 1, 2, 3, 4], await Matching(IdOrder.UpTo("a")));
-        Assert.Equal([2, 3, 4, 5, 6], await Matching(IdOrder.Between(2.5, true, ids[7], false)));
-        Assert.Equal([5], await Matching(IdOrder.Between("a", false, "b", true)));
+        Assert.Equal("4,5,6,7,8,9", await Matching(IdOrder.After(3L)));
+        Assert.Equal("0,1,2,3,4", await Matching(IdOrder.UpTo("a")));
+        Assert.Equal("2,3,4,5,6", await Matching(IdOrder.Between(2.5, true, ids[7], false)));
+        Assert.Equal("5", await Matching(IdOrder.Between("a", false, "b", true)));
 
         // Ranges cut at the bounds cover every document exactly once.
         var ranges = IdOrder.Ranges([2.5, "b", true]);
-        var covered = new List<int>();
-        foreach (var (low, high) in ranges) covered.AddRange(await Matching(IdOrder.Between(low, true, high, false)));
-        Assert.Equal(4, ranges.Count);
-        Assert.Equal(Enumerable.Range(0, ids.Length), covered.Order());
+        var covered = new List<string>();
+        foreach (var (low, high) in ranges) covered.Add(await Matching(IdOrder.Between(low, true, high, false)));
+        Assert.Equal(["0,1", "2,3,4", "5,6,7", "8,9"], covered);
     }
 
     [Fact]

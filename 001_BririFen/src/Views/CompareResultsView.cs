@@ -44,6 +44,8 @@ public sealed class CompareResultsView : UserControl
             SelectionMode = DataGridSelectionMode.Extended,
             CanUserReorderColumns = false,
             GridLinesVisibility = DataGridGridLinesVisibility.Horizontal,
+            // The job tab stacks this part above its log, so each list keeps a height of its own.
+            MaxHeight = 240,
         };
         _items.Columns.Add(new DataGridTextColumn { Header = "Collection", Binding = new Binding(nameof(CompareItem.Name)), Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
         _items.Columns.Add(new DataGridTemplateColumn
@@ -71,6 +73,7 @@ public sealed class CompareResultsView : UserControl
             SelectionMode = DataGridSelectionMode.Extended,
             CanUserReorderColumns = false,
             GridLinesVisibility = DataGridGridLinesVisibility.Horizontal,
+            MaxHeight = 300,
         };
         _differences.Columns.Add(new DataGridTextColumn { Header = "Difference", Binding = new Binding(nameof(DocumentDifference.KindText)) });
         _differences.Columns.Add(new DataGridTextColumn { Header = "_id", Binding = new Binding(nameof(DocumentDifference.IdText)), FontFamily = new FontFamily("monospace") });
@@ -104,7 +107,7 @@ public sealed class CompareResultsView : UserControl
         foreach (var child in actions.Children.OfType<Button>())
             child.Margin = new Thickness(6, 0, 0, 0);
 
-        var grid = new Grid { RowDefinitions = new RowDefinitions("Auto,*,Auto,*") };
+        var grid = new Grid { RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto") };
         grid.Children.Add(actions);
         Grid.SetRow(_items, 1);
         grid.Children.Add(_items);
@@ -244,12 +247,14 @@ public sealed class CompareResultsView : UserControl
             return;
 
         var sync = new SyncJobViewModel(requests);
+        var finished = new TaskCompletionSource();
+        sync.Completed += () => finished.TrySetResult();
         _syncing++;
         UpdateActions();
         try
         {
-            _shell.OpenTab(new JobView(sync));
-            await sync.RunAsync();
+            JobView.Start(_shell, sync);
+            await finished.Task;
         }
         finally
         {
