@@ -239,11 +239,13 @@ public sealed class CompareResultsView : UserControl
             _ => "Drop " + Names(requests) + " on",
         };
         var side = direction == SyncDirection.LeftToRight ? "right" : "left";
+        // Only a sync of differences deletes documents: those only on the target side.
+        var deletes = mode == SyncMode.AllDifferences
+            || (mode == SyncMode.SelectedDocuments && first.Documents!.Any(d => d.Kind == first.OnlyTarget));
         if (!await MessageDialog.ConfirmAsync(UiHelpers.GetWindow(this),
                 $"{what} the {side} side ({first.Target.Display})?"
-                + (mode is SyncMode.SelectedDocuments or SyncMode.AllDifferences
-                    ? " Documents only on the " + side + " side are deleted there." : ""),
-                "Sync", mode == SyncMode.DropCollection ? "Drop" : "Sync"))
+                + (deletes ? " Documents only on the " + side + " side are deleted there." : ""),
+                "Sync", mode switch { SyncMode.CopyCollection => "Copy", SyncMode.DropCollection => "Drop", _ => "Sync" }))
             return;
 
         var sync = new SyncJobViewModel(requests);
