@@ -38,8 +38,10 @@ public partial class MainWindow
         AddBucketCommands();
         StartServerStatus();
         AddBackupCommands();
+        AddIndexCommands();
         JoinCollectionTabs();
         AddExplorerCommands();
+        AddDiagnosisCommands();
         AddCompareCommands();
 
         _filterTimer.Tick += FilterTimer_Tick;
