@@ -38,6 +38,7 @@ public partial class MainWindow
         AddExplorerCommands();
         AddIndexCommands();
         AddBucketCommands();
+        AddCompareCommands();
         AddAdvisorCommands();
         AddDiagnosisCommands();
         AddBackupCommands();
