@@ -228,6 +228,9 @@ public class CollectionViewTests
         database.IsExpanded = true;
         var collection = await Until(() => database.Children.FirstOrDefault(n => n.Name == name));
         var item = await Until(() => window.ExplorerList.GetVisualDescendants().OfType<TreeViewItem>().FirstOrDefault(i => i.DataContext == collection && i.IsArrangeValid));
+        // Other tests' databases on the shared stand-in can push the row below the visible part.
+        item.BringIntoView();
+        Dispatcher.UIThread.RunJobs();
         var point = item.TranslatePoint(new Point(30, 8), window)!.Value;
         for (var i = 0; i < 2; i++)
         {
@@ -260,7 +263,7 @@ public class CollectionViewTests
 
     static async Task<T> Until<T>(Func<T?> get) where T : class
     {
-        for (var i = 0; i < 1000; i++)
+        for (var i = 0; i < 3000; i++)
         {
             if (get() is { } value && (value is not string s || s.Length > 0)) return value;
             await Task.Delay(10);

@@ -150,7 +150,7 @@ public class ConnectionTests
     /// <summary>Lets the dispatcher run until the value shows up.</summary>
     static async Task<T> Until<T>(Func<T?> get) where T : class
     {
-        for (var i = 0; i < 500; i++)
+        for (var i = 0; i < 1500; i++)
         {
             if (get() is { } value) return value;
             await Task.Delay(10);

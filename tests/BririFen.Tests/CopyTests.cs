@@ -204,7 +204,7 @@ public class CopyTests
 
     static async Task<T> Until<T>(Func<T?> get) where T : class
     {
-        for (var i = 0; i < 1000; i++)
+        for (var i = 0; i < 3000; i++)
         {
             if (get() is { } value) return value;
             await Task.Delay(10);

@@ -76,20 +76,26 @@ public class ExplorerTests
         hr.Children.Add(archive);
 
         window.FilterBox.Text = "ORDERS";
-        await Task.Delay(600);
+        // The filter applies once the typing pauses (the filter timer); wait for that, not a fixed time.
+        await Eventually(() => window.FilterResult.Text == "2 matches");
         Assert.Equal([true, true, true, false, true, true], new ExplorerNode[] { server, shop, orders, logs, hr, archive }.Select(n => n.IsVisible));
         Assert.Equal("2 matches", window.FilterResult.Text);
 
         window.FilterBox.Text = "hr";
-        await Task.Delay(600);
+        await Eventually(() => window.FilterResult.Text == "1 match");
         Assert.Equal([true, false, true, true], new ExplorerNode[] { server, shop, hr, archive }.Select(n => n.IsVisible));
 
         window.FilterBox.Text = "";
-        await Task.Delay(600);
+        await Eventually(() => !window.FilterResult.IsVisible);
         Assert.True(logs.IsVisible && shop.IsVisible);
         Assert.False(window.FilterResult.IsVisible);
         window.Close();
     });
+
+    static async Task Eventually(Func<bool> done)
+    {
+        for (var i = 0; i < 1500 && !done(); i++) await Task.Delay(20);
+    }
 }
 
 public class ExplorerCommandTests

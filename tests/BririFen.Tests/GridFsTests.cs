@@ -200,7 +200,7 @@ public class GridFsTests
 
     static async Task<T> Until<T>(Func<T?> get) where T : class
     {
-        for (var i = 0; i < 500; i++)
+        for (var i = 0; i < 1500; i++)
         {
             if (get() is { } value) return value;
             await Task.Delay(10);

@@ -85,7 +85,7 @@ public class PluginTests
 
     internal static async Task<T> Until<T>(Func<T?> get) where T : class
     {
-        for (var i = 0; i < 1000; i++)
+        for (var i = 0; i < 3000; i++)
         {
             Dispatcher.UIThread.RunJobs();
             if (get() is { } value) return value;

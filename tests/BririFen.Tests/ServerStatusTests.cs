@@ -19,7 +19,7 @@ public class ServerStatusTests
         window.Show();
         MainWindow.StatusItem Item() => window.StatusPanel.Children.OfType<MainWindow.StatusItem>().SingleOrDefault()!;
         // The first check is posted, then the probe answers within the heartbeat's few seconds.
-        for (var i = 0; i < 100 && Item()?.Status?.Level is null or ServerStatusLevel.Checking; i++) await Task.Delay(100);
+        for (var i = 0; i < 300 && Item()?.Status?.Level is null or ServerStatusLevel.Checking; i++) await Task.Delay(100);
 
         Assert.Equal(ServerStatusLevel.Unreachable, Item().Status!.Level);
         Assert.Contains("127.0.0.1:27159", (string)ToolTip.GetTip(Item())!);

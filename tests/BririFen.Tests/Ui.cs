@@ -1,6 +1,10 @@
 using Avalonia;
 using Avalonia.Headless;
 
+// The data folder is the process's BRIRIFEN_DATA, set by each test: tests run one at a time so
+// none reads another's settings.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BririFen.Tests;
 
 /// <summary>
