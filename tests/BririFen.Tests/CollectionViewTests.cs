@@ -14,6 +14,7 @@ using BririFen.Views.Controls;
 using BririFen.Views.Editors;
 using MongoDB.Bson;
 using MongoDB.Driver;
+using static BririFen.Tests.Ui;
 
 namespace BririFen.Tests;
 
@@ -251,25 +252,4 @@ public class CollectionViewTests
     }
 
     static JsonEditor Editor(Window dialog) => dialog.GetLogicalDescendants().OfType<JsonEditor>().First();
-
-    static Button Button(ILogical root, string text) =>
-        root.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == text);
-
-    static void Click(Button button)
-    {
-        Dispatcher.UIThread.RunJobs();
-        button.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
-    }
-
-    static async Task<T> Until<T>(Func<T?> get) where T : class
-    {
-        for (var i = 0; i < 3000; i++)
-        {
-            if (get() is { } value && (value is not string s || s.Length > 0)) return value;
-            await Task.Delay(10);
-        }
-        throw new TimeoutException("The expected state did not come.");
-    }
-
-    static async Task Until(Func<bool> condition) => await Until(() => condition() ? "" + true : null);
 }

@@ -6,6 +6,7 @@ using BririFen.Models;
 using BririFen.Services;
 using BririFen.ViewModels;
 using BririFen.Views;
+using static BririFen.Tests.Ui;
 
 namespace BririFen.Tests;
 
@@ -135,26 +136,5 @@ public class ConnectionTests
         // they do before a user can.
         Dispatcher.UIThread.RunJobs();
         return dialog;
-    }
-
-    static Button Button(ILogical root, string text) => root.GetLogicalDescendants().OfType<Button>()
-        .First(b => b.Content as string == text || b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text));
-
-    /// <summary>Clicks once the posted events (TextChanged) of what the test typed have run.</summary>
-    static void Click(Button button)
-    {
-        Dispatcher.UIThread.RunJobs();
-        button.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
-    }
-
-    /// <summary>Lets the dispatcher run until the value shows up.</summary>
-    static async Task<T> Until<T>(Func<T?> get) where T : class
-    {
-        for (var i = 0; i < 1500; i++)
-        {
-            if (get() is { } value) return value;
-            await Task.Delay(10);
-        }
-        throw new TimeoutException("The expected state did not come.");
     }
 }

@@ -10,6 +10,7 @@ using BririFen.ViewModels.Tabs;
 using BririFen.Views;
 using MongoDB.Bson;
 using MongoDB.Driver;
+using static BririFen.Tests.Ui;
 
 namespace BririFen.Tests;
 
@@ -192,25 +193,4 @@ public class CopyTests
         public List<CopyProgress> Items { get; } = [];
         public void Report(CopyProgress value) { lock (Items) Items.Add(value); }
     }
-
-    static Button Button(ILogical root, string text) =>
-        root.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == text);
-
-    static void Click(Button button)
-    {
-        Dispatcher.UIThread.RunJobs();
-        button.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
-    }
-
-    static async Task<T> Until<T>(Func<T?> get) where T : class
-    {
-        for (var i = 0; i < 3000; i++)
-        {
-            if (get() is { } value) return value;
-            await Task.Delay(10);
-        }
-        throw new TimeoutException("The expected state did not come.");
-    }
-
-    static async Task Until(Func<bool> condition) => await Until(() => condition() ? "" : null);
 }

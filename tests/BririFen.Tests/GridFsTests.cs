@@ -13,6 +13,7 @@ using Material.Icons.Avalonia;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using MongoDB.Driver.GridFS;
+using static BririFen.Tests.Ui;
 
 namespace BririFen.Tests;
 
@@ -187,24 +188,5 @@ public class GridFsTests
         await bucket.Database.GetCollection<BsonDocument>(bucket.Options.BucketName + ".files")
             .UpdateOneAsync(new BsonDocument("_id", id), new BsonDocument("$set", set));
         return id;
-    }
-
-    static Button Button(ILogical root, string text) => root.GetLogicalDescendants().OfType<Button>()
-        .First(b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text));
-
-    static void Click(Button button)
-    {
-        Dispatcher.UIThread.RunJobs();
-        button.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
-    }
-
-    static async Task<T> Until<T>(Func<T?> get) where T : class
-    {
-        for (var i = 0; i < 1500; i++)
-        {
-            if (get() is { } value) return value;
-            await Task.Delay(10);
-        }
-        throw new TimeoutException("The expected state did not come.");
     }
 }

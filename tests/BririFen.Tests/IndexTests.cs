@@ -8,6 +8,7 @@ using BririFen.ViewModels;
 using BririFen.Views;
 using MongoDB.Bson;
 using MongoDB.Driver;
+using static BririFen.Tests.Ui;
 
 namespace BririFen.Tests;
 
@@ -172,24 +173,5 @@ public class IndexTests
         Assert.Equal(BsonDocument.Parse("{ secret: 0, 'audit.log': 0 }"), model.BuildDefinition()!["wildcardProjection"]);
         model.Keys[0].Field = "attrs.$**";
         Assert.StartsWith("A wildcard projection needs the key $**", model.Error);
-    }
-
-    static Button Button(ILogical root, string text) => root.GetLogicalDescendants().OfType<Button>()
-        .First(b => b.Content as string == text || b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text));
-
-    static void Click(Button button)
-    {
-        Dispatcher.UIThread.RunJobs();
-        button.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
-    }
-
-    static async Task<T> Until<T>(Func<T?> get) where T : class
-    {
-        for (var i = 0; i < 1500; i++)
-        {
-            if (get() is { } value) return value;
-            await Task.Delay(10);
-        }
-        throw new TimeoutException("The expected state did not come.");
     }
 }

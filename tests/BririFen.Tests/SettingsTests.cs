@@ -11,6 +11,7 @@ using BririFen.ViewModels;
 using BririFen.Views;
 using MongoDB.Bson;
 using MongoDB.Driver;
+using static BririFen.Tests.Ui;
 
 namespace BririFen.Tests;
 
@@ -228,23 +229,4 @@ public class SettingsTests
     }
 
     static void Check(Window window, string name) => window.FindControl<RadioButton>(name)!.IsChecked = true;
-
-    static Button Button(ILogical root, string text) => root.GetLogicalDescendants().OfType<Button>()
-        .First(b => b.Content as string == text || b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text));
-
-    static void Click(Button button)
-    {
-        Dispatcher.UIThread.RunJobs();
-        button.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
-    }
-
-    static async Task<T> Until<T>(Func<T?> get) where T : class
-    {
-        for (var i = 0; i < 3000; i++)
-        {
-            if (get() is { } value) return value;
-            await Task.Delay(10);
-        }
-        throw new TimeoutException("The expected state did not come.");
-    }
 }

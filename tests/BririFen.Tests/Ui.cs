@@ -1,5 +1,9 @@
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
 
 // The data folder is the process's BRIRIFEN_DATA, set by each test: tests run one at a time so
 // none reads another's settings.
@@ -22,6 +26,30 @@ public static class Ui
     // The session has no overload for a plain Task: as Func<Task<T>> the test's task is awaited to
     // its end, where Dispatch<Task> would end at the test's first await.
     public static Task Run(Func<Task> action) => Session.Dispatch(async () => { await action(); return 0; }, CancellationToken.None);
+
+    /// <summary>Waits, the dispatcher running, until get gives a value (a string: a non-empty one).</summary>
+    public static async Task<T> Until<T>(Func<T?> get) where T : class
+    {
+        for (var i = 0; i < 3000; i++)
+        {
+            if (get() is { } value && (value is not string s || s.Length > 0)) return value;
+            await Task.Delay(10);
+        }
+        throw new TimeoutException("The expected state did not come.");
+    }
+
+    public static async Task Until(Func<bool> condition) => await Until(() => condition() ? "done" : null);
+
+    /// <summary>The button whose text (its content, or a text inside it) is the given one.</summary>
+    public static Button Button(ILogical root, string text) => root.GetLogicalDescendants().OfType<Button>()
+        .First(b => b.Content as string == text || b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text));
+
+    /// <summary>Clicks once the posted events (TextChanged) of what the test typed have run.</summary>
+    public static void Click(Button button)
+    {
+        Dispatcher.UIThread.RunJobs();
+        button.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+    }
 
     /// <summary>A data folder of the test's own, so no run reads another's settings.</summary>
     public static string NewDataDirectory()
