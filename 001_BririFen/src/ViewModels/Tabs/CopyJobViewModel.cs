@@ -165,15 +165,7 @@ public sealed class CopyJobViewModel : JobViewModel
                 SameServer = request.Source.Id == request.Target.Id,
                 Retrying = retrying,
             };
-            var progress = new Progress<CopyProgress>(p =>
-            {
-                if (entry.Status != JobEntryStatus.Running) return;
-                entry.Processed = p.Processed;
-                entry.Total = p.Total;
-                entry.Inserted = p.Inserted;
-                entry.Replaced = p.Replaced;
-                UpdateProgress();
-            });
+            var progress = EntryProgress(entry, UpdateProgress);
             var result = await Task.Run(() => MongoCopier.CopyCollectionAsync(
                 sourceDb.GetCollection<BsonDocument>(request.SourceCollection), targetDb, request.TargetCollection,
                 options, progress, ct), ct);

@@ -222,15 +222,7 @@ public sealed class SyncJobViewModel : JobViewModel
                         SameServer = request.Source.Connection.Id == request.Target.Connection.Id,
                         Retrying = retrying
                     };
-                    var copyProgress = new Progress<CopyProgress>(p =>
-                    {
-                        if (entry.Status != JobEntryStatus.Running) return;
-                        entry.Processed = p.Processed;
-                        entry.Total = p.Total;
-                        entry.Inserted = p.Inserted;
-                        entry.Replaced = p.Replaced;
-                        UpdateProgress();
-                    });
+                    var copyProgress = EntryProgress(entry, UpdateProgress);
                     var result = await Task.Run(() => MongoCopier.CopyCollectionAsync(
                         sourceDb.GetCollection<BsonDocument>(request.Source.Collection), targetDb,
                         request.Target.Collection, options, copyProgress, ct), ct);
