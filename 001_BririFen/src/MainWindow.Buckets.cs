@@ -14,11 +14,6 @@ public partial class MainWindow
             {
                 if (SelectedNode is BucketNode bucket) OpenTab(new BucketStatsView(bucket, this));
                 return Task.CompletedTask;
-            }, () => SelectedNode is BucketNode),
-            new Command("Bucket files", MaterialIconKind.FileTree, () =>
-            {
-                if (SelectedNode is BucketNode bucket) OpenTab(new BucketView(bucket, this));
-                return Task.CompletedTask;
             }, () => SelectedNode is BucketNode));
     }
 }

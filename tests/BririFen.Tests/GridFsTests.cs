@@ -71,10 +71,6 @@ public class GridFsTests
         var files = await Until(() => window.ActiveTab as BucketView);
         var selected = await Until(() => files.SelectedFile);
         Assert.Equal((BsonValue)photo, selected.Id);
-        var target = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        await files.DownloadToAsync(selected, target);
-        Assert.Equal(Bytes(5000), await File.ReadAllBytesAsync(target));
-        File.Delete(target);
         window.Close();
     });
 

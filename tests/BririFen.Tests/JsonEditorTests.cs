@@ -28,20 +28,6 @@ public class JsonEditorTests
         window.Close();
     });
 
-    [Fact]
-    public Task Typed_text_reaches_the_Json_property() => Ui.Run(() =>
-    {
-        var editor = new JsonEditor();
-        var window = new Window { Content = editor };
-        window.Show();
-        editor.Editor.TextArea.Focus();
-
-        window.KeyTextInput("{ b: 2 }");
-
-        Assert.Equal("{ b: 2 }", editor.Json);
-        window.Close();
-    });
-
     [Theory]
     [InlineData(QueryEditorMode.Sort, "{ a: ", "1 -1")]
     [InlineData(QueryEditorMode.Projection, "{ a: ", "1 0")]

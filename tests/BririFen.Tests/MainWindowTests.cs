@@ -18,6 +18,7 @@ public class MainWindowTests
         var window = new MainWindow(new ConnectionRepository(Path.Combine(dir, "settings.json")));
         window.Show();
         Assert.Equal(["local"], window.Explorer.Select(n => n.Name));
+        Assert.Equal("Unlicensed", window.LicenseText.Text);
 
         var server = (ServerNode)window.Explorer[0];
         var first = new FakeTab("a", server);

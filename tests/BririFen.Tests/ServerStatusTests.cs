@@ -6,7 +6,6 @@ namespace BririFen.Tests;
 
 public class ServerStatusTests
 {
-    // Port 27159 is in this developer's range and nothing listens there.
     const string Nowhere = "mongodb://127.0.0.1:27159";
 
     [Fact]

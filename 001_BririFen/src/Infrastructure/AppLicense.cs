@@ -11,6 +11,4 @@ public static class AppLicense
     public static bool IsLicensed { get; private set; }
 
     public static string StateText => IsLicensed ? "Licensed" : "Unlicensed";
-
-    internal static void RaiseChanged() => Changed?.Invoke();
 }

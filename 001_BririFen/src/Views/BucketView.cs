@@ -5,30 +5,27 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Platform.Storage;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using MongoDB.Bson;
 using MongoDB.Driver;
-using MongoDB.Driver.GridFS;
 using BririFen.Services;
 using BririFen.ViewModels;
 
 namespace BririFen.Views;
 
 /// <summary>
-/// The files of a GridFS bucket, a page at a time and filtered by name: download one to disk,
-/// upload one, delete one. Given a file name, the tab opens filtered to it with the file selected.
+/// The files of a GridFS bucket, a page at a time and filtered by name. Given a file name, the tab
+/// opens filtered to it with the file selected.
 /// </summary>
 public sealed class BucketView : UserControl, ITabContent
 {
     const int PageSize = 100;
 
     readonly BucketNode _node;
-    readonly IShell _shell;
     readonly string? _fileName;
     readonly TextBox _filterBox;
-    readonly Button _prevButton, _nextButton, _downloadButton, _deleteButton;
+    readonly Button _prevButton, _nextButton;
     readonly TextBlock _pageText, _statusText;
     readonly DataGrid _grid;
     int _page;
@@ -37,7 +34,6 @@ public sealed class BucketView : UserControl, ITabContent
     public BucketView(BucketNode node, IShell shell, string? fileName = null)
     {
         _node = node;
-        _shell = shell;
         _fileName = fileName;
 
         _filterBox = new TextBox { PlaceholderText = "File name contains…", Width = 260, Text = fileName };
@@ -49,12 +45,6 @@ public sealed class BucketView : UserControl, ITabContent
         _nextButton = new Button { Content = new MaterialIcon { Kind = MaterialIconKind.ChevronRight }, IsEnabled = false };
         _nextButton.Click += async (_, _) => { _page++; await LoadAsync(); };
         _pageText = new TextBlock { Classes = { "muted" }, VerticalAlignment = VerticalAlignment.Center };
-        var upload = new Button { Content = UiHelpers.IconText(MaterialIconKind.Upload, "Upload…") };
-        upload.Click += async (_, _) => await UploadAsync();
-        _downloadButton = new Button { Content = UiHelpers.IconText(MaterialIconKind.Download, "Download…"), IsEnabled = false };
-        _downloadButton.Click += async (_, _) => await DownloadAsync();
-        _deleteButton = new Button { Content = UiHelpers.IconText(MaterialIconKind.Delete, "Delete"), IsEnabled = false };
-        _deleteButton.Click += async (_, _) => await DeleteAsync();
         _statusText = new TextBlock { Classes = { "muted" }, VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
 
         _grid = new DataGrid
@@ -70,8 +60,6 @@ public sealed class BucketView : UserControl, ITabContent
         _grid.Columns.Add(new DataGridTextColumn { Header = "Content type", Binding = new ReflectionBinding(nameof(FileRow.ContentType)) });
         _grid.Columns.Add(new DataGridTextColumn { Header = "_id", Binding = new ReflectionBinding(nameof(FileRow.IdText)) });
         UiHelpers.AllowWideningCappedColumns(_grid);
-        _grid.SelectionChanged += (_, _) => _downloadButton.IsEnabled = _deleteButton.IsEnabled = _grid.SelectedItem is FileRow;
-        _grid.DoubleTapped += async (_, _) => await DownloadAsync();
 
         var header = new WrapPanel { ItemSpacing = 8, LineSpacing = 6 };
         header.Children.Add(new MaterialIcon { Kind = MaterialIconKind.Fan, Foreground = Palette.Bucket });
@@ -81,10 +69,6 @@ public sealed class BucketView : UserControl, ITabContent
         header.Children.Add(_prevButton);
         header.Children.Add(_pageText);
         header.Children.Add(_nextButton);
-        header.Children.Add(new Border { Classes = { "vseparator" } });
-        header.Children.Add(upload);
-        header.Children.Add(_downloadButton);
-        header.Children.Add(_deleteButton);
 
         var toolbar = new Border { Classes = { "toolbar" }, Child = header };
         var status = new Border { Padding = new Thickness(10, 4), Child = _statusText };
@@ -115,9 +99,6 @@ public sealed class BucketView : UserControl, ITabContent
     }
 
     IMongoDatabase Database => _node.DatabaseNode.Database;
-
-    /// <summary>The bucket with any type of _id, not only ObjectId.</summary>
-    GridFSBucket<BsonValue> Bucket => new(Database, new GridFSBucketOptions { BucketName = _node.Name });
 
     /// <summary>Loads the page of files whose name contains the filter (case-insensitive), by name.</summary>
     internal async Task LoadAsync()
@@ -150,79 +131,6 @@ public sealed class BucketView : UserControl, ITabContent
                 _grid.SelectedItem = wanted;
                 _grid.ScrollIntoView(wanted, null);
             }
-        }
-        catch (Exception ex)
-        {
-            _statusText.Text = MongoClients.DescribeError(ex);
-        }
-    }
-
-    async Task UploadAsync()
-    {
-        var path = await UiHelpers.PickFileAsync(this, "Upload a file to the bucket");
-        if (path is null) return;
-        var name = Path.GetFileName(path);
-        _statusText.Text = $"Uploading {name}…";
-        try
-        {
-            await Task.Run(async () =>
-            {
-                await using var stream = File.OpenRead(path);
-                await Bucket.UploadFromStreamAsync(BsonObjectId.Create(ObjectId.GenerateNewId()), name, stream);
-            });
-            _filterBox.Text = "";
-            await LoadAsync();
-            _statusText.Text = $"Uploaded {name}.";
-        }
-        catch (Exception ex)
-        {
-            _statusText.Text = MongoClients.DescribeError(ex);
-        }
-    }
-
-    async Task DownloadAsync()
-    {
-        if (SelectedFile is not { } file) return;
-        var storage = TopLevel.GetTopLevel(this)?.StorageProvider;
-        if (storage is null) return;
-        var target = await storage.SaveFilePickerAsync(new FilePickerSaveOptions
-        {
-            Title = "Download the file",
-            SuggestedFileName = Path.GetFileName(file.FileName),
-        });
-        if (target?.TryGetLocalPath() is not { } path) return;
-        await DownloadToAsync(file, path);
-    }
-
-    /// <summary>Writes the file's chunks to the path, replacing what is there.</summary>
-    internal async Task DownloadToAsync(FileRow file, string path)
-    {
-        _statusText.Text = $"Downloading {file.FileName}…";
-        try
-        {
-            await Task.Run(async () =>
-            {
-                await using var stream = File.Create(path);
-                await Bucket.DownloadToStreamAsync(file.Id, stream);
-            });
-            _statusText.Text = $"Saved {file.FileName} to {path}.";
-        }
-        catch (Exception ex)
-        {
-            _statusText.Text = MongoClients.DescribeError(ex);
-        }
-    }
-
-    async Task DeleteAsync()
-    {
-        if (SelectedFile is not { } file) return;
-        if (!await MessageDialog.ConfirmAsync(_shell.Window, $"Delete the file \"{file.FileName}\" ({file.LengthText}) and its chunks from the bucket {_node.Name}?", "Delete file", "Delete"))
-            return;
-        try
-        {
-            await Task.Run(() => Bucket.DeleteAsync(file.Id));
-            await LoadAsync();
-            _statusText.Text = $"Deleted {file.FileName}.";
         }
         catch (Exception ex)
         {
