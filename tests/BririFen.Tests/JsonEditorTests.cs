@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
+using BririFen.Views;
 using BririFen.Views.Editors;
 
 namespace BririFen.Tests;
@@ -25,6 +26,27 @@ public class JsonEditorTests
 
         Assert.Equal(expected, editor.Json.ReplaceLineEndings("\n"));
         Assert.Equal(submits, submitted);
+        window.Close();
+    });
+
+    [Fact]
+    public Task Keys_edit_once_focus_is_given_to_the_editor_and_Escape_cancels_the_document_dialog() => Ui.Run(async () =>
+    {
+        var editor = new JsonEditor { Json = "{ a: 12 }" };
+        var window = new Window { Content = editor };
+        window.Show();
+        // Focus given to the editor itself, as the document dialog gives it when it opens.
+        editor.Focus();
+        editor.Editor.CaretOffset = 7;
+        window.KeyPressQwerty(PhysicalKey.Backspace, RawInputModifiers.None);
+        window.KeyPressQwerty(PhysicalKey.ArrowLeft, RawInputModifiers.None);
+        window.KeyTextInput("x");
+        Assert.Equal("{ a: x1 }", editor.Json);
+
+        var shown = DocumentWindow.ShowAsync(window, "Insert", "{ }", "Insert", _ => Task.CompletedTask);
+        var dialog = await Ui.Until(() => window.OwnedWindows.FirstOrDefault());
+        dialog.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
+        Assert.False(await shown.WaitAsync(TimeSpan.FromSeconds(5)));
         window.Close();
     });
 

@@ -60,7 +60,13 @@ internal sealed class DocumentWindow : Window
                 new Border { Classes = { "editorframe" }, Child = _editor },
             },
         };
-        Opened += (_, _) => _editor.Focus();
+        Opened += (_, _) =>
+        {
+            // AvaloniaEdit's search panel (there once the editor is shown) takes Escape even while
+            // it is closed: here Escape is Cancel's.
+            _editor.Editor.SearchPanel.Uninstall();
+            _editor.Focus();
+        };
     }
 
     /// <summary>True when the document was saved.</summary>
