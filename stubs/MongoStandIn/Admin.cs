@@ -1,6 +1,6 @@
 // A stand-in for a MongoDB server that cannot be installed here, for the program's runs and tests;
 // keeps everything in memory. This file: server and administration commands - handshake, build and
-// status information, logs, profiler, current operations, users and roles.
+// status information, logs, current operations and users.
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
@@ -35,46 +35,17 @@ internal sealed partial class Engine
         {
             case "buildInfo" or "buildinfo": return BuildInfo();
             case "getParameter": return GetParameter(cmd);
-            case "setParameter":
-                {
-                    var reply = new BsonDocument();
-                    foreach (var e in cmd.Skip(1).Where(e => !Envelope.Contains(e.Name)))
-                    {
-                        if (!_parameters.TryGetValue(e.Name, out var was)) throw new CommandError(72, "InvalidOptions", $"Unknown server parameter: {e.Name}");
-                        reply["was"] = was;
-                        _parameters[e.Name] = e.Value;
-                    }
-                    reply["ok"] = 1.0;
-                    return reply;
-                }
-            case "getCmdLineOpts":
-                return new BsonDocument
-                {
-                    { "argv", new BsonArray(Environment.GetCommandLineArgs()) },
-                    { "parsed", new BsonDocument { { "net", new BsonDocument { { "bindIp", "127.0.0.1" }, { "port", Port } } },
-                        { "operationProfiling", new BsonDocument("slowOpThresholdMs", SlowMs) }, { "storage", new BsonDocument("engine", "inMemory") } } },
-                    { "ok", 1.0 },
-                };
             case "serverStatus": return ServerStatus();
             case "getLog": return GetLog(cmd);
-            case "profile": return ProfileCmd(cmd, db);
             case "currentOp":
                 {
                     if (db != "admin") throw new CommandError(13, "Unauthorized", "currentOp may only be run against the admin database.");
                     var filter = new BsonDocument(cmd.Skip(1).Where(e => !Envelope.Contains(e.Name) && !e.Name.StartsWith("$")));
                     return new BsonDocument { { "inprog", InProgress(filter.ElementCount > 0 ? filter : null) }, { "ok", 1.0 } };
                 }
-            case "killOp":
-                {
-                    var id = cmd.GetValue("op", BsonNull.Value);
-                    if (!id.IsNumeric) throw CommandError.Bad("Did not provide \"op\" field");
-                    if (Ops.TryGetValue(id.ToInt64(), out var target)) target.Killed = true;
-                    return new BsonDocument { { "info", "attempting to kill op" }, { "ok", 1.0 } };
-                }
             case "replSetGetStatus": throw new CommandError(76, "NoReplicationEnabled", "not running with --replSet");
             case "usersInfo": return UsersInfo(cmd, db);
             case "createUser": return CreateUser(cmd, db);
-            case "updateUser": return UpdateUser(cmd, db);
             case "dropUser":
                 {
                     var users = GetColl("admin", "system.users");
@@ -83,22 +54,6 @@ internal sealed partial class Engine
                     if (i < 0) throw new CommandError(11, "UserNotFound", $"User '{cmd["dropUser"].AsString}@{db}' not found");
                     users!.RemoveAt(i);
                     return Ok();
-                }
-            case "dropAllUsersFromDatabase":
-                {
-                    var users = GetColl("admin", "system.users");
-                    var n = 0;
-                    if (users is not null)
-                        for (int i = users.Docs.Count - 1; i >= 0; i--)
-                            if (users.Docs[i]["db"] == db) { users.RemoveAt(i); n++; }
-                    return new BsonDocument { { "n", n }, { "ok", 1.0 } };
-                }
-            case "rolesInfo": return RolesInfo(cmd, db);
-            case "connectionStatus":
-                {
-                    var auth = new BsonDocument { { "authenticatedUsers", new BsonArray() }, { "authenticatedUserRoles", new BsonArray() } };
-                    if (cmd.GetValue("showPrivileges", false).ToBoolean()) auth["authenticatedUserPrivileges"] = new BsonArray();
-                    return new BsonDocument { { "authInfo", auth }, { "ok", 1.0 } };
                 }
             case "endSessions" or "killSessions" or "refreshSessions" or "killAllSessions" or "logout": return Ok();
             case "abortTransaction" or "commitTransaction": return Ok();
@@ -122,18 +77,6 @@ internal sealed partial class Engine
                             };
                         }
                     return new BsonDocument { { "totals", totals }, { "ok", 1.0 } };
-                }
-            case "configureFailPoint":
-                {
-                    if (cmd["configureFailPoint"].AsString != "failCommand") throw CommandError.Bad("Cannot find failpoint: " + cmd["configureFailPoint"]);
-                    var mode = cmd.GetValue("mode", "off");
-                    if (mode is BsonString { Value: "off" }) { FailPoint = null; FailPointTimes = 0; }
-                    else
-                    {
-                        FailPoint = cmd.GetValue("data", new BsonDocument()).AsBsonDocument;
-                        FailPointTimes = mode is BsonDocument md && md.TryGetValue("times", out var t) ? t.ToInt64() : -1;
-                    }
-                    return new BsonDocument { { "count", 0 }, { "ok", 1.0 } };
                 }
             default: throw new CommandError(59, "CommandNotFound", $"no such command: '{name}'");
         }
@@ -199,23 +142,16 @@ internal sealed partial class Engine
         }
     }
 
-    private BsonDocument ProfileCmd(BsonDocument cmd, string db)
-    {
-        var level = cmd["profile"].ToInt32();
-        var wasLevel = ProfileLevels.GetValueOrDefault(db);
-        var wasSlow = SlowMs;
-        if (level is < -1 or > 2) throw CommandError.Bad("Invalid profiling level: " + level);
-        if (level >= 0) ProfileLevels[db] = level;
-        if (cmd.TryGetValue("slowms", out var s) && level >= 0) SlowMs = s.ToInt32();
-        return new BsonDocument { { "was", wasLevel }, { "slowms", wasSlow }, { "sampleRate", 1.0 }, { "ok", 1.0 } };
-    }
-
     private BsonDocument ServerStatus()
     {
         var proc = Process.GetCurrentProcess();
         var cache = CacheBytes();
         var maxCache = Math.Max(256L * 1024 * 1024, (GC.GetGCMemoryInfo().TotalAvailableMemoryBytes - 1024L * 1024 * 1024) / 2);
-        if ((DateTime.UtcNow - LastCheckpoint).TotalSeconds >= 60) { DirtyBytes = 0; LastCheckpoint = DateTime.UtcNow; }
+        if ((DateTime.UtcNow - LastCheckpoint).TotalSeconds >= 60)
+        {
+            DirtyBytes = 0;
+            LastCheckpoint = DateTime.UtcNow;
+        }
         var ops = Ops.Values.ToList();
         int readers = ops.Count(o => !o.Writes), writers = ops.Count(o => o.Writes);
         BsonDocument Tickets(int used) => new() { { "out", used }, { "available", 128 - used }, { "totalTickets", 128 } };
@@ -305,7 +241,8 @@ internal sealed partial class Engine
     private BsonDocument RoleDoc(BsonValue r, string db)
     {
         var d = r is BsonString s ? new BsonDocument { { "role", s.Value }, { "db", db } } : r.AsBsonDocument;
-        var role = d["role"].AsString; var rdb = d["db"].AsString;
+        var role = d["role"].AsString;
+        var rdb = d["db"].AsString;
         if (!(DbRoles.Contains(role) || (rdb == "admin" && ClusterRoles.Contains(role))))
             throw new CommandError(31, "RoleNotFound", $"Could not find role: {role}@{rdb}");
         return new BsonDocument { { "role", role }, { "db", rdb } };
@@ -353,22 +290,6 @@ internal sealed partial class Engine
         return Ok();
     }
 
-    private BsonDocument UpdateUser(BsonDocument cmd, string db)
-    {
-        var user = cmd["updateUser"].AsString;
-        var users = GetColl("admin", "system.users");
-        var i = users?.Docs.FindIndex(d => d["_id"] == db + "." + user) ?? -1;
-        if (i < 0) throw new CommandError(11, "UserNotFound", $"Could not find user \"{user}\" for db \"{db}\"");
-        var doc = users!.Docs[i].DeepClone().AsBsonDocument;
-        if (cmd.TryGetValue("pwd", out var pwd)) doc["credentials"] = Credentials(user, pwd.AsString);
-        if (cmd.TryGetValue("customData", out var cd)) doc["customData"] = cd;
-        if (cmd.TryGetValue("roles", out var roles)) doc["roles"] = new BsonArray(roles.AsBsonArray.Select(r => RoleDoc(r, db)));
-        if (cmd.TryGetValue("mechanisms", out var mech) && doc.GetValue("credentials", BsonNull.Value) is BsonDocument creds)
-            foreach (var name in creds.Names.ToList()) if (!mech.AsBsonArray.Contains(name)) creds.Remove(name);
-        users.Replace(i, doc);
-        return Ok();
-    }
-
     private BsonDocument UsersInfo(BsonDocument cmd, string db)
     {
         var spec = cmd["usersInfo"];
@@ -398,26 +319,5 @@ internal sealed partial class Engine
             result.Add(d);
         }
         return new BsonDocument { { "users", result }, { "ok", 1.0 } };
-    }
-
-    private BsonDocument RolesInfo(BsonDocument cmd, string db)
-    {
-        var spec = cmd["rolesInfo"];
-        var showBuiltin = cmd.GetValue("showBuiltinRoles", false).ToBoolean();
-        var known = new List<(string Role, string Db)>();
-        foreach (var r in DbRoles) known.Add((r, db));
-        if (db == "admin") foreach (var r in ClusterRoles.Where(r => r != "__system")) known.Add((r, db));
-        IEnumerable<(string Role, string Db)> chosen;
-        if (spec.IsNumeric) chosen = showBuiltin ? known : [];
-        else
-        {
-            var wanted = (spec is BsonArray a ? a.ToList() : [spec]).Select(s => s is BsonDocument d ? (d["role"].AsString, d.GetValue("db", db).AsString) : (s.AsString, db));
-            chosen = wanted.Where(w => DbRoles.Contains(w.Item1) || (w.Item2 == "admin" && ClusterRoles.Contains(w.Item1)));
-        }
-        var result = new BsonArray(chosen.Select(r => new BsonDocument
-        {
-            { "role", r.Role }, { "db", r.Db }, { "isBuiltin", true }, { "roles", new BsonArray() }, { "inheritedRoles", new BsonArray() },
-        }));
-        return new BsonDocument { { "roles", result }, { "ok", 1.0 } };
     }
 }

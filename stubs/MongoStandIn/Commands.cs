@@ -116,7 +116,8 @@ internal sealed partial class Engine
 
     private BsonDocument KillCursors(BsonDocument cmd)
     {
-        var killed = new BsonArray(); var notFound = new BsonArray();
+        var killed = new BsonArray();
+        var notFound = new BsonArray();
         foreach (var v in cmd.GetValue("cursors", new BsonArray()).AsBsonArray)
             (Cursors.Remove(v.ToInt64()) ? killed : notFound).Add(v.ToInt64());
         return new BsonDocument
@@ -151,7 +152,11 @@ internal sealed partial class Engine
         plan = null;
         var (c, prefix) = Resolve(db, CollName(cmd));
         op.QueryShape = "find|" + db + "." + CollName(cmd) + "|" + Planner.Shape(filter) + "|" + Planner.Shape(sort) + "|" + Planner.Shape(projection);
-        if (c is null) { op.PlanSummary = "EOF"; return new List<BsonDocument>(); }
+        if (c is null)
+        {
+            op.PlanSummary = "EOF";
+            return new List<BsonDocument>();
+        }
         if (prefix.Count > 0)
             return RunPipeline(db, c, new BsonArray(prefix.Concat(FindStages(filter, sort, skip, limit, projection))), op);
         var scan = Planner.Scan(c, filter, sort, limit > 0 ? skip + limit : 0, cmd.GetValue("hint", BsonNull.Value));
@@ -187,7 +192,11 @@ internal sealed partial class Engine
         Interlocked.Add(ref DocReturned, -cursor["firstBatch"].AsBsonArray.Count);
         op.NReturned = 0;
         cursor["firstBatch"] = new BsonArray();
-        if (docs.Count == 0) { cursor["id"] = 0L; return; }
+        if (docs.Count == 0)
+        {
+            cursor["id"] = 0L;
+            return;
+        }
         var nid = NewCursorId();
         Cursors[nid] = new Cursor { Id = nid, Ns = ns, Docs = docs, Pos = 0, Origin = cmd, PlanSummary = op.PlanSummary };
         cursor["id"] = nid;
@@ -197,17 +206,24 @@ internal sealed partial class Engine
     private BsonDocument CountCmd(BsonDocument cmd, string db, OpInfo op)
     {
         var query = Doc(cmd, "query");
-        var skip = Num(cmd, "skip"); var limit = Math.Abs(Num(cmd, "limit"));
+        var skip = Num(cmd, "skip");
+        var limit = Math.Abs(Num(cmd, "limit"));
         var (c, prefix) = Resolve(db, CollName(cmd));
         long n = 0;
         if (c is not null)
         {
             if (prefix.Count > 0) n = RunPipeline(db, c, new BsonArray(prefix.Concat(FindStages(query, null, 0, 0, null))), op).Count;
-            else if (query is not { ElementCount: > 0 } && !cmd.Contains("hint")) { n = c.Docs.Count; op.PlanSummary = "RECORD_STORE_FAST_COUNT"; }
+            else if (query is not { ElementCount: > 0 } && !cmd.Contains("hint"))
+            {
+                n = c.Docs.Count;
+                op.PlanSummary = "RECORD_STORE_FAST_COUNT";
+            }
             else
             {
                 var scan = Planner.Scan(c, query, null, 0, cmd.GetValue("hint", BsonNull.Value));
-                op.KeysExamined += scan.KeysExamined; op.DocsExamined += scan.DocsExamined; op.PlanSummary = scan.Plan.Summary;
+                op.KeysExamined += scan.KeysExamined;
+                op.DocsExamined += scan.DocsExamined;
+                op.PlanSummary = scan.Plan.Summary;
                 n = scan.Docs.Count;
             }
         }
@@ -229,7 +245,9 @@ internal sealed partial class Engine
             else
             {
                 var scan = Planner.Scan(c, query, null, 0);
-                op.KeysExamined += scan.KeysExamined; op.DocsExamined += scan.DocsExamined; op.PlanSummary = scan.Plan.Summary;
+                op.KeysExamined += scan.KeysExamined;
+                op.DocsExamined += scan.DocsExamined;
+                op.PlanSummary = scan.Plan.Summary;
                 docs = scan.Docs;
             }
         }
@@ -329,7 +347,7 @@ internal sealed partial class Engine
     private BsonDocument PipelineUpdate(string db, BsonDocument doc, BsonArray stages, OpInfo op)
     {
         var result = new List<BsonDocument> { doc.DeepClone().AsBsonDocument };
-        for (int i = 0; i < stages.Count; i++) result = Stage(db, stages[i].AsBsonDocument, result, op, i);
+        for (int i = 0; i < stages.Count; i++) result = Stage(db, stages[i].AsBsonDocument, result, op);
         return result.Single();
     }
 
@@ -337,7 +355,9 @@ internal sealed partial class Engine
     private (long N, long Modified, BsonValue? Upserted) UpdateOne(Coll c, BsonDocument? q, BsonValue u, bool multi, bool upsert, BsonDocument? sort, OpInfo op, List<(BsonDocument Old, BsonDocument New)>? changes = null)
     {
         var scan = Planner.Scan(c, q, sort, multi ? 0 : 1);
-        op.KeysExamined += scan.KeysExamined; op.DocsExamined += scan.DocsExamined; op.PlanSummary = scan.Plan.Summary;
+        op.KeysExamined += scan.KeysExamined;
+        op.DocsExamined += scan.DocsExamined;
+        op.PlanSummary = scan.Plan.Summary;
         var matched = multi ? scan.Docs : scan.Docs.Take(1).ToList();
         Func<BsonDocument, BsonArray, BsonDocument> pipe = (d, s) => PipelineUpdate(c.Db, d, s, op);
         if (matched.Count == 0)
@@ -381,7 +401,8 @@ internal sealed partial class Engine
         var ordered = cmd.GetValue("ordered", true).ToBoolean();
         var statements = cmd.GetValue("updates", new BsonArray()).AsBsonArray;
         long n = 0, modified = 0;
-        var upserted = new BsonArray(); var errors = new BsonArray();
+        var upserted = new BsonArray();
+        var errors = new BsonArray();
         for (int i = 0; i < statements.Count; i++)
         {
             var st = statements[i].AsBsonDocument;
@@ -389,7 +410,8 @@ internal sealed partial class Engine
             try
             {
                 var r = UpdateOne(c, Doc(st, "q"), st["u"], st.GetValue("multi", false).ToBoolean(), st.GetValue("upsert", false).ToBoolean(), Doc(st, "sort"), stmtOp);
-                n += r.N; modified += r.Modified;
+                n += r.N;
+                modified += r.Modified;
                 if (r.Upserted is not null) upserted.Add(new BsonDocument { { "index", i }, { "_id", r.Upserted } });
             }
             catch (DuplicateKeyError e)
@@ -412,14 +434,15 @@ internal sealed partial class Engine
     /// <summary>Write statements are timed and logged one by one, as the server does.</summary>
     private void FinishStatement(string type, BsonDocument st, OpInfo stmtOp, OpInfo op, BsonDocument extra)
     {
-        op.KeysExamined += stmtOp.KeysExamined; op.DocsExamined += stmtOp.DocsExamined; op.PlanSummary = stmtOp.PlanSummary;
+        op.KeysExamined += stmtOp.KeysExamined;
+        op.DocsExamined += stmtOp.DocsExamined;
+        op.PlanSummary = stmtOp.PlanSummary;
         var ms = stmtOp.Clock.ElapsedMilliseconds;
         if (ms >= SlowMs)
         {
             stmtOp.QueryShape = type + "|" + stmtOp.Ns + "|" + Planner.Shape(st.GetValue("q", BsonNull.Value));
             WriteSlow(type, stmtOp.Ns, st, stmtOp, ms, null);
         }
-        Profile(stmtOp.Ns.Split('.')[0], stmtOp, st, ms, type);
     }
 
     private BsonDocument Delete(BsonDocument cmd, string db, OpInfo op)
@@ -433,10 +456,17 @@ internal sealed partial class Engine
             var stmtOp = new OpInfo { OpId = op.OpId, Conn = op.Conn, Command = st, Op = "remove", Ns = c.Ns };
             var limit = st.GetValue("limit", 0).ToInt32();
             var scan = Planner.Scan(c, Doc(st, "q"), null, limit == 1 ? 1 : 0, st.GetValue("hint", BsonNull.Value));
-            stmtOp.KeysExamined = scan.KeysExamined; stmtOp.DocsExamined = scan.DocsExamined; stmtOp.PlanSummary = scan.Plan.Summary;
+            stmtOp.KeysExamined = scan.KeysExamined;
+            stmtOp.DocsExamined = scan.DocsExamined;
+            stmtOp.PlanSummary = scan.Plan.Summary;
             var victims = new HashSet<BsonDocument>(limit == 1 ? scan.Docs.Take(1) : scan.Docs, ReferenceEqualityComparer.Instance);
             for (int k = c.Docs.Count - 1; k >= 0 && victims.Count > 0; k--)
-                if (victims.Remove(c.Docs[k])) { NoteWrite(BsonUtil.Size(c.Docs[k])); c.RemoveAt(k); n++; }
+                if (victims.Remove(c.Docs[k]))
+                {
+                    NoteWrite(BsonUtil.Size(c.Docs[k]));
+                    c.RemoveAt(k);
+                    n++;
+                }
             Interlocked.Increment(ref OpDelete);
             FinishStatement("remove", st, stmtOp, op, new BsonDocument());
         }
@@ -456,9 +486,17 @@ internal sealed partial class Engine
         if (cmd.GetValue("remove", false).ToBoolean())
         {
             var scan = Planner.Scan(c, query, sort, 1);
-            op.DocsExamined += scan.DocsExamined; op.KeysExamined += scan.KeysExamined; op.PlanSummary = scan.Plan.Summary;
+            op.DocsExamined += scan.DocsExamined;
+            op.KeysExamined += scan.KeysExamined;
+            op.PlanSummary = scan.Plan.Summary;
             var victim = scan.Docs.FirstOrDefault();
-            if (victim is not null) { c.RemoveAt(c.Docs.IndexOf(victim)); value = victim; Interlocked.Increment(ref DocDeleted); Interlocked.Increment(ref OpDelete); }
+            if (victim is not null)
+            {
+                c.RemoveAt(c.Docs.IndexOf(victim));
+                value = victim;
+                Interlocked.Increment(ref DocDeleted);
+                Interlocked.Increment(ref OpDelete);
+            }
             last["n"] = victim is null ? 0 : 1;
         }
         else
@@ -543,7 +581,8 @@ internal sealed partial class Engine
         }
         Dbs[fdb].Remove(fname);
         if (Dbs[fdb].Count == 0) Dbs.Remove(fdb);
-        src.Db = tdb; src.Name = tname;
+        src.Db = tdb;
+        src.Name = tname;
         if (!Dbs.TryGetValue(tdb, out var target)) Dbs[tdb] = target = new SortedDictionary<string, Coll>(StringComparer.Ordinal);
         target[tname] = src;
         foreach (var id in Cursors.Where(k => k.Value.Ns == from).Select(k => k.Key).ToList()) Cursors.Remove(id);
@@ -573,7 +612,11 @@ internal sealed partial class Engine
             list.Add(nameOnly ? new BsonDocument("name", name) : entry);
         }
         var reply = new BsonDocument("databases", list);
-        if (!nameOnly) { reply["totalSize"] = total; reply["totalSizeMb"] = total / (1024 * 1024); }
+        if (!nameOnly)
+        {
+            reply["totalSize"] = total;
+            reply["totalSizeMb"] = total / (1024 * 1024);
+        }
         reply["ok"] = 1.0;
         return reply;
     }
@@ -624,7 +667,11 @@ internal sealed partial class Engine
             var sameKey = c.Indexes.FirstOrDefault(x => x.Key.Equals(key) && !Same(x.Spec, full, "name"));
             if (sameName is not null)
             {
-                if (Same(sameName.Spec, full)) { note = "all indexes already exist"; continue; }
+                if (Same(sameName.Spec, full))
+                {
+                    note = "all indexes already exist";
+                    continue;
+                }
                 if (!sameName.Key.Equals(key))
                     throw new CommandError(86, "IndexKeySpecsConflict", $"An existing index has the same name as the requested index. When index names are not specified, they are auto generated and can cause conflicts. Please refer to our documentation. Requested index: {BsonUtil.ShellForm(full)}, existing index: {BsonUtil.ShellForm(sameName.Spec)}");
                 throw new CommandError(85, "IndexOptionsConflict", $"An existing index has the same name as the requested index. Requested index: {BsonUtil.ShellForm(full)}, existing index: {BsonUtil.ShellForm(sameName.Spec)}");
@@ -705,7 +752,12 @@ internal sealed partial class Engine
         var count = c.Docs.Count;
         var sizes = new BsonDocument();
         long totalIndex = 0;
-        foreach (var ix in c.Indexes) { var s = c.IndexSize(ix); totalIndex += s; sizes[ix.Name] = s / scale; }
+        foreach (var ix in c.Indexes)
+        {
+            var s = c.IndexSize(ix);
+            totalIndex += s;
+            sizes[ix.Name] = s / scale;
+        }
         var d = new BsonDocument { { "ns", c.Ns }, { "size", c.DataSize / scale }, { "count", count } };
         if (count > 0) d["avgObjSize"] = c.DataSize / count;
         d["numOrphanDocs"] = 0;
@@ -738,7 +790,10 @@ internal sealed partial class Engine
 
     private static BsonDocument EmptyStats(BsonDocument d)
     {
-        d["nindexes"] = 0; d["totalIndexSize"] = 0L; d["totalSize"] = 0L; d["indexSizes"] = new BsonDocument();
+        d["nindexes"] = 0;
+        d["totalIndexSize"] = 0L;
+        d["totalSize"] = 0L;
+        d["indexSizes"] = new BsonDocument();
         return d;
     }
 
@@ -787,27 +842,55 @@ internal sealed partial class Engine
             var agg = new BsonDocument { { "aggregate", collName }, { "pipeline", stages }, { "$db", db } };
             return ExplainAggregate(agg, db, op, run);
         }
-        BsonDocument? filter; BsonDocument? sort = null; long limit = 0, skip = 0; string wrap;
+        BsonDocument? filter;
+        BsonDocument? sort = null;
+        long limit = 0, skip = 0;
+        string wrap;
         switch (name)
         {
-            case "find": filter = Doc(inner, "filter"); sort = Doc(inner, "sort"); limit = Math.Abs(Num(inner, "limit")); skip = Num(inner, "skip"); wrap = ""; break;
-            case "count": filter = Doc(inner, "query"); wrap = "COUNT"; break;
-            case "distinct": filter = Doc(inner, "query"); wrap = "PROJECTION_DEFAULT"; break;
+            case "find":
+                filter = Doc(inner, "filter");
+                sort = Doc(inner, "sort");
+                limit = Math.Abs(Num(inner, "limit"));
+                skip = Num(inner, "skip");
+                wrap = "";
+                break;
+            case "count":
+                filter = Doc(inner, "query");
+                wrap = "COUNT";
+                break;
+            case "distinct":
+                filter = Doc(inner, "query");
+                wrap = "PROJECTION_DEFAULT";
+                break;
             case "update":
                 {
                     var st = inner["updates"].AsBsonArray[0].AsBsonDocument;
-                    filter = Doc(st, "q"); wrap = "UPDATE"; limit = st.GetValue("multi", false).ToBoolean() ? 0 : 1; break;
+                    filter = Doc(st, "q");
+                    wrap = "UPDATE";
+                    limit = st.GetValue("multi", false).ToBoolean() ? 0 : 1;
+                    break;
                 }
             case "delete":
                 {
                     var st = inner["deletes"].AsBsonArray[0].AsBsonDocument;
-                    filter = Doc(st, "q"); wrap = "DELETE"; limit = st.GetValue("limit", 0).ToInt32() == 1 ? 1 : 0; break;
+                    filter = Doc(st, "q");
+                    wrap = "DELETE";
+                    limit = st.GetValue("limit", 0).ToInt32() == 1 ? 1 : 0;
+                    break;
                 }
-            case "findAndModify" or "findandmodify": filter = Doc(inner, "query"); sort = Doc(inner, "sort"); limit = 1; wrap = inner.GetValue("remove", false).ToBoolean() ? "DELETE" : "UPDATE"; break;
+            case "findAndModify" or "findandmodify":
+                filter = Doc(inner, "query");
+                sort = Doc(inner, "sort");
+                limit = 1;
+                wrap = inner.GetValue("remove", false).ToBoolean() ? "DELETE" : "UPDATE";
+                break;
             default: throw new CommandError(59, "CommandNotFound", $"Explain failed due to unknown command: {name}");
         }
         var ns = db + "." + collName;
-        BsonDocument winning; Plan? plan = null; ScanResult? scan = null;
+        BsonDocument winning;
+        Plan? plan = null;
+        ScanResult? scan = null;
         var timer = System.Diagnostics.Stopwatch.StartNew();
         if (c is null) winning = new BsonDocument("stage", "EOF");
         else
@@ -853,7 +936,12 @@ internal sealed partial class Engine
         var d = new BsonDocument { { "nReturned", returned }, { "executionTimeMillisEstimate", ms }, { "works", docs + 1 }, { "advanced", returned }, { "isEOF", 1 } };
         if (name == "COLLSCAN") d["docsExamined"] = docs;
         if (name == "FETCH") d["docsExamined"] = docs;
-        if (name == "IXSCAN") { d["keysExamined"] = keys; d["nReturned"] = keys; d["advanced"] = keys; }
+        if (name == "IXSCAN")
+        {
+            d["keysExamined"] = keys;
+            d["nReturned"] = keys;
+            d["advanced"] = keys;
+        }
         var at = 1;
         foreach (var e in d) stage.InsertAt(at++, e);
         if (stage.GetValue("inputStage", BsonNull.Value) is BsonDocument input)

@@ -24,7 +24,6 @@ internal sealed class OpInfo
     public required string Op;
     public required string Ns;
     public bool Writes;
-    public volatile bool Killed;
     public Stopwatch Clock = Stopwatch.StartNew();
     public DateTime Started = DateTime.UtcNow;
     public string? PlanSummary;
@@ -53,12 +52,11 @@ internal sealed partial class Engine
     public readonly Dictionary<long, Cursor> Cursors = new();
     public readonly ConcurrentDictionary<long, OpInfo> Ops = new();
     public readonly ConcurrentDictionary<long, Conn> Conns = new();
-    public readonly Dictionary<string, int> ProfileLevels = new();
     public readonly DateTime StartedAt = DateTime.UtcNow;
     public readonly Stopwatch Uptime = Stopwatch.StartNew();
     public readonly string Host = Environment.MachineName;
     public int Port;
-    public volatile int SlowMs;
+    public readonly int SlowMs;
     private long _nextOpId, _nextCursorId = 1000, _nextConnId;
     public long TotalConnections;
     public int Waiting;
@@ -74,10 +72,6 @@ internal sealed partial class Engine
     private readonly LinkedList<string> _log = new();
     private long _totalLines;
     public readonly List<string> StartupWarnings = new();
-
-    // failCommand fail point (the real server's test hook): block and/or fail chosen commands
-    public BsonDocument? FailPoint;
-    public long FailPointTimes = -1;
 
     public Engine(int slowMs)
     {
@@ -150,7 +144,11 @@ internal sealed partial class Engine
 
     public void NoteWrite(long bytes)
     {
-        if ((DateTime.UtcNow - LastCheckpoint).TotalSeconds >= 60) { DirtyBytes = 0; LastCheckpoint = DateTime.UtcNow; }
+        if ((DateTime.UtcNow - LastCheckpoint).TotalSeconds >= 60)
+        {
+            DirtyBytes = 0;
+            LastCheckpoint = DateTime.UtcNow;
+        }
         DirtyBytes += Math.Abs(bytes);
     }
 
@@ -186,7 +184,7 @@ internal sealed partial class Engine
     private static readonly HashSet<string> WriteCommands = new(StringComparer.Ordinal)
     {
         "insert", "update", "delete", "findAndModify", "findandmodify", "create", "drop", "dropDatabase", "renameCollection",
-        "createIndexes", "dropIndexes", "createUser", "updateUser", "dropUser", "dropAllUsersFromDatabase", "collMod",
+        "createIndexes", "dropIndexes", "createUser", "dropUser", "collMod",
     };
 
     public BsonDocument Execute(BsonDocument cmd, Conn conn)
@@ -202,26 +200,20 @@ internal sealed partial class Engine
         BsonDocument reply;
         try
         {
-            if (FailPointFor(name) is { } fp)
+            Interlocked.Increment(ref Waiting);
+            lock (Gate)
             {
-                if (fp.GetValue("blockConnection", false).ToBoolean())
-                    Thread.Sleep(fp.GetValue("blockTimeMS", 0).ToInt32());
-                if (fp.TryGetValue("errorCode", out var code))
-                    throw new CommandError(code.ToInt32(), "FailPoint", "Failing command via 'failCommand' failpoint");
-            }
-            if (name == "sleep") reply = Sleep(cmd, op);
-            else
-            {
-                Interlocked.Increment(ref Waiting);
-                lock (Gate)
-                {
-                    Interlocked.Decrement(ref Waiting);
-                    reply = Dispatch(name, cmd, db, op);
-                }
+                Interlocked.Decrement(ref Waiting);
+                reply = Dispatch(name, cmd, db, op);
             }
         }
         catch (CommandError e) { reply = Error(e); }
-        catch (DuplicateKeyError e) { reply = Error(e.AsCommandError()); reply["keyPattern"] = e.KeyPattern; reply["keyValue"] = e.KeyValue; }
+        catch (DuplicateKeyError e)
+        {
+            reply = Error(e.AsCommandError());
+            reply["keyPattern"] = e.KeyPattern;
+            reply["keyValue"] = e.KeyValue;
+        }
         catch (KeyNotFoundException e) { reply = Error(new CommandError(40414, "Location40414", "BSON field is missing: " + e.Message)); }
         catch (InvalidCastException e) { reply = Error(new CommandError(14, "TypeMismatch", e.Message)); }
         catch (FormatException e) { reply = Error(new CommandError(9, "FailedToParse", e.Message)); }
@@ -235,31 +227,7 @@ internal sealed partial class Engine
         Count(name, op, micros);
         if (ms >= SlowMs && !Quiet.Contains(name) && name is not "update" and not "delete")
             WriteSlow("command", op.Ns, cmd, op, ms, reply);
-        if (name is not "update" and not "delete" && !Quiet.Contains(name)) Profile(db, op, cmd, ms, name);
         return reply;
-    }
-
-    private BsonDocument? FailPointFor(string name)
-    {
-        lock (Gate)
-        {
-            if (FailPoint is null || FailPointTimes == 0) return null;
-            if (FailPoint.GetValue("failCommands", new BsonArray()) is not BsonArray list || !list.Any(x => x.ToString() == name)) return null;
-            if (FailPointTimes > 0 && --FailPointTimes == 0) { var fp = FailPoint; FailPoint = null; return fp; }
-            return FailPoint;
-        }
-    }
-
-    /// <summary>The test command { sleep: 1, millis: N }: waits, so a slow operation can be made on purpose.</summary>
-    private static BsonDocument Sleep(BsonDocument cmd, OpInfo op)
-    {
-        var millis = cmd.GetValue("millis", cmd.GetValue("secs", BsonNull.Value) is { IsNumeric: true } s ? s.ToInt32() * 1000 : 10000).ToInt32();
-        while (op.Clock.ElapsedMilliseconds < millis)
-        {
-            if (op.Killed) throw new CommandError(11601, "Interrupted", "operation was interrupted");
-            Thread.Sleep((int)Math.Clamp(millis - op.Clock.ElapsedMilliseconds, 1, 20));
-        }
-        return Ok();
     }
 
     public static BsonDocument Ok() => new("ok", 1.0);
@@ -299,10 +267,17 @@ internal sealed partial class Engine
     {
         switch (name)
         {
-            case "find": Interlocked.Increment(ref OpQuery); break;
-            case "getMore": Interlocked.Increment(ref OpGetMore); break;
-            case "insert" or "update" or "delete": break;   // counted per document / statement
-            default: Interlocked.Increment(ref OpCommand); break;
+            case "find":
+                Interlocked.Increment(ref OpQuery);
+                break;
+            case "getMore":
+                Interlocked.Increment(ref OpGetMore);
+                break;
+            case "insert" or "update" or "delete":
+                break;   // counted per document / statement
+            default:
+                Interlocked.Increment(ref OpCommand);
+                break;
         }
         Interlocked.Add(ref Scanned, op.KeysExamined);
         Interlocked.Add(ref ScannedObjects, op.DocsExamined);
@@ -311,7 +286,8 @@ internal sealed partial class Engine
         lock (Top)
         {
             if (!Top.TryGetValue(op.Ns, out var row)) Top[op.Ns] = row = new long[8];
-            row[0] += micros; row[1]++;
+            row[0] += micros;
+            row[1]++;
             var kind = name switch { "find" => 2, "getMore" => 3, "insert" => 4, "update" => 5, "delete" => 6, _ => 7 };
             row[kind] += micros;
         }
@@ -341,7 +317,12 @@ internal sealed partial class Engine
         if (reply is not null)
         {
             attr["reslen"] = reply.ToBson().Length;
-            if (reply.GetValue("ok", 1).ToDouble() == 0) { attr["ok"] = 0; attr["errMsg"] = reply.GetValue("errmsg", ""); attr["errCode"] = reply.GetValue("code", 0); }
+            if (reply.GetValue("ok", 1).ToDouble() == 0)
+            {
+                attr["ok"] = 0;
+                attr["errMsg"] = reply.GetValue("errmsg", "");
+                attr["errCode"] = reply.GetValue("code", 0);
+            }
         }
         attr["locks"] = new BsonDocument();
         attr["remote"] = op.Conn.Remote;
@@ -358,26 +339,6 @@ internal sealed partial class Engine
         foreach (var e in command)
             copy[e.Name] = e.Value is BsonArray { Count: > 3 } a ? new BsonArray(a.Take(3).Append(new BsonDocument("$truncated", a.Count - 3))) : e.Value;
         return copy;
-    }
-
-    /// <summary>Writes the operation to db.system.profile when profiling is on for the database.</summary>
-    public void Profile(string db, OpInfo op, BsonDocument command, long ms, string name)
-    {
-        var level = ProfileLevels.GetValueOrDefault(db);
-        if (level == 0 || (level == 1 && ms < SlowMs) || db is "admin" or "local" or "config") return;
-        var entry = new BsonDocument
-        {
-            { "op", op.Op }, { "ns", op.Ns }, { "command", command }, { "keysExamined", op.KeysExamined },
-            { "docsExamined", op.DocsExamined }, { "nreturned", op.NReturned }, { "millis", ms },
-        };
-        if (op.PlanSummary is not null) entry["planSummary"] = op.PlanSummary;
-        entry.AddRange(new BsonDocument { { "ts", new BsonDateTime(DateTime.UtcNow) }, { "client", op.Conn.Remote.Split(':')[0] }, { "appName", op.Conn.AppName }, { "allUsers", new BsonArray() }, { "user", "" } });
-        lock (Gate)
-        {
-            var prof = GetColl(db, "system.profile", true)!;
-            if (!prof.Options.Contains("capped")) prof.Options = new BsonDocument { { "capped", true }, { "size", 1048576 } };
-            prof.Insert(entry);
-        }
     }
 
     // ---------- current operations ----------

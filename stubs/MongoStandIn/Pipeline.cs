@@ -8,8 +8,7 @@ internal sealed partial class Engine
 {
     private static readonly HashSet<string> KnownStages = new(StringComparer.Ordinal)
     {
-        "$match", "$sort", "$limit", "$skip", "$project", "$addFields", "$set", "$unset", "$group", "$count", "$sample",
-        "$unwind", "$replaceRoot", "$replaceWith", "$lookup", "$facet", "$sortByCount", "$collStats", "$indexStats",
+        "$match", "$sort", "$limit", "$skip", "$project", "$unset", "$group", "$count", "$facet", "$collStats", "$indexStats",
         "$currentOp", "$out",
     };
 
@@ -49,7 +48,11 @@ internal sealed partial class Engine
         else
         {
             BsonDocument? filter = null, sort = null;
-            if (firstName == "$match") { filter = list[0]["$match"].AsBsonDocument; start = 1; }
+            if (firstName == "$match")
+            {
+                filter = list[0]["$match"].AsBsonDocument;
+                start = 1;
+            }
             if (list.Count > start && list[start].GetElement(0).Name == "$sort") sort = list[start]["$sort"].AsBsonDocument;
             long needed = 0;
             if (sort is not null && list.Count > start + 1 && list[start + 1].GetElement(0).Name == "$limit") needed = list[start + 1]["$limit"].ToInt64();
@@ -63,7 +66,7 @@ internal sealed partial class Engine
             if (scan.Plan.SortInMemory) op.HasSortStage = true;
             docs = scan.Docs;
         }
-        for (int i = start; i < list.Count; i++) docs = Stage(db, list[i], docs, op, i);
+        for (int i = start; i < list.Count; i++) docs = Stage(db, list[i], docs, op);
         return docs;
     }
 
@@ -101,7 +104,8 @@ internal sealed partial class Engine
                     if (opts.GetValue("storageStats", BsonNull.Value) is BsonDocument ss)
                     {
                         var st = CollStats(source, ss.GetValue("scale", 1).ToInt64());
-                        st.Remove("ok"); st.Remove("ns");
+                        st.Remove("ok");
+                        st.Remove("ns");
                         d["storageStats"] = st;
                     }
                     if (opts.Contains("count")) d["count"] = new BsonDocument("count", (long)source.Docs.Count);
@@ -123,14 +127,16 @@ internal sealed partial class Engine
         throw new InvalidOperationException(e.Name);
     }
 
-    private List<BsonDocument> Stage(string db, BsonDocument stage, List<BsonDocument> docs, OpInfo op, int position)
+    private List<BsonDocument> Stage(string db, BsonDocument stage, List<BsonDocument> docs, OpInfo op)
     {
         var e = stage.GetElement(0);
         var arg = e.Value;
         switch (e.Name)
         {
             case "$match": return docs.Where(d => Matcher.Matches(d, arg.AsBsonDocument)).ToList();
-            case "$sort": op.HasSortStage = true; return Sorter.Sort(docs, arg.AsBsonDocument);
+            case "$sort":
+                op.HasSortStage = true;
+                return Sorter.Sort(docs, arg.AsBsonDocument);
             case "$limit": return docs.Take((int)Math.Min(int.MaxValue, arg.ToInt64())).ToList();
             case "$skip": return docs.Skip((int)Math.Min(int.MaxValue, arg.ToInt64())).ToList();
             case "$project": return docs.Select(d => Projector.Project(d, arg.AsBsonDocument)).ToList();
@@ -140,110 +146,12 @@ internal sealed partial class Engine
                     foreach (var f in arg is BsonArray a ? a : [arg]) spec[f.AsString] = 0;
                     return docs.Select(d => Projector.Project(d, spec)).ToList();
                 }
-            case "$addFields" or "$set":
-                return docs.Select(d =>
-                {
-                    var copy = d.DeepClone().AsBsonDocument;
-                    foreach (var f in arg.AsBsonDocument)
-                    {
-                        var v = Expr.Eval(f.Value, d);
-                        if (v is null) BsonUtil.Unset(copy, f.Name); else BsonUtil.Set(copy, f.Name, v);
-                    }
-                    return copy;
-                }).ToList();
-            case "$replaceRoot" or "$replaceWith":
-                {
-                    var expr = e.Name == "$replaceRoot" ? arg.AsBsonDocument["newRoot"] : arg;
-                    return docs.Select(d => Expr.Eval(expr, d) as BsonDocument
-                        ?? throw new CommandError(40228, "Location40228", $"'newRoot' expression must evaluate to an object, but resulting value was: {BsonUtil.Json(Expr.Eval(expr, d))}")).ToList();
-                }
             case "$count":
                 {
                     var name = arg.AsString;
                     return docs.Count == 0 ? [] : [new BsonDocument(name, docs.Count)];
                 }
-            case "$sample":
-                {
-                    var size = arg.AsBsonDocument["size"].ToInt32();
-                    return docs.OrderBy(_ => Random.Shared.Next()).Take(size).ToList();
-                }
-            case "$unwind":
-                {
-                    string path; string? indexField = null; bool preserve = false;
-                    if (arg is BsonString ps) path = ps.Value;
-                    else
-                    {
-                        var ud = arg.AsBsonDocument;
-                        path = ud["path"].AsString;
-                        indexField = ud.GetValue("includeArrayIndex", BsonNull.Value) is BsonString ix ? ix.Value : null;
-                        preserve = ud.GetValue("preserveNullAndEmptyArrays", false).ToBoolean();
-                    }
-                    if (!path.StartsWith('$')) throw new CommandError(28818, "Location28818", "path option to $unwind stage should be prefixed with a '$': " + path);
-                    path = path[1..];
-                    var result = new List<BsonDocument>();
-                    foreach (var d in docs)
-                    {
-                        var v = BsonUtil.Get(d, path);
-                        if (v is BsonArray arr && arr.Count > 0)
-                        {
-                            for (int i = 0; i < arr.Count; i++)
-                            {
-                                var copy = d.DeepClone().AsBsonDocument;
-                                BsonUtil.Set(copy, path, arr[i]);
-                                if (indexField is not null) copy[indexField] = (long)i;
-                                result.Add(copy);
-                            }
-                        }
-                        else if (v is not null and not BsonArray and not BsonNull)
-                        {
-                            var copy = indexField is null ? d : d.DeepClone().AsBsonDocument;
-                            if (indexField is not null) copy[indexField] = BsonNull.Value;
-                            result.Add(copy);
-                        }
-                        else if (preserve)
-                        {
-                            var copy = d.DeepClone().AsBsonDocument;
-                            if (v is BsonArray) BsonUtil.Unset(copy, path);
-                            if (indexField is not null) copy[indexField] = BsonNull.Value;
-                            result.Add(copy);
-                        }
-                    }
-                    return result;
-                }
             case "$group": return Group(docs, arg.AsBsonDocument);
-            case "$sortByCount":
-                {
-                    var grouped = Group(docs, new BsonDocument { { "_id", arg }, { "count", new BsonDocument("$sum", 1) } });
-                    return Sorter.Sort(grouped, new BsonDocument("count", -1));
-                }
-            case "$lookup":
-                {
-                    var l = arg.AsBsonDocument;
-                    var from = l["from"] is BsonDocument fd ? fd["coll"].AsString : l["from"].AsString;
-                    var fromDb = l["from"] is BsonDocument fdb ? fdb["db"].AsString : db;
-                    var (fc, prefix) = Resolve(fromDb, from);
-                    var foreign = fc is null ? new List<BsonDocument>() : prefix.Count > 0 ? RunPipeline(fromDb, fc, prefix, op) : fc.Docs;
-                    op.DocsExamined += foreign.Count * (long)docs.Count;
-                    var asField = l["as"].AsString;
-                    var sub = l.GetValue("pipeline", BsonNull.Value) as BsonArray;
-                    var result = new List<BsonDocument>();
-                    foreach (var d in docs)
-                    {
-                        IEnumerable<BsonDocument> matched = foreign;
-                        if (l.TryGetValue("localField", out var lf))
-                        {
-                            var locals = BsonUtil.Values(d, lf.AsString).Select(v => v ?? BsonNull.Value).ToList();
-                            var ff = l["foreignField"].AsString;
-                            matched = foreign.Where(f => Matcher.MatchField(f, ff, new BsonDocument("$in", new BsonArray(locals))));
-                        }
-                        var list = matched.ToList();
-                        if (sub is not null) for (int i = 0; i < sub.Count; i++) list = Stage(fromDb, sub[i].AsBsonDocument, list, op, i);
-                        var copy = d.DeepClone().AsBsonDocument;
-                        BsonUtil.Set(copy, asField, new BsonArray(list));
-                        result.Add(copy);
-                    }
-                    return result;
-                }
             case "$facet":
                 {
                     var result = new BsonDocument();
@@ -257,7 +165,7 @@ internal sealed partial class Engine
                             if (sn is "$facet" or "$out" or "$collStats" or "$indexStats" or "$currentOp")
                                 throw new CommandError(40600, "Location40600", $"{sn} is not allowed to be used within a $facet stage");
                             if (!KnownStages.Contains(sn)) throw new CommandError(40324, "Location40324", $"Unrecognized pipeline stage name: '{sn}'");
-                            sub = Stage(db, subStages[i].AsBsonDocument, sub, op, i);
+                            sub = Stage(db, subStages[i].AsBsonDocument, sub, op);
                         }
                         result[f.Name] = new BsonArray(sub);
                     }
@@ -266,7 +174,11 @@ internal sealed partial class Engine
             case "$out":
                 {
                     string tdb = db, tcoll;
-                    if (arg is BsonDocument idoc) { tdb = idoc.GetValue("db", db).AsString; tcoll = idoc["coll"].AsString; }
+                    if (arg is BsonDocument idoc)
+                    {
+                        tdb = idoc.GetValue("db", db).AsString;
+                        tcoll = idoc["coll"].AsString;
+                    }
                     else tcoll = arg.AsString;
                     var target = GetColl(tdb, tcoll, true)!;
                     if (target.IsView) throw new CommandError(166, "CommandNotSupportedOnView", $"Namespace {target.Ns} is a view, not a collection");

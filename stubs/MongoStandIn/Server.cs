@@ -232,8 +232,12 @@ public static class Program
         {
             switch (args[i])
             {
-                case "--port" when i + 1 < args.Length: port = int.Parse(args[++i]); break;
-                case "--slowms" when i + 1 < args.Length: slowMs = int.Parse(args[++i]); break;
+                case "--port" when i + 1 < args.Length:
+                    port = int.Parse(args[++i]);
+                    break;
+                case "--slowms" when i + 1 < args.Length:
+                    slowMs = int.Parse(args[++i]);
+                    break;
                 default:
                     Console.Error.WriteLine("usage: MongoStandIn [--port 27017] [--slowms 100]");
                     return 2;
@@ -248,7 +252,11 @@ public static class Program
         }
         Console.WriteLine($"MongoStandIn listening on 127.0.0.1:{server.Port}");
         using var done = new ManualResetEventSlim();
-        Console.CancelKeyPress += (_, e) => { e.Cancel = true; done.Set(); };
+        Console.CancelKeyPress += (_, e) =>
+        {
+            e.Cancel = true;
+            done.Set();
+        };
         AppDomain.CurrentDomain.ProcessExit += (_, _) => done.Set();
         done.Wait();
         server.Dispose();

@@ -67,7 +67,12 @@ internal sealed class Coll
     public void Insert(BsonDocument doc)
     {
         if (!doc.Contains("_id")) doc.InsertAt(0, new BsonElement("_id", ObjectId.GenerateNewId()));
-        else if (doc.IndexOfName("_id") != 0) { var id = doc["_id"]; doc.Remove("_id"); doc.InsertAt(0, new BsonElement("_id", id)); }
+        else if (doc.IndexOfName("_id") != 0)
+        {
+            var id = doc["_id"];
+            doc.Remove("_id");
+            doc.InsertAt(0, new BsonElement("_id", id));
+        }
         if (doc["_id"] is BsonArray) throw CommandError.Bad("can't use an array for _id");
         AddKeys(doc);
         Docs.Add(doc);
@@ -83,7 +88,11 @@ internal sealed class Coll
         var old = Docs[i];
         RemoveKeys(old);
         try { AddKeys(next); }
-        catch { AddKeys(old); throw; }
+        catch
+        {
+            AddKeys(old);
+            throw;
+        }
         Docs[i] = next;
         DataSize += BsonUtil.Size(next) - BsonUtil.Size(old);
     }
@@ -133,7 +142,11 @@ internal sealed class Coll
         {
             if (!ix.Covers(d)) continue;
             var key = ix.KeyOf(d);
-            if (!ix.UniqueMap.TryAdd(BsonUtil.KeyString(key), d)) { ix.UniqueMap.Clear(); throw DuplicateKey(ix, key); }
+            if (!ix.UniqueMap.TryAdd(BsonUtil.KeyString(key), d))
+            {
+                ix.UniqueMap.Clear();
+                throw DuplicateKey(ix, key);
+            }
         }
     }
 
@@ -190,7 +203,9 @@ internal static class Planner
         if (hint is not null && usable.Count == 0 && !(hint is BsonDocument h2 && h2.Contains("$natural")))
             throw new CommandError(2, "BadValue", "error processing query: planner returned error :: caused by :: hint provided does not correspond to an existing index");
 
-        IndexInfo? best = null; int bestScore = 0; BsonValue? bestCond = null;
+        IndexInfo? best = null;
+        int bestScore = 0;
+        BsonValue? bestCond = null;
         foreach (var ix in usable)
         {
             var cond = fields.FirstOrDefault(f => f.Field == ix.LeadField && Indexable(f.Cond)).Cond;
@@ -198,7 +213,12 @@ internal static class Planner
             if (ix.Partial is not null && !fields.Any(f => ix.Partial.Names.Contains(f.Field))) continue;
             var score = (IsEquality(cond) ? 100 : 50) + (ix.Name == "_id_" ? 10 : 0)
                         + ix.Key.Names.Count(n => fields.Any(f => f.Field == n)) * 2;
-            if (score > bestScore) { best = ix; bestScore = score; bestCond = cond; }
+            if (score > bestScore)
+            {
+                best = ix;
+                bestScore = score;
+                bestCond = cond;
+            }
         }
         var firstSort = sort is { ElementCount: > 0 } ? sort.GetElement(0) : (BsonElement?)null;
         if (best is null && firstSort is { } fs)
@@ -212,14 +232,25 @@ internal static class Planner
         {
             if (best is not null && sort.ElementCount <= best.Key.ElementCount)
             {
-                var same = true; var flipped = true;
+                var same = true;
+                var flipped = true;
                 for (int i = 0; i < sort.ElementCount; i++)
                 {
-                    var s = sort.GetElement(i); var k = best.Key.GetElement(i);
-                    if (s.Name != k.Name || !s.Value.IsNumeric || !k.Value.IsNumeric) { same = flipped = false; break; }
-                    if (Math.Sign(s.Value.ToDouble()) != Math.Sign(k.Value.ToDouble())) same = false; else flipped = false;
+                    var s = sort.GetElement(i);
+                    var k = best.Key.GetElement(i);
+                    if (s.Name != k.Name || !s.Value.IsNumeric || !k.Value.IsNumeric)
+                    {
+                        same = flipped = false;
+                        break;
+                    }
+                    if (Math.Sign(s.Value.ToDouble()) != Math.Sign(k.Value.ToDouble())) same = false;
+                    else flipped = false;
                 }
-                if (same || flipped) { plan.ProvidesSort = true; plan.Direction = same ? 1 : -1; }
+                if (same || flipped)
+                {
+                    plan.ProvidesSort = true;
+                    plan.Direction = same ? 1 : -1;
+                }
             }
             plan.SortInMemory = !plan.ProvidesSort;
         }
@@ -342,7 +373,11 @@ internal static class Planner
     public static string Hash(string text)
     {
         uint h = 2166136261;
-        foreach (var ch in text) { h ^= ch; h *= 16777619; }
+        foreach (var ch in text)
+        {
+            h ^= ch;
+            h *= 16777619;
+        }
         return h.ToString("X8", CultureInfo.InvariantCulture);
     }
 
@@ -414,7 +449,12 @@ internal static class Projector
             var parts = e.Name.Split('.');
             foreach (var p in parts)
             {
-                if (!node.Children.TryGetValue(p, out var child)) { child = new Node(); node.Children[p] = child; node.Order.Add(p); }
+                if (!node.Children.TryGetValue(p, out var child))
+                {
+                    child = new Node();
+                    node.Children[p] = child;
+                    node.Order.Add(p);
+                }
                 node = child;
             }
             node.Leaf = e.Value;
@@ -467,8 +507,16 @@ internal static class Projector
         var result = new BsonDocument();
         foreach (var e in doc)
         {
-            if (!node.Children.TryGetValue(e.Name, out var child)) { result.Add(e); continue; }
-            if (child.Leaf is not null) { if (BsonUtil.Truthy(child.Leaf)) result.Add(e); continue; }
+            if (!node.Children.TryGetValue(e.Name, out var child))
+            {
+                result.Add(e);
+                continue;
+            }
+            if (child.Leaf is not null)
+            {
+                if (BsonUtil.Truthy(child.Leaf)) result.Add(e);
+                continue;
+            }
             if (e.Value is BsonDocument sub) result[e.Name] = Exclude(sub, child);
             else if (e.Value is BsonArray arr)
                 result[e.Name] = new BsonArray(arr.Select(x => x is BsonDocument xd ? Exclude(xd, child) : x));
@@ -532,15 +580,33 @@ internal static class Updater
         var cur = BsonUtil.Get(doc, path);
         switch (op)
         {
-            case "$set": BsonUtil.Set(doc, path, arg.DeepClone()); break;
-            case "$setOnInsert": if (inserting) BsonUtil.Set(doc, path, arg.DeepClone()); break;
-            case "$unset": BsonUtil.Unset(doc, path); break;
-            case "$inc": BsonUtil.Set(doc, path, Arith(cur, arg, false, path)); break;
-            case "$mul": BsonUtil.Set(doc, path, Arith(cur, arg, true, path)); break;
-            case "$min": if (cur is null || BsonUtil.Compare(arg, cur) < 0) BsonUtil.Set(doc, path, arg.DeepClone()); break;
-            case "$max": if (cur is null || BsonUtil.Compare(arg, cur) > 0) BsonUtil.Set(doc, path, arg.DeepClone()); break;
+            case "$set":
+                BsonUtil.Set(doc, path, arg.DeepClone());
+                break;
+            case "$setOnInsert":
+                if (inserting) BsonUtil.Set(doc, path, arg.DeepClone());
+                break;
+            case "$unset":
+                BsonUtil.Unset(doc, path);
+                break;
+            case "$inc":
+                BsonUtil.Set(doc, path, Arith(cur, arg, false, path));
+                break;
+            case "$mul":
+                BsonUtil.Set(doc, path, Arith(cur, arg, true, path));
+                break;
+            case "$min":
+                if (cur is null || BsonUtil.Compare(arg, cur) < 0) BsonUtil.Set(doc, path, arg.DeepClone());
+                break;
+            case "$max":
+                if (cur is null || BsonUtil.Compare(arg, cur) > 0) BsonUtil.Set(doc, path, arg.DeepClone());
+                break;
             case "$rename":
-                if (cur is not null) { BsonUtil.Unset(doc, path); BsonUtil.Set(doc, arg.AsString, cur); }
+                if (cur is not null)
+                {
+                    BsonUtil.Unset(doc, path);
+                    BsonUtil.Set(doc, arg.AsString, cur);
+                }
                 break;
             case "$currentDate":
                 BsonUtil.Set(doc, path, arg is BsonDocument td && td.GetValue("$type", "date").AsString == "timestamp"
@@ -597,7 +663,11 @@ internal static class Updater
                     break;
                 }
             case "$pop":
-                if (cur is BsonArray pa && pa.Count > 0) { if (arg.ToInt32() < 0) pa.RemoveAt(0); else pa.RemoveAt(pa.Count - 1); }
+                if (cur is BsonArray pa && pa.Count > 0)
+                {
+                    if (arg.ToInt32() < 0) pa.RemoveAt(0);
+                    else pa.RemoveAt(pa.Count - 1);
+                }
                 break;
             default:
                 throw new CommandError(9, "FailedToParse", $"Unknown modifier: {op}. Expected a valid update modifier or pipeline-style update specified as an array");
