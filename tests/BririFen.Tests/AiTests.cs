@@ -57,7 +57,7 @@ public class AiTests
         var run = view.AiPanel.Messages.GetLogicalDescendants().OfType<Button>().Single();
         run.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.Equal(("{ \"group\" : \"even\" }", "{ \"n\" : -1 }"), (view.FilterBox.Json, view.SortBox.Json));
-        await PluginTests.Until(() => view.PageInfo.Text == "1-1 of 1" ? "" + true : null);
+        await Ui.Until(() => view.PageInfo.Text == "1-1 of 1");
 
         // Enter in the chat's box sends the question; it does not run the tab's query.
         view.AiPanel.Input.Focus();
@@ -82,7 +82,7 @@ public class AiTests
         window.ChatSettings.ApiKey = "";
         window.AskAi("Again?");
         Assert.Single(window.Tabs.Items.OfType<TabItem>(), t => t.Content is AiChatTab);
-        var error = await PluginTests.Until(() => chat.Panel.Messages.Children.OfType<SelectableTextBlock>().FirstOrDefault());
+        var error = await Ui.Until(() => chat.Panel.Messages.Children.OfType<SelectableTextBlock>().FirstOrDefault());
         Assert.Equal("Set the AI provider's API key in Settings first.", error.Text);
         window.Close();
     });
@@ -103,7 +103,7 @@ public class AiTests
     /// <summary>The text of the panel's nth answer, once it has come.</summary>
     static async Task<string> Answer(AiChatPanel panel, int n)
     {
-        var message = await PluginTests.Until(() => panel.Messages.Children.OfType<Border>().Skip(2 * n - 1).FirstOrDefault());
+        var message = await Ui.Until(() => panel.Messages.Children.OfType<Border>().Skip(2 * n - 1).FirstOrDefault());
         return message.GetLogicalDescendants().OfType<SelectableTextBlock>().First().Text!;
     }
 
