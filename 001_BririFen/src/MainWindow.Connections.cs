@@ -58,7 +58,10 @@ public partial class MainWindow
         server.Update(edited);
         RefreshTabHeaders();
         UpdateCommandStates();
-        if (changed && (server.IsExpanded || server.Children.Count > 0)) await server.RefreshAsync();
+        // The status bar shows the edited name, and checks a connection that connects elsewhere now.
+        CheckServerStatus();
+        // What was loaded, or failed to load, came from the old connection.
+        if (changed && (server.IsExpanded || server.Children.Count > 0 || server.Error is not null)) await server.RefreshAsync();
     }
 
     async Task DeleteConnectionAsync()

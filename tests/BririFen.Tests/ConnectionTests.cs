@@ -25,16 +25,30 @@ public class ConnectionTests
         // TextChanged is posted: let it rewrite the connection string before OK reads the form.
         Dispatcher.UIThread.RunJobs();
         ((RadioButton)dialog.ColorPanel.Children[2]).IsChecked = true;
+        // An SSH port where nothing listens: the explorer's load fails at once.
+        dialog.SshCheck.IsChecked = true;
+        dialog.SshHostBox.Text = "127.0.0.1";
+        dialog.SshPortBox.Text = "1";
+        dialog.SshUserBox.Text = "me";
+        dialog.SshPasswordBox.Text = "pw";
         Click(dialog.OkButton);
         var node = await Until(() => window.Explorer.OfType<ServerNode>().SingleOrDefault());
         Assert.Equal(("local", "mongodb://127.0.0.1:27999", ConnectionColor.Orange), (node.Name, node.Info.ConnectionString, node.Info.Color));
         Assert.DoesNotContain("test-", node.Info.Id);
+        await node.RefreshAsync();
+        Assert.NotNull(node.Error);
 
+        // Edited to reach the stand-in: the node loads from it and the status bar checks it again.
         window.ExplorerList.SelectedItem = node;
         dialog = await OpenDialogAsync(window, "Edit");
         dialog.NameBox.Text = "renamed";
+        dialog.SshCheck.IsChecked = false;
+        dialog.PortBox.Text = StandIn.Port.ToString();
+        Dispatcher.UIThread.RunJobs();
         Click(dialog.OkButton);
-        await Until(() => node.Name == "renamed" ? node : null);
+        await Until(() => node.Name == "renamed" && node.Children.Count > 0 && node.Error is null);
+        var status = await Until(() => window.StatusPanel.Children.OfType<MainWindow.StatusItem>().SingleOrDefault(i => i.Status?.Level == ServerStatusLevel.Ok));
+        Assert.Equal("renamed", status.Children.OfType<TextBlock>().First().Text);
 
         var source = node.Info;
         dialog = await OpenDialogAsync(window, "Duplicate");
