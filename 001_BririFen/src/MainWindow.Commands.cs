@@ -28,7 +28,7 @@ public partial class MainWindow
                 () => OnExplorer(() => ExplorerActions.RenameCollectionAsync(this, (CollectionNode)SingleNode!)),
                 () => SingleNode is CollectionNode { IsView: false }),
             new("Drop", MaterialIconKind.DeleteForever,
-                () => OnExplorer(() => ExplorerActions.DropAsync(this, SelectedNodes)),
+                () => OnExplorer(DropSelectedAsync),
                 () => ExplorerActions.Droppable(SelectedNodes).Count > 0),
             new("Delete all documents", MaterialIconKind.DeleteSweep,
                 () => OnExplorer(() => ExplorerActions.DeleteAllDocumentsAsync(this, (CollectionNode)SingleNode!)),
@@ -69,6 +69,17 @@ public partial class MainWindow
         {
             ScheduleFilterResult();
         }
+    }
+
+    /// <summary>Drops the selection; what the refreshed explorer no longer holds leaves the selection.</summary>
+    async Task DropSelectedAsync()
+    {
+        var selection = SelectedNodes;
+        await ExplorerActions.DropAsync(this, selection);
+        foreach (var node in selection.Where(n => !Explorer.Any(s => Holds(s, n))))
+            ExplorerList.SelectedItems?.Remove(node);
+
+        static bool Holds(ExplorerNode parent, ExplorerNode node) => parent == node || parent.Children.Any(c => Holds(c, node));
     }
 
     /// <summary>The selected nodes, or every server with nothing selected; a leaf refreshes its parent.</summary>

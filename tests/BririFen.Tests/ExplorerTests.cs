@@ -232,7 +232,8 @@ public class ExplorerServerTests
         ExplorerNode[] selection = [nodeA.Children.Single(n => n.Name == "one"), nodeA.Children.Single(n => n.Name == "two"),
             nodeA.Children.OfType<BucketNode>().Single(), ghost, nodeB, nodeB.Children.Single(n => n.Name == "x")];
 
-        var dropping = ExplorerActions.DropAsync(window, selection);
+        foreach (var node in selection) window.ExplorerList.SelectedItems!.Add(node);
+        Ui.Click(Ui.Button(window.RibbonPanel, "Drop"));
         await Answer(window, d =>
         {
             var text = string.Join("\n", d.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
@@ -246,7 +247,9 @@ public class ExplorerServerTests
             Assert.StartsWith($"Dropped 4 of 5. Not dropped:\n\nuser ghost @ {a}: ", text);
             Confirm(d);
         });
-        await dropping;
+        // Nothing dropped stays selected.
+        await Ui.Until(() => window.ExplorerList.SelectedItems!.Count == 0);
+        Assert.Equal("Ready", window.StatusText.Text);
 
         Assert.Equal(["keep"], await CollectionNames(dbA));
         Assert.DoesNotContain(b, await MongoMetadata.ListDatabaseNamesAsync(StandIn.Client, null));
