@@ -1,6 +1,6 @@
 // A stand-in for a MongoDB server that cannot be installed here, for the program's runs and tests;
 // keeps everything in memory. This file: server and administration commands - handshake, build and
-// status information, logs, current operations and users.
+// status information, logs and users.
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
@@ -18,33 +18,16 @@ internal sealed partial class Engine
 
     private static readonly string[] DbRoles = ["read", "readWrite", "dbAdmin", "dbOwner", "userAdmin", "enableSharding"];
 
-    private readonly Dictionary<string, BsonValue> _parameters = new()
-    {
-        ["authenticationMechanisms"] = new BsonArray { "SCRAM-SHA-1", "SCRAM-SHA-256" },
-        ["featureCompatibilityVersion"] = new BsonDocument("version", "7.0"),
-        ["logLevel"] = 0,
-        ["notablescan"] = false,
-        ["quiet"] = false,
-        ["cursorTimeoutMillis"] = 600000L,
-        ["transactionLifetimeLimitSeconds"] = 60,
-    };
-
     private BsonDocument AdminCommand(string name, BsonDocument cmd, string db, OpInfo op)
     {
         switch (name)
         {
-            case "buildInfo" or "buildinfo": return BuildInfo();
-            case "getParameter": return GetParameter(cmd);
+            case "buildInfo": return BuildInfo();
+            case "getParameter": throw new CommandError(72, "InvalidOptions", "no option found to get");
             case "serverStatus": return ServerStatus();
             case "getLog": return GetLog(cmd);
-            case "currentOp":
-                {
-                    if (db != "admin") throw new CommandError(13, "Unauthorized", "currentOp may only be run against the admin database.");
-                    var filter = new BsonDocument(cmd.Skip(1).Where(e => !Envelope.Contains(e.Name) && !e.Name.StartsWith("$")));
-                    return new BsonDocument { { "inprog", InProgress(filter.ElementCount > 0 ? filter : null) }, { "ok", 1.0 } };
-                }
             case "replSetGetStatus": throw new CommandError(76, "NoReplicationEnabled", "not running with --replSet");
-            case "usersInfo": return UsersInfo(cmd, db);
+            case "usersInfo": return UsersInfo(db);
             case "createUser": return CreateUser(cmd, db);
             case "dropUser":
                 {
@@ -55,8 +38,7 @@ internal sealed partial class Engine
                     users!.RemoveAt(i);
                     return Ok();
                 }
-            case "endSessions" or "killSessions" or "refreshSessions" or "killAllSessions" or "logout": return Ok();
-            case "abortTransaction" or "commitTransaction": return Ok();
+            case "endSessions": return Ok();
             case "hostInfo": return HostInfo();
             case "saslStart" or "saslContinue" or "authenticate":
                 throw new CommandError(18, "AuthenticationFailed", "Authentication failed.");
@@ -110,34 +92,16 @@ internal sealed partial class Engine
         { "bits", 64 }, { "debug", false }, { "maxBsonObjectSize", 16 * 1024 * 1024 }, { "storageEngines", new BsonArray { "inMemory" } }, { "ok", 1.0 },
     };
 
-    private BsonDocument GetParameter(BsonDocument cmd)
-    {
-        var reply = new BsonDocument();
-        var all = cmd["getParameter"] is BsonString { Value: "*" } || cmd["getParameter"] is BsonDocument gd && gd.GetValue("allParameters", false).ToBoolean();
-        if (all) foreach (var (k, v) in _parameters) reply[k] = v;
-        else
-            foreach (var e in cmd.Skip(1).Where(e => !Envelope.Contains(e.Name)))
-            {
-                if (!_parameters.TryGetValue(e.Name, out var v)) throw new CommandError(72, "InvalidOptions", "no option found to get");
-                reply[e.Name] = v;
-            }
-        reply["ok"] = 1.0;
-        return reply;
-    }
-
     private BsonDocument GetLog(BsonDocument cmd)
     {
         var which = cmd["getLog"].ToString();
         switch (which)
         {
-            case "*": return new BsonDocument { { "names", new BsonArray { "global", "startupWarnings" } }, { "ok", 1.0 } };
             case "global":
                 {
                     var (lines, total) = LogSnapshot();
                     return new BsonDocument { { "totalLinesWritten", (int)total }, { "log", new BsonArray(lines) }, { "ok", 1.0 } };
                 }
-            case "startupWarnings":
-                return new BsonDocument { { "totalLinesWritten", StartupWarnings.Count }, { "log", new BsonArray(StartupWarnings) }, { "ok", 1.0 } };
             default: throw new CommandError(0, "OK", "no RamLog named: " + which);
         }
     }
@@ -238,9 +202,9 @@ internal sealed partial class Engine
 
     // ---------- users and roles ----------
 
-    private BsonDocument RoleDoc(BsonValue r, string db)
+    private static BsonDocument RoleDoc(BsonValue r)
     {
-        var d = r is BsonString s ? new BsonDocument { { "role", s.Value }, { "db", db } } : r.AsBsonDocument;
+        var d = r.AsBsonDocument;
         var role = d["role"].AsString;
         var rdb = d["db"].AsString;
         if (!(DbRoles.Contains(role) || (rdb == "admin" && ClusterRoles.Contains(role))))
@@ -277,45 +241,26 @@ internal sealed partial class Engine
         var users = GetColl("admin", "system.users", true)!;
         if (users.Docs.Any(d => d["_id"] == db + "." + user))
             throw new CommandError(51003, "Location51003", $"User \"{user}@{db}\" already exists");
-        if (db != "$external" && !cmd.Contains("pwd")) throw CommandError.Bad("Must provide a 'pwd' field for all user documents, except those with '$external' as the user's source db");
-        var roles = new BsonArray(cmd.GetValue("roles", BsonNull.Value) is BsonArray ra ? ra.Select(r => RoleDoc(r, db)) : throw CommandError.Failed("BSON field 'createUser.roles' is missing but a required field"));
+        var roles = new BsonArray(cmd.GetValue("roles", BsonNull.Value) is BsonArray ra ? ra.Select(RoleDoc) : throw CommandError.Failed("BSON field 'createUser.roles' is missing but a required field"));
         var doc = new BsonDocument
         {
             { "_id", db + "." + user }, { "userId", new BsonBinaryData(Guid.NewGuid(), GuidRepresentation.Standard) }, { "user", user }, { "db", db },
         };
-        if (cmd.TryGetValue("pwd", out var pwd)) doc["credentials"] = Credentials(user, pwd.AsString);
-        if (cmd.TryGetValue("customData", out var cd)) doc["customData"] = cd;
+        doc["credentials"] = Credentials(user, cmd["pwd"].AsString);
         doc["roles"] = roles;
         users.Insert(doc);
         return Ok();
     }
 
-    private BsonDocument UsersInfo(BsonDocument cmd, string db)
+    private BsonDocument UsersInfo(string db)
     {
-        var spec = cmd["usersInfo"];
         var all = GetColl("admin", "system.users")?.Docs ?? new List<BsonDocument>();
-        IEnumerable<BsonDocument> chosen;
-        bool Wanted(BsonValue s, BsonDocument u) => s switch
-        {
-            BsonString name => u["user"] == name && u["db"] == db,
-            BsonDocument d => u["user"] == d["user"] && u["db"] == d.GetValue("db", db),
-            _ => false,
-        };
-        if (spec is BsonDocument fd && fd.GetValue("forAllDBs", false).ToBoolean()) chosen = all;
-        else if (spec.IsNumeric) chosen = all.Where(u => u["db"] == db);
-        else if (spec is BsonArray arr) chosen = all.Where(u => arr.Any(s => Wanted(s, u)));
-        else chosen = all.Where(u => Wanted(spec, u));
-        var showCreds = cmd.GetValue("showCredentials", false).ToBoolean();
-        var filter = Doc(cmd, "filter");
         var result = new BsonArray();
-        foreach (var u in chosen.OrderBy(u => u["_id"].AsString, StringComparer.Ordinal))
+        foreach (var u in all.Where(u => u["db"] == db).OrderBy(u => u["_id"].AsString, StringComparer.Ordinal))
         {
             var d = new BsonDocument { { "_id", u["_id"] }, { "userId", u["userId"] }, { "user", u["user"] }, { "db", u["db"] } };
-            if (showCreds && u.Contains("credentials")) d["credentials"] = u["credentials"];
-            if (u.TryGetValue("customData", out var cd)) d["customData"] = cd;
             d["roles"] = u["roles"];
-            d["mechanisms"] = new BsonArray(u.GetValue("credentials", new BsonDocument()).AsBsonDocument.Names);
-            if (filter is not null && !Matcher.Matches(d, filter)) continue;
+            d["mechanisms"] = new BsonArray(u["credentials"].AsBsonDocument.Names);
             result.Add(d);
         }
         return new BsonDocument { { "users", result }, { "ok", 1.0 } };

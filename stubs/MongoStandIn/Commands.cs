@@ -21,9 +21,7 @@ internal sealed partial class Engine
             "insert" => Insert(cmd, db, op),
             "update" => Update(cmd, db, op),
             "delete" => Delete(cmd, db, op),
-            "findAndModify" or "findandmodify" => FindAndModify(cmd, db, op),
             "count" => CountCmd(cmd, db, op),
-            "distinct" => Distinct(cmd, db, op),
             "aggregate" => Aggregate(cmd, db, op),
             "create" => Create(cmd, db),
             "drop" => Drop(cmd, db),
@@ -33,7 +31,7 @@ internal sealed partial class Engine
             "listCollections" => ListCollections(cmd, db, op),
             "createIndexes" => CreateIndexes(cmd, db),
             "listIndexes" => ListIndexes(cmd, db, op),
-            "dropIndexes" or "deleteIndexes" => DropIndexes(cmd, db),
+            "dropIndexes" => DropIndexes(cmd, db),
             "collStats" => CollStatsCmd(cmd, db),
             "dbStats" => DbStats(cmd, db),
             "explain" => Explain(cmd, db, op),
@@ -233,37 +231,6 @@ internal sealed partial class Engine
         return new BsonDocument { { "n", (int)n }, { "ok", 1.0 } };
     }
 
-    private BsonDocument Distinct(BsonDocument cmd, string db, OpInfo op)
-    {
-        var key = cmd.GetValue("key", BsonNull.Value) as BsonString ?? throw new CommandError(40414, "Location40414", "BSON field 'distinct.key' is missing but a required field");
-        var query = Doc(cmd, "query");
-        var (c, prefix) = Resolve(db, CollName(cmd));
-        var docs = new List<BsonDocument>();
-        if (c is not null)
-        {
-            if (prefix.Count > 0) docs = RunPipeline(db, c, new BsonArray(prefix.Concat(FindStages(query, null, 0, 0, null))), op);
-            else
-            {
-                var scan = Planner.Scan(c, query, null, 0);
-                op.KeysExamined += scan.KeysExamined;
-                op.DocsExamined += scan.DocsExamined;
-                op.PlanSummary = scan.Plan.Summary;
-                docs = scan.Docs;
-            }
-        }
-        var values = new List<BsonValue>();
-        var seen = new HashSet<string>();
-        foreach (var d in docs)
-            foreach (var v in BsonUtil.Values(d, key.Value))
-            {
-                if (v is null || v is BsonArray) continue;
-                if (seen.Add(BsonUtil.KeyString(v) + "|" + BsonUtil.Rank(v))) values.Add(v);
-            }
-        values.Sort(BsonUtil.Compare);
-        op.NReturned = values.Count;
-        return new BsonDocument { { "values", new BsonArray(values) }, { "ok", 1.0 } };
-    }
-
     private BsonDocument Aggregate(BsonDocument cmd, string db, OpInfo op)
     {
         var target = cmd["aggregate"];
@@ -344,37 +311,21 @@ internal sealed partial class Engine
         return reply;
     }
 
-    private BsonDocument PipelineUpdate(string db, BsonDocument doc, BsonArray stages, OpInfo op)
-    {
-        var result = new List<BsonDocument> { doc.DeepClone().AsBsonDocument };
-        for (int i = 0; i < stages.Count; i++) result = Stage(db, stages[i].AsBsonDocument, result, op);
-        return result.Single();
-    }
-
     /// <summary>One update statement; returns (matched, modified, upserted id).</summary>
-    private (long N, long Modified, BsonValue? Upserted) UpdateOne(Coll c, BsonDocument? q, BsonValue u, bool multi, bool upsert, BsonDocument? sort, OpInfo op, List<(BsonDocument Old, BsonDocument New)>? changes = null)
+    private (long N, long Modified, BsonValue? Upserted) UpdateOne(Coll c, BsonDocument? q, BsonDocument u, bool multi, bool upsert, OpInfo op)
     {
-        var scan = Planner.Scan(c, q, sort, multi ? 0 : 1);
+        var scan = Planner.Scan(c, q, null, multi ? 0 : 1);
         op.KeysExamined += scan.KeysExamined;
         op.DocsExamined += scan.DocsExamined;
         op.PlanSummary = scan.Plan.Summary;
         var matched = multi ? scan.Docs : scan.Docs.Take(1).ToList();
-        Func<BsonDocument, BsonArray, BsonDocument> pipe = (d, s) => PipelineUpdate(c.Db, d, s, op);
         if (matched.Count == 0)
         {
             if (!upsert) return (0, 0, null);
-            var seed = Updater.SeedFromFilter(q);
-            BsonDocument fresh;
-            if (u is BsonDocument ud && !Updater.IsOperatorUpdate(ud))
-            {
-                fresh = Updater.Apply(new BsonDocument(), u, true);
-                if (seed.TryGetValue("_id", out var sid) && !fresh.Contains("_id")) fresh.InsertAt(0, new BsonElement("_id", sid));
-            }
-            else fresh = Updater.Apply(seed, u, true, pipe);
+            var fresh = Updater.Apply(Updater.SeedFromFilter(q), u);
             c.Insert(fresh);
             NoteWrite(BsonUtil.Size(fresh));
             Interlocked.Increment(ref DocInserted);
-            changes?.Add((new BsonDocument(), fresh));
             return (1, 0, fresh["_id"]);
         }
         var positions = new Dictionary<BsonDocument, int>(ReferenceEqualityComparer.Instance);
@@ -382,8 +333,7 @@ internal sealed partial class Engine
         long modified = 0;
         foreach (var old in matched)
         {
-            var next = Updater.Apply(old, u, false, pipe);
-            changes?.Add((old, next));
+            var next = Updater.Apply(old, u);
             if (next.ToBson().AsSpan().SequenceEqual(old.ToBson())) continue;
             var pos = matched.Count > 1 ? positions[old] : c.Docs.IndexOf(old);
             c.Replace(pos, next);
@@ -409,7 +359,7 @@ internal sealed partial class Engine
             var stmtOp = new OpInfo { OpId = op.OpId, Conn = op.Conn, Command = st, Op = "update", Ns = c.Ns };
             try
             {
-                var r = UpdateOne(c, Doc(st, "q"), st["u"], st.GetValue("multi", false).ToBoolean(), st.GetValue("upsert", false).ToBoolean(), Doc(st, "sort"), stmtOp);
+                var r = UpdateOne(c, Doc(st, "q"), st["u"].AsBsonDocument, st.GetValue("multi", false).ToBoolean(), st.GetValue("upsert", false).ToBoolean(), stmtOp);
                 n += r.N;
                 modified += r.Modified;
                 if (r.Upserted is not null) upserted.Add(new BsonDocument { { "index", i }, { "_id", r.Upserted } });
@@ -472,46 +422,6 @@ internal sealed partial class Engine
         }
         Interlocked.Add(ref DocDeleted, n);
         return new BsonDocument { { "n", (int)n }, { "ok", 1.0 } };
-    }
-
-    private BsonDocument FindAndModify(BsonDocument cmd, string db, OpInfo op)
-    {
-        var c = WritableColl(db, CollName(cmd));
-        var query = Doc(cmd, "query");
-        var sort = Doc(cmd, "sort");
-        var fields = Doc(cmd, "fields");
-        var returnNew = cmd.GetValue("new", false).ToBoolean();
-        var last = new BsonDocument();
-        BsonValue value = BsonNull.Value;
-        if (cmd.GetValue("remove", false).ToBoolean())
-        {
-            var scan = Planner.Scan(c, query, sort, 1);
-            op.DocsExamined += scan.DocsExamined;
-            op.KeysExamined += scan.KeysExamined;
-            op.PlanSummary = scan.Plan.Summary;
-            var victim = scan.Docs.FirstOrDefault();
-            if (victim is not null)
-            {
-                c.RemoveAt(c.Docs.IndexOf(victim));
-                value = victim;
-                Interlocked.Increment(ref DocDeleted);
-                Interlocked.Increment(ref OpDelete);
-            }
-            last["n"] = victim is null ? 0 : 1;
-        }
-        else
-        {
-            var changes = new List<(BsonDocument Old, BsonDocument New)>();
-            var r = UpdateOne(c, query, cmd["update"], false, cmd.GetValue("upsert", false).ToBoolean(), sort, op, changes);
-            Interlocked.Increment(ref OpUpdate);
-            last["n"] = (int)r.N;
-            last["updatedExisting"] = r.N > 0 && r.Upserted is null;
-            if (r.Upserted is not null) last["upserted"] = r.Upserted;
-            if (changes.Count > 0)
-                value = returnNew ? changes[0].New : r.Upserted is not null ? BsonNull.Value : changes[0].Old;
-        }
-        if (value is BsonDocument vd && fields is { ElementCount: > 0 }) value = Projector.Project(vd, fields);
-        return new BsonDocument { { "lastErrorObject", last }, { "value", value }, { "ok", 1.0 } };
     }
 
     // ---------- collections ----------
@@ -859,10 +769,6 @@ internal sealed partial class Engine
                 filter = Doc(inner, "query");
                 wrap = "COUNT";
                 break;
-            case "distinct":
-                filter = Doc(inner, "query");
-                wrap = "PROJECTION_DEFAULT";
-                break;
             case "update":
                 {
                     var st = inner["updates"].AsBsonArray[0].AsBsonDocument;
@@ -879,12 +785,6 @@ internal sealed partial class Engine
                     limit = st.GetValue("limit", 0).ToInt32() == 1 ? 1 : 0;
                     break;
                 }
-            case "findAndModify" or "findandmodify":
-                filter = Doc(inner, "query");
-                sort = Doc(inner, "sort");
-                limit = 1;
-                wrap = inner.GetValue("remove", false).ToBoolean() ? "DELETE" : "UPDATE";
-                break;
             default: throw new CommandError(59, "CommandNotFound", $"Explain failed due to unknown command: {name}");
         }
         var ns = db + "." + collName;

@@ -71,7 +71,6 @@ internal sealed partial class Engine
     // the log ring returned by getLog
     private readonly LinkedList<string> _log = new();
     private long _totalLines;
-    public readonly List<string> StartupWarnings = new();
 
     public Engine(int slowMs)
     {
@@ -87,10 +86,9 @@ internal sealed partial class Engine
             { "cmdLine", new BsonDocument { { "net", new BsonDocument("bindIp", "127.0.0.1") } } }, { "pid", (long)Environment.ProcessId },
             { "buildinfo", new BsonDocument { { "version", "7.0.0" } } },
         });
-        StartupWarnings.Add(LogLine("W", "CONTROL", 22120, "main", "Access control is not enabled for the database. Read and write access to data and configuration is unrestricted", new BsonDocument(), false));
         Log("I", "CONTROL", 4615611, "initandlisten", "MongoDB starting", new BsonDocument { { "pid", Environment.ProcessId }, { "port", 0 }, { "dbPath", "(in memory)" }, { "architecture", "64-bit" }, { "host", Host } });
         Log("I", "CONTROL", 23403, "initandlisten", "Build Info", new BsonDocument("buildInfo", new BsonDocument { { "version", "7.0.0" }, { "gitVersion", "stand-in" } }));
-        foreach (var w in StartupWarnings) AddLine(w);
+        Log("W", "CONTROL", 22120, "main", "Access control is not enabled for the database. Read and write access to data and configuration is unrestricted", new BsonDocument());
     }
 
     public long NewOpId() => Interlocked.Increment(ref _nextOpId);
@@ -156,12 +154,9 @@ internal sealed partial class Engine
 
     private static string Now() => DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'+00:00'", CultureInfo.InvariantCulture);
 
-    private string LogLine(string severity, string component, int id, string ctx, string msg, BsonDocument attr, bool withAttr = true) =>
-        "{\"t\":{\"$date\":\"" + Now() + "\"},\"s\":\"" + severity + "\",\"c\":\"" + component + "\",\"id\":" + id
-        + ",\"ctx\":\"" + ctx + "\",\"msg\":" + BsonUtil.Json(msg) + (withAttr && attr.ElementCount > 0 ? ",\"attr\":" + BsonUtil.Json(attr) : "") + "}";
-
     public void Log(string severity, string component, int id, string ctx, string msg, BsonDocument attr) =>
-        AddLine(LogLine(severity, component, id, ctx, msg, attr));
+        AddLine("{\"t\":{\"$date\":\"" + Now() + "\"},\"s\":\"" + severity + "\",\"c\":\"" + component + "\",\"id\":" + id
+        + ",\"ctx\":\"" + ctx + "\",\"msg\":" + BsonUtil.Json(msg) + (attr.ElementCount > 0 ? ",\"attr\":" + BsonUtil.Json(attr) : "") + "}");
 
     private void AddLine(string line)
     {
@@ -183,8 +178,8 @@ internal sealed partial class Engine
     private static readonly HashSet<string> Quiet = new(StringComparer.Ordinal) { "hello", "isMaster", "ismaster", "ping", "getLog", "endSessions", "saslStart" };
     private static readonly HashSet<string> WriteCommands = new(StringComparer.Ordinal)
     {
-        "insert", "update", "delete", "findAndModify", "findandmodify", "create", "drop", "dropDatabase", "renameCollection",
-        "createIndexes", "dropIndexes", "createUser", "dropUser", "collMod",
+        "insert", "update", "delete", "create", "drop", "dropDatabase", "renameCollection", "createIndexes", "dropIndexes", "createUser",
+        "dropUser",
     };
 
     public BsonDocument Execute(BsonDocument cmd, Conn conn)
@@ -249,8 +244,8 @@ internal sealed partial class Engine
 
     private static readonly HashSet<string> CollectionCommands = new(StringComparer.Ordinal)
     {
-        "find", "insert", "update", "delete", "count", "distinct", "aggregate", "create", "drop", "createIndexes", "listIndexes",
-        "dropIndexes", "collStats", "findAndModify", "findandmodify", "collMod", "validate",
+        "find", "insert", "update", "delete", "count", "aggregate", "create", "drop", "createIndexes", "listIndexes", "dropIndexes",
+        "collStats",
     };
 
     private static string NsOf(BsonDocument cmd, string db)
@@ -343,9 +338,9 @@ internal sealed partial class Engine
 
     // ---------- current operations ----------
 
-    public BsonArray InProgress(BsonDocument? filter)
+    public List<BsonDocument> InProgress()
     {
-        var result = new BsonArray();
+        var result = new List<BsonDocument>();
         foreach (var op in Ops.Values.OrderBy(o => o.OpId))
         {
             var micros = op.Clock.Elapsed.Ticks / 10;
@@ -374,7 +369,7 @@ internal sealed partial class Engine
                 { "numYields", 0 }, { "locks", new BsonDocument() }, { "waitingForLock", false }, { "lockStats", new BsonDocument() },
                 { "waitingForFlowControl", false },
             });
-            if (filter is null || Matcher.Matches(d, filter)) result.Add(d);
+            result.Add(d);
         }
         return result;
     }

@@ -8,8 +8,7 @@ internal sealed partial class Engine
 {
     private static readonly HashSet<string> KnownStages = new(StringComparer.Ordinal)
     {
-        "$match", "$sort", "$limit", "$skip", "$project", "$unset", "$group", "$count", "$facet", "$collStats", "$indexStats",
-        "$currentOp", "$out",
+        "$match", "$sort", "$limit", "$skip", "$project", "$group", "$facet", "$collStats", "$indexStats", "$currentOp", "$out",
     };
 
     /// <summary>Resolves views: the collection that really holds the data and the pipeline in front.</summary>
@@ -79,7 +78,7 @@ internal sealed partial class Engine
                 {
                     if (db != "admin") throw new CommandError(73, "InvalidNamespace", "$currentOp must be run against the 'admin' database with {aggregate: 1}");
                     var opts = e.Value.AsBsonDocument;
-                    var result = InProgress(null).Select(x => x.AsBsonDocument).ToList();
+                    var result = InProgress();
                     if (opts.GetValue("idleConnections", false).ToBoolean())
                         foreach (var c in Conns.Values.Where(c => !Ops.Values.Any(o => o.Conn == c)).OrderBy(c => c.Id))
                             result.Add(new BsonDocument
@@ -140,17 +139,6 @@ internal sealed partial class Engine
             case "$limit": return docs.Take((int)Math.Min(int.MaxValue, arg.ToInt64())).ToList();
             case "$skip": return docs.Skip((int)Math.Min(int.MaxValue, arg.ToInt64())).ToList();
             case "$project": return docs.Select(d => Projector.Project(d, arg.AsBsonDocument)).ToList();
-            case "$unset":
-                {
-                    var spec = new BsonDocument();
-                    foreach (var f in arg is BsonArray a ? a : [arg]) spec[f.AsString] = 0;
-                    return docs.Select(d => Projector.Project(d, spec)).ToList();
-                }
-            case "$count":
-                {
-                    var name = arg.AsString;
-                    return docs.Count == 0 ? [] : [new BsonDocument(name, docs.Count)];
-                }
             case "$group": return Group(docs, arg.AsBsonDocument);
             case "$facet":
                 {
@@ -216,7 +204,7 @@ internal sealed partial class Engine
                 order.Add(key);
             }
             for (int i = 0; i < accs.Count; i++)
-                g.Values[i].Add(accs[i].Op == "$count" ? new BsonInt32(1) : Expr.Eval(accs[i].Arg, d));
+                g.Values[i].Add(Expr.Eval(accs[i].Arg, d));
         }
         var result = new List<BsonDocument>();
         foreach (var key in order)
@@ -230,15 +218,10 @@ internal sealed partial class Engine
                 var nums = vs.Where(v => v is { IsNumeric: true }).ToList();
                 d[accs[i].Name] = accs[i].Op switch
                 {
-                    "$sum" or "$count" => Expr.Sum(nums),
-                    "$avg" => nums.Count == 0 ? BsonNull.Value : vs.Any(v => v is BsonDecimal128) ? new BsonDecimal128(nums.Average(v => BsonUtil.ToDecimal(v!))) : new BsonDouble(nums.Average(v => v!.ToDouble())),
+                    "$sum" => Expr.Sum(nums),
                     "$min" => present.Count == 0 ? BsonNull.Value : present.Min(BsonUtil.Comparer)!,
                     "$max" => present.Count == 0 ? BsonNull.Value : present.Max(BsonUtil.Comparer)!,
                     "$first" => vs.Count == 0 ? BsonNull.Value : vs[0] ?? BsonNull.Value,
-                    "$last" => vs.Count == 0 ? BsonNull.Value : vs[^1] ?? BsonNull.Value,
-                    "$push" => new BsonArray(vs.Where(v => v is not null)),
-                    "$addToSet" => new BsonArray(vs.Where(v => v is not null).DistinctBy(v => BsonUtil.KeyString(v))),
-                    "$mergeObjects" => vs.OfType<BsonDocument>().Aggregate(new BsonDocument(), (acc, x) => acc.Merge(x, true)),
                     var other => throw new CommandError(15952, "Location15952", $"unknown group operator '{other}'"),
                 };
             }

@@ -1,6 +1,6 @@
 // A stand-in for a MongoDB server that cannot be installed here, for the program's runs and tests;
 // keeps everything in memory. This file: databases, collections, indexes, writes, plans, sorting,
-// projection and update operators.
+// projection, replacements and $set.
 using System.Globalization;
 using MongoDB.Bson;
 
@@ -526,152 +526,33 @@ internal static class Projector
     }
 }
 
-/// <summary>Update operators and replacements.</summary>
+/// <summary>Replacements and the update operator the program sends ($set).</summary>
 internal static class Updater
 {
-    public static bool IsOperatorUpdate(BsonDocument u) => u.ElementCount > 0 && u.GetElement(0).Name.StartsWith('$');
-
     /// <summary>Returns the updated copy of the document.</summary>
-    public static BsonDocument Apply(BsonDocument original, BsonValue update, bool inserting, Func<BsonDocument, BsonArray, BsonDocument>? pipeline = null)
+    public static BsonDocument Apply(BsonDocument original, BsonDocument update)
     {
         BsonDocument doc;
-        if (update is BsonArray stages)
+        if (update.ElementCount == 0 || !update.GetElement(0).Name.StartsWith('$'))
         {
-            if (pipeline is null) throw CommandError.Bad("pipeline updates are not supported here");
-            doc = pipeline(original, stages);
-        }
-        else if (!IsOperatorUpdate(update.AsBsonDocument))
-        {
-            var repl = update.AsBsonDocument;
-            if (repl.Names.Any(n => n.StartsWith('$'))) throw CommandError.Bad("replacement document must not contain update operators");
+            if (update.Names.Any(n => n.StartsWith('$'))) throw CommandError.Bad("replacement document must not contain update operators");
             doc = new BsonDocument();
             if (original.TryGetValue("_id", out var id)) doc["_id"] = id;
-            foreach (var e in repl) doc[e.Name] = e.Value.DeepClone();
+            foreach (var e in update) doc[e.Name] = e.Value.DeepClone();
         }
         else
         {
             doc = original.DeepClone().AsBsonDocument;
-            foreach (var op in update.AsBsonDocument)
+            foreach (var op in update)
             {
+                if (op.Name != "$set") throw new CommandError(9, "FailedToParse", $"Unknown modifier: {op.Name}. Expected a valid update modifier or pipeline-style update specified as an array");
                 if (op.Value is not BsonDocument args) throw new CommandError(9, "FailedToParse", $"Modifiers operate on fields but we found type {BsonUtil.TypeName(op.Value)} instead.");
-                foreach (var a in args) ApplyOne(doc, op.Name, a.Name, a.Value, inserting);
+                foreach (var a in args) BsonUtil.Set(doc, a.Name, a.Value.DeepClone());
             }
         }
         if (original.TryGetValue("_id", out var oldId) && (!doc.TryGetValue("_id", out var newId) || !BsonUtil.Eq(oldId, newId) || oldId.BsonType != newId.BsonType))
             throw new CommandError(66, "ImmutableField", "Performing an update on the path '_id' would modify the immutable field '_id'");
         return doc;
-    }
-
-    private static BsonValue Arith(BsonValue? cur, BsonValue by, bool multiply, string path)
-    {
-        if (!by.IsNumeric) throw new CommandError(14, "TypeMismatch", $"Cannot {(multiply ? "multiply" : "increment")} with non-numeric argument: {{{path}: {BsonUtil.Json(by)}}}");
-        if (cur is null) return multiply ? Expr.Sum([new BsonInt32(0), by.BsonType == BsonType.Int32 ? new BsonInt32(0) : by.BsonType == BsonType.Int64 ? new BsonInt64(0) : new BsonDouble(0)]) : by;
-        if (!cur.IsNumeric) throw new CommandError(14, "TypeMismatch", $"Cannot apply {(multiply ? "$mul" : "$inc")} to a value of non-numeric type. {{_id: ...}} has the field '{path}' of non-numeric type {BsonUtil.TypeName(cur)}");
-        if (!multiply) return Expr.Sum([cur, by]);
-        if (cur.IsDecimal128 || by.IsDecimal128) return new BsonDecimal128(BsonUtil.ToDecimal(cur) * BsonUtil.ToDecimal(by));
-        if (cur.IsDouble || by.IsDouble) return new BsonDouble(cur.ToDouble() * by.ToDouble());
-        var p = (long)cur.ToInt64() * by.ToInt64();
-        return cur.IsInt32 && by.IsInt32 && p >= int.MinValue && p <= int.MaxValue ? new BsonInt32((int)p) : new BsonInt64(p);
-    }
-
-    private static void ApplyOne(BsonDocument doc, string op, string path, BsonValue arg, bool inserting)
-    {
-        if (path.Contains(".$")) throw CommandError.Bad("positional operators are not supported by this stand-in: " + path);
-        var cur = BsonUtil.Get(doc, path);
-        switch (op)
-        {
-            case "$set":
-                BsonUtil.Set(doc, path, arg.DeepClone());
-                break;
-            case "$setOnInsert":
-                if (inserting) BsonUtil.Set(doc, path, arg.DeepClone());
-                break;
-            case "$unset":
-                BsonUtil.Unset(doc, path);
-                break;
-            case "$inc":
-                BsonUtil.Set(doc, path, Arith(cur, arg, false, path));
-                break;
-            case "$mul":
-                BsonUtil.Set(doc, path, Arith(cur, arg, true, path));
-                break;
-            case "$min":
-                if (cur is null || BsonUtil.Compare(arg, cur) < 0) BsonUtil.Set(doc, path, arg.DeepClone());
-                break;
-            case "$max":
-                if (cur is null || BsonUtil.Compare(arg, cur) > 0) BsonUtil.Set(doc, path, arg.DeepClone());
-                break;
-            case "$rename":
-                if (cur is not null)
-                {
-                    BsonUtil.Unset(doc, path);
-                    BsonUtil.Set(doc, arg.AsString, cur);
-                }
-                break;
-            case "$currentDate":
-                BsonUtil.Set(doc, path, arg is BsonDocument td && td.GetValue("$type", "date").AsString == "timestamp"
-                    ? new BsonTimestamp((int)DateTimeOffset.UtcNow.ToUnixTimeSeconds(), 1)
-                    : new BsonDateTime(DateTime.UtcNow));
-                break;
-            case "$push" or "$addToSet":
-                {
-                    if (cur is not null && cur is not BsonArray)
-                        throw new CommandError(2, "BadValue", $"The field '{path}' must be an array but is of type {BsonUtil.TypeName(cur)} in document {{_id: {BsonUtil.Json(doc.GetValue("_id", BsonNull.Value))}}}");
-                    var arr = cur as BsonArray ?? new BsonArray();
-                    var each = arg is BsonDocument ad && ad.Contains("$each") ? ad["$each"].AsBsonArray.ToList() : [arg];
-                    if (op == "$addToSet")
-                    {
-                        foreach (var v in each) if (!arr.Any(x => BsonUtil.Eq(x, v))) arr.Add(v.DeepClone());
-                    }
-                    else
-                    {
-                        var mods = arg as BsonDocument;
-                        var pos = mods is not null && mods.Contains("$each") && mods.TryGetValue("$position", out var pv) ? pv.ToInt32() : arr.Count;
-                        if (pos < 0) pos = Math.Max(0, arr.Count + pos);
-                        pos = Math.Min(pos, arr.Count);
-                        foreach (var v in each) arr.Insert(pos++, v.DeepClone());
-                        if (mods is not null && mods.Contains("$each"))
-                        {
-                            if (mods.TryGetValue("$sort", out var sv))
-                            {
-                                var sorted = sv is BsonDocument sd
-                                    ? Sorter.Sort(arr.OfType<BsonDocument>(), sd).Cast<BsonValue>().ToList()
-                                    : (sv.ToDouble() < 0 ? arr.OrderByDescending(x => x, BsonUtil.Comparer) : arr.OrderBy(x => x, BsonUtil.Comparer)).ToList();
-                                arr = new BsonArray(sorted);
-                            }
-                            if (mods.TryGetValue("$slice", out var sl))
-                            {
-                                var n = sl.ToInt32();
-                                arr = new BsonArray(n >= 0 ? arr.Take(n) : arr.Skip(Math.Max(0, arr.Count + n)));
-                            }
-                        }
-                    }
-                    BsonUtil.Set(doc, path, arr);
-                    break;
-                }
-            case "$pull" or "$pullAll":
-                {
-                    if (cur is not BsonArray arr) break;
-                    bool Drop(BsonValue el)
-                    {
-                        if (op == "$pullAll") return arg.AsBsonArray.Any(x => BsonUtil.Eq(x, el));
-                        if (Matcher.IsOperatorDoc(arg)) return Matcher.MatchField(new BsonDocument("v", el), "v", arg);
-                        if (arg is BsonDocument cond && el is BsonDocument eld) return Matcher.Matches(eld, cond);
-                        return BsonUtil.Eq(el, arg);
-                    }
-                    BsonUtil.Set(doc, path, new BsonArray(arr.Where(x => !Drop(x))));
-                    break;
-                }
-            case "$pop":
-                if (cur is BsonArray pa && pa.Count > 0)
-                {
-                    if (arg.ToInt32() < 0) pa.RemoveAt(0);
-                    else pa.RemoveAt(pa.Count - 1);
-                }
-                break;
-            default:
-                throw new CommandError(9, "FailedToParse", $"Unknown modifier: {op}. Expected a valid update modifier or pipeline-style update specified as an array");
-        }
     }
 
     /// <summary>The document an upsert starts from: the equality fields of the filter.</summary>
