@@ -116,6 +116,10 @@ public class CollectionViewTests
         view.FilterBox.Json = "{ _id: { $gt: 1 } }";
         await view.ReloadAsync();
         Assert.Equal([3], Items(view).Select(d => d["_id"].AsInt32));
+        // The chip's × unpins the field and runs the query without its condition.
+        Click(view.QuickFilters.GetLogicalDescendants().OfType<Button>().Single());
+        await Until(() => Items(view).Count == 2);
+        Assert.Equal([2, 3], Items(view).Select(d => d["_id"].AsInt32));
 
         SetCell(view, "city");
         view.FreezeFieldItem.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));

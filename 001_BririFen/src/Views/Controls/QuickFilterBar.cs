@@ -25,6 +25,9 @@ public sealed class QuickFilterBar : UserControl
         IsVisible = false;
     }
 
+    /// <summary>Raised when a chip's × unpins its field: the host runs the query without it.</summary>
+    public event Action? Unpinned;
+
     public IReadOnlyList<string> Fields => _pins.Select(p => p.Field).ToList();
 
     public bool IsPinned(string field) => _pins.Any(p => p.Field == field);
@@ -54,7 +57,11 @@ public sealed class QuickFilterBar : UserControl
                 remove,
             },
         };
-        remove.Click += (_, _) => Unpin(field);
+        remove.Click += (_, _) =>
+        {
+            Unpin(field);
+            Unpinned?.Invoke();
+        };
         _pins.Add((field, box));
         _panel.Children.Add(chip);
         IsVisible = true;
