@@ -84,8 +84,16 @@ public class AiTests
         Assert.Single(window.Tabs.Items.OfType<TabItem>(), t => t.Content is AiChatTab);
         var error = await Ui.Until(() => chat.Panel.Messages.Children.OfType<SelectableTextBlock>().FirstOrDefault());
         Assert.Equal("Set the AI provider's API key in Settings first.", error.Text);
+        Assert.Equal(Avalonia.Media.Color.Parse("#D32F2F"), ((Avalonia.Media.ISolidColorBrush)error.Foreground!).Color);
         window.Close();
     });
+
+    [Fact]
+    public void A_query_block_after_an_unclosed_fence_is_still_found()
+    {
+        var answer = "Try:\n```json\n{ filter: { a:\n\nOr rather:\n```json\n{ \"filter\": { \"n\": 2 } }\n```\n";
+        Assert.Equal(("{ \"n\" : 2 }", null, null), AiChatPanel.SuggestedQuery(answer));
+    }
 
     static async Task<(MainWindow, ServerNode, string)> ShowAsync()
     {
