@@ -131,6 +131,27 @@ public class CompareTests
         Assert.Equal(["changed Same", "leftOnly Same", "rightOnly Same", "same Same"], job.Items.Select(i => $"{i.Name} {i.Outcome}"));
     });
 
+    [Fact]
+    public Task Copying_several_collections_is_confirmed_for_all_of_them() => Ui.Run(async () =>
+    {
+        var connection = StandIn.Connection();
+        string leftName = StandIn.NewDatabaseName(), rightName = StandIn.NewDatabaseName();
+        foreach (var name in new[] { "a", "b" }) await StandIn.Client.GetDatabase(leftName).CreateCollectionAsync(name);
+        var job = new CompareJobViewModel(new CompareRequest(new CompareSide(connection, leftName, null), new CompareSide(connection, rightName, null)));
+        var window = new MainWindow(new ConnectionRepository(Path.Combine(Ui.NewDataDirectory(), "settings.json")));
+        window.Show();
+        var results = new CompareResultsView(job, window);
+        JobView.Start(window, job).Extra = results;
+        await Until(() => job.Items.Count == 2 && !job.IsRunning);
+
+        results.GetLogicalDescendants().OfType<DataGrid>().First().SelectAll();
+        Click(results, "Copy collection");
+        await Until(() => window.OwnedWindows.Count > 0);
+        var text = string.Join("\n", window.OwnedWindows[0].GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
+        Assert.Contains($"Copy 2 collections to the right side (standin / {rightName})?", text);
+        window.Close();
+    });
+
     [Theory]
     // Field order does not count; a value of another type does; ignored fields and what is below them don't.
     [InlineData("{ _id: 1, a: 1, b: 2 }", "{ _id: 1.0, b: 2, a: 1 }", "", "")]

@@ -239,11 +239,13 @@ public sealed class CompareResultsView : UserControl
             _ => "Drop " + Names(requests) + " on",
         };
         var side = direction == SyncDirection.LeftToRight ? "right" : "left";
+        // Several collections share the target's server and database; one names its collection too.
+        var target = requests.Count == 1 ? first.Target : first.Target with { Collection = null };
         // Only a sync of differences deletes documents: those only on the target side.
         var deletes = mode == SyncMode.AllDifferences
             || (mode == SyncMode.SelectedDocuments && first.Documents!.Any(d => d.Kind == first.OnlyTarget));
         if (!await MessageDialog.ConfirmAsync(UiHelpers.GetWindow(this),
-                $"{what} the {side} side ({first.Target.Display})?"
+                $"{what} the {side} side ({target.Display})?"
                 + (deletes ? " Documents only on the " + side + " side are deleted there." : ""),
                 "Sync", mode switch { SyncMode.CopyCollection => "Copy", SyncMode.DropCollection => "Drop", _ => "Sync" }))
             return;
