@@ -61,5 +61,6 @@ public class BsonFormatTests
         Assert.Equal("{ \"a\" : [1, \"x\"] }", BsonFormat.Display(new BsonDocument("a", new BsonArray { 1, "x" })));
         Assert.Equal("ObjectId(\"5f1d7f3b9d3e2a1b2c3d4e5f\")", BsonFormat.Display(ObjectId.Parse("5f1d7f3b9d3e2a1b2c3d4e5f")));
         Assert.Equal("null", BsonFormat.Display(BsonNull.Value));
+        Assert.Equal(["9.99", "5.0", "1E-07"], new BsonValue[] { 9.99, 5.0, 1e-7 }.Select(v => BsonFormat.Display(v)));
     }
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using MongoDB.Bson;
 using MongoDB.Bson.IO;
 
@@ -19,7 +20,7 @@ public static class BsonFormat
 
     /// <summary>
     /// The one-line text of a table cell: strings without quotes and with line breaks folded into
-    /// spaces, everything else as compact JSON; cut to max characters followed by … when max is
+    /// spaces, doubles in their shortest form, everything else as compact JSON; cut to max characters followed by … when max is
     /// above zero.
     /// </summary>
     public static string Display(BsonValue value, int max = 0)
@@ -27,6 +28,9 @@ public static class BsonFormat
         var text = value switch
         {
             BsonString s => s.Value.ReplaceLineEndings(" "),
+            // The shortest text that reads back as the same double (the JSON writer gives 17 digits:
+            // 9.9900000000000002); a whole number keeps its ".0", as the JSON writer's does.
+            BsonDouble d => d.Value.ToString("R", CultureInfo.InvariantCulture) is var r && r.All(c => char.IsDigit(c) || c == '-') ? r + ".0" : r,
             null => "null",
             _ => ToJson(value, false)
         };
