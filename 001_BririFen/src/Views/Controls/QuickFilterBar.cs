@@ -25,7 +25,7 @@ public sealed class QuickFilterBar : UserControl
         IsVisible = false;
     }
 
-    /// <summary>Raised when a chip's × unpins its field: the host runs the query without it.</summary>
+    /// <summary>Raised when a field is unpinned (its chip's × or the host's menu): the host runs the query without it.</summary>
     public event Action? Unpinned;
 
     public IReadOnlyList<string> Fields => _pins.Select(p => p.Field).ToList();
@@ -57,11 +57,7 @@ public sealed class QuickFilterBar : UserControl
                 remove,
             },
         };
-        remove.Click += (_, _) =>
-        {
-            Unpin(field);
-            Unpinned?.Invoke();
-        };
+        remove.Click += (_, _) => Unpin(field);
         _pins.Add((field, box));
         _panel.Children.Add(chip);
         IsVisible = true;
@@ -78,6 +74,7 @@ public sealed class QuickFilterBar : UserControl
         _pins.RemoveAt(index);
         _panel.Children.RemoveAt(index);
         IsVisible = _pins.Count > 0;
+        Unpinned?.Invoke();
     }
 
     /// <summary>Sets a pinned field's box; the field is pinned first if it was not.</summary>
