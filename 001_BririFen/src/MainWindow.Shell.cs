@@ -118,13 +118,16 @@ public partial class MainWindow
             var close = new Button { Content = new MaterialIcon { Kind = Material.Icons.MaterialIconKind.Close, Width = 12, Height = 12 }, Classes = { "icon" }, Padding = new Thickness(2) };
             close.Click += (_, _) => CloseTab(item);
             var text = suffixes[i].Length > 0 ? $"{tab.Header} ({suffixes[i]})" : tab.Header;
+            // Without a brush of its own, the icon takes the tab text's colour.
+            var icon = new MaterialIcon { Kind = tab.Icon, Width = 16, Height = 16 };
+            if (tab.IconBrush is { } brush) icon.Foreground = brush;
             item.Header = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 Spacing = 6,
                 Children =
                 {
-                    new MaterialIcon { Kind = tab.Icon, Foreground = tab.IconBrush, Width = 16, Height = 16 },
+                    icon,
                     new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center, FontSize = 13 },
                     close,
                 },

@@ -24,9 +24,9 @@ public sealed class SamplePlugin : IPlugin
     [
         new("Collection size", MaterialIconKind.Ruler, async () =>
         {
-            var at = _host.Selection ?? throw new InvalidOperationException("Select a collection.");
+            var at = _host.Selection is { Kind: PluginNodeKind.Collection } selected ? selected : throw new InvalidOperationException("Select a collection.");
             var size = (await _host.CollectionSizesAsync(at.Connection.Id, at.Database, [at.Collection]))[0];
-            _host.OpenTab(new TextBlock { Text = $"{at.Connection.Name} {size.Name}: {size.Count}" }, "Size", MaterialIconKind.Ruler);
+            _host.OpenTab(new TextBlock { Text = $"{at.Connection.Name} {size.Name}: {size.Size}" }, "Size", MaterialIconKind.Ruler);
         }, "The selected collection's size"),
     ];
 }

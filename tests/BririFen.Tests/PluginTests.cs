@@ -1,11 +1,13 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using BririFen.PluginSdk;
 using BririFen.Sample;
 using BririFen.Services;
 using BririFen.ViewModels;
 using BririFen.Views;
 using Material.Icons;
+using Material.Icons.Avalonia;
 using MongoDB.Bson;
 
 namespace BririFen.Tests;
@@ -28,6 +30,7 @@ public class PluginTests
     {
         var db = StandIn.NewDatabaseName();
         await StandIn.Client.GetDatabase(db).GetCollection<BsonDocument>("items").InsertManyAsync([new BsonDocument("a", 1), new BsonDocument("a", 2)]);
+        var size = (await StandIn.Client.GetDatabase(db).RunCommandAsync<BsonDocument>(new BsonDocument("collStats", "items")))["size"].ToInt64();
         // From here to the window, no await: another test's data folder can't come between.
         var dir = Ui.NewDataDirectory();
         var plugins = Directory.CreateDirectory(PluginHost.PluginsFolderPath).FullName;
@@ -52,11 +55,21 @@ public class PluginTests
         var item = menu.Items.OfType<MenuItem>().Single();
         Assert.Equal(("Collection size", "The selected collection's size"), (item.Header, ToolTip.GetTip(item)));
 
+        // Anything but a collection is no selection for the command.
         var server = (ServerNode)window.Explorer[0];
+        window.ExplorerList.SelectedItem = new DatabaseNode(server, db);
+        item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        var error = await Ui.Until(() => window.OwnedWindows.OfType<MessageDialog>().FirstOrDefault());
+        Assert.Equal("Select a collection.", error.GetLogicalDescendants().OfType<SelectableTextBlock>().Single().Text);
+        error.Close();
+
         window.ExplorerList.SelectedItem = new CollectionNode(new DatabaseNode(server, db), "items", false);
         item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         var tab = await Ui.Until(() => window.ActiveTab as PluginTab);
-        Assert.Equal(("Size", "local items: 2"), (tab.Header, ((TextBlock)tab.Content!).Text));
+        Assert.Equal(("Size", $"local items: {size}"), (tab.Header, ((TextBlock)tab.Content!).Text));
+        // The plugin's icon has no brush: it takes the tab text's colour.
+        var header = (Panel)window.Tabs.Items.OfType<TabItem>().Single(t => t.Content == tab).Header!;
+        Assert.Equal(header.Children.OfType<TextBlock>().Single().Foreground, header.Children.OfType<MaterialIcon>().Single().Foreground);
         window.Close();
     });
 }
