@@ -91,7 +91,7 @@ public partial class MainWindow
         if (settings.Enabled)
         {
             var salt = SharedStoreService.PeekSalt(settings)?.ToArray();
-            var password = Dispatcher.UIThread.InvokeAsync(() => SharedStoreService.PendingPasswordAsync(this, salt)).GetAwaiter().GetResult();
+            var password = Dispatcher.UIThread.InvokeAsync(() => SharedStoreService.PendingPasswordAsync(this, settings, salt)).GetAwaiter().GetResult();
             if (password is not null)
             {
                 settings.TeamPassword = password;

@@ -171,6 +171,7 @@ public class AdvisorTests
     [InlineData("{find: 'orders', filter: {a: 1}}", "COLLSCAN", 20000, 1, null, Severity.Critical, "Create index {a: 1}")]
     [InlineData("{find: 'orders', filter: {a: 1}}", "COLLSCAN", 50, 1, null, Severity.Warning, "Create index {a: 1}")]
     [InlineData("{find: 'orders', filter: {a: 1, b: {$gt: 1}}}", "COLLSCAN", 50, 1, "{a: 1}", Severity.Warning, "Extend index a_1 to {a: 1, b: 1}")]
+    [InlineData("{find: 'orders', filter: {a: 1}, sort: {b: 1}}", "COLLSCAN", 50, 1, "{a: 1, b: 'hashed'}", Severity.Warning, "Extend index a_1 to {a: 1, b: 1}")]
     [InlineData("{find: 'orders', filter: {a: 1}}", "IXSCAN { a: 1 }", 5, 5, "{a: 1}", Severity.Ok, "Uses index a_1")]
     [InlineData("{find: 'orders', filter: {a: 1}}", "COLLSCAN", 50, 1, "{a: 'hashed'}", Severity.Warning, "Index a_1 exists but was not used")]
     [InlineData("{find: 'orders', filter: {_id: 1, a: 2}}", "COLLSCAN", 50, 1, null, Severity.Ok, "Uses the _id index")]

@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using Avalonia.Controls;
+using Avalonia.LogicalTree;
 using BririFen.Services.Backup;
 using BririFen.Views;
 using ICSharpCode.SharpZipLib.Zip;
@@ -46,6 +47,32 @@ public class BackupSizesTests
         // Both results were remembered: analyzing again reads neither backup.
         await view.AnalyzeAsync();
         Assert.Contains("remembered", view.ProgressText);
+        window.Close();
+    });
+
+    [Fact]
+    public Task A_run_replaced_by_a_newer_one_leaves_the_stop_button_and_the_text_to_it() => Ui.Run(async () =>
+    {
+        var dir = Ui.NewDataDirectory();
+        var zip = Path.Combine(dir, "backup.zip");
+        using (var output = new ZipOutputStream(File.Create(zip)) { Password = "secret" })
+        {
+            output.PutNextEntry(new ZipEntry("backup.archive") { AESKeySize = 256 });
+            output.Write(Archive(("app", "users", 4)));
+        }
+        var view = new BackupSizesView(Folder(Path.Combine(dir, "f"), ("app", "a", 2)));
+        var window = new Window { Content = view };
+        window.Show();
+        var first = view.AnalyzeAsync();
+        // Enter in the path box with the zip: the newer run waits at the zip's password prompt.
+        view.GetLogicalDescendants().OfType<TextBox>().First().Text = zip;
+        var second = view.AnalyzeAsync();
+        await first;
+        Assert.Equal("Opening the backup…", view.ProgressText);
+        Assert.True(Ui.Button(view, "Stop").IsEnabled);
+        (await Ui.Until(() => window.OwnedWindows.FirstOrDefault())).Close();
+        await second;
+        Assert.False(Ui.Button(view, "Stop").IsEnabled);
         window.Close();
     });
 

@@ -29,6 +29,7 @@ public class CollectionViewTests
         await OpenFromExplorerAsync(window, db, "items");
         Assert.Single(window.Tabs.Items);
         await Until(() => view.PageInfo.Text == "1-50 of 60");
+        Assert.Equal(0, view.PageSizeBox.SelectedIndex);
         Assert.Equal(["_id", "n", "group", "inner"], view.Table.Columns.Select(c => c.Header));
 
         Click(view.NextButton);

@@ -167,6 +167,18 @@ public class CompareTests
         Assert.Equal(paths, string.Join(",", differences.Select(d => d.Path)));
     }
 
+    [Fact]
+    public async Task A_failing_batch_ends_the_compare_while_the_left_side_still_has_batches()
+    {
+        var db = StandIn.Client.GetDatabase(StandIn.NewDatabaseName());
+        await db.GetCollection<BsonDocument>("left").InsertManyAsync(Enumerable.Range(1, 20).Select(i => new BsonDocument("_id", i)));
+        var compare = MongoComparer.CompareAsync(db.GetCollection<BsonDocument>("left"), db.GetCollection<BsonDocument>("right"),
+            new CompareOptions { BatchSize = 1, ReadParallelism = 1 },
+            (_, _) => throw new InvalidOperationException("apply failed"), null, default);
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => compare.WaitAsync(TimeSpan.FromSeconds(30)));
+        Assert.Equal("apply failed", error.Message);
+    }
+
     [Theory]
     [InlineData("1", "NumberLong(1)", true)]
     [InlineData("1", "1.0", true)]

@@ -103,6 +103,13 @@ public class SettingsTests
             Assert.False(Button(window.RibbonPanel, "Edit").IsEnabled);
             Assert.False(Button(window.RibbonPanel, "Delete").IsEnabled);
             Assert.True(Button(window.RibbonPanel, "Duplicate").IsEnabled);
+
+            // Test opens the store as the boxes hold it, before Save: a new database is initialized.
+            var settings = await OpenSettingsAsync(window);
+            settings.FindControl<TextBox>("SharedDatabaseBox")!.Text = StandIn.NewDatabaseName();
+            Click(Button(settings, "Test"));
+            await Until(() => settings.FindControl<TextBlock>("TestResult")!.Text == "Connected: 0 shared connections." ? settings : null);
+            settings.Close();
         }
         finally
         {

@@ -470,10 +470,15 @@ public static class IndexAdvisor
             while (i < key.Count && equality.Remove(key[i].Name))
                 i++;
             if (equality.Count > 0)
+            {
+                // An index that starts with some of the equality fields can be extended by the rest.
+                if (i > 0) partial ??= new(name, keyDoc, false);
                 continue;
+            }
 
             // A range alone needs the index to start with its first range field.
-            if (i == 0 && predicates.Equality.Count == 0 && sort.ElementCount == 0 && predicates.Range.Count > 0)
+            var rangeAlone = i == 0 && predicates.Equality.Count == 0 && sort.ElementCount == 0 && predicates.Range.Count > 0;
+            if (rangeAlone)
                 if (key[0].Name != predicates.Range[0]) continue;
 
             var covered = true;
@@ -493,6 +498,8 @@ public static class IndexAdvisor
                 // field's direction relative to the key disagrees with the others.
                 for (; pos < others.Count && i + pos < key.Count; pos++)
                 {
+                    // A hashed field keeps no order, so the sort stops being served there.
+                    if (key[i + pos].Value.IsString) break;
                     int sortDir = others[pos].Value.ToDouble() < 0 ? -1 : 1;
                     int indexDir = key[i + pos].Value.ToDouble() < 0 ? -1 : 1;
                     // 1 means this field runs in the index's direction and -1 means it runs
@@ -526,7 +533,7 @@ public static class IndexAdvisor
 
             // Only the first index that starts right is kept as partial. A later full match still
             // wins, because it returns at once.
-            if (i > 0 || pos > 0)
+            if (i > 0 || pos > 0 || rangeAlone)
                 partial ??= new(name, keyDoc, false);
         }
 

@@ -125,6 +125,9 @@ public static class MongoComparer
             var work = new[] { ProduceLeft(), ConsumeRight() };
             try
             {
+                // The first failure is awaited at once: a producer blocked on the full channel
+                // waits for a consumer that has stopped, so only the cancel below frees it.
+                await await Task.WhenAny(work);
                 await Task.WhenAll(work);
             }
             catch
@@ -348,8 +351,8 @@ public static class MongoComparer
             if (l is BsonArray la && r is BsonArray ra)
             {
                 // Elements are paired by index up to the shorter length; the remaining elements on
-                // the longer side are reported one per index, for example lengths 3 and 5 add
-                // paths .3 and .4 as extra on the right.
+                // the longer side are reported one per index unless that index is ignored, for
+                // example lengths 3 and 5 add paths .3 and .4 as extra on the right.
                 var length = Math.Min(la.Count, ra.Count);
                 for (var i = 0; i < length; ++i)
                 {
@@ -358,8 +361,10 @@ public static class MongoComparer
                     // anything nested inside it.
                     if (ignored?.Contains(itemPath) != true) Compare(itemPath, la[i], ra[i]);
                 }
-                for (var i = length; i < la.Count; ++i) differences.Add(new FieldDifference($"{path}.{i}", la[i], null));
-                for (var i = length; i < ra.Count; ++i) differences.Add(new FieldDifference($"{path}.{i}", null, ra[i]));
+                for (var i = length; i < la.Count; ++i)
+                    if (ignored?.Contains($"{path}.{i}") != true) differences.Add(new FieldDifference($"{path}.{i}", la[i], null));
+                for (var i = length; i < ra.Count; ++i)
+                    if (ignored?.Contains($"{path}.{i}") != true) differences.Add(new FieldDifference($"{path}.{i}", null, ra[i]));
                 return;
             }
             // Equals is type-strict here, so 1 and 1.0 in a non-_id field are reported as a

@@ -106,9 +106,9 @@ public sealed class QueryAdvisorSession(SavedConnection connection, IMongoClient
             if (oldest is { } o && !(LogReachesBack is { } old && o >= old))
                 LogReachesBack = o;
         }
-        // Rebuilt on each refresh from the cached targets, so the Down members listed during
-        // probing are dropped after the first refresh.
-        Members.Clear();
+        // Rebuilt on each refresh from the cached targets; the Down members listed during probing
+        // have no target and stay.
+        Members.RemoveAll(m => m.Role != ReplicaRole.Down);
         foreach (var (source, _) in targets)
         {
             var error = errors.TryGetValue(source.Name, out var e) ? e : null;

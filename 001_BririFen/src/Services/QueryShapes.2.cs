@@ -345,7 +345,9 @@ public static class QueryShapes
             }
             else if (name is "$limit" or "$skip" or "$project")
             {
-                // Reshaping the stream never moves the leading filter or sort.
+                // A later $match or $sort works on the cut or reshaped stream, which no index
+                // serves, so the leading run ends here.
+                break;
             }
             else
             {

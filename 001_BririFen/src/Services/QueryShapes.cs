@@ -130,7 +130,7 @@ public sealed class QueryShapeStats(QueryShape shape)
         // Otherwise the first summary seen is kept.
         if (other.PlanSummary is { } p && (PlanSummary is null || p.StartsWith("COLLSCAN", StringComparison.Ordinal)))
             PlanSummary = p;
-        if (other.Example is { } ex && (Example is null || ex.MaxMs > Example.MaxMs)) Example = ex;
+        if (other.Example is { } ex && (Example is null || Worst(ex) > Worst(Example))) Example = ex;
         // A higher-severity advice replaces the current one, so a merged row shows its most urgent
         // advice.
         if (other.Advice is { } a && (Advice is null || a.Severity > Advice.Severity)) Advice = a;
@@ -140,6 +140,9 @@ public sealed class QueryShapeStats(QueryShape shape)
         else Merged.Add(other);
     }
 
+    /// <summary>A sample's worst time: its MaxMs when it reports one, else its duration.</summary>
+    static double Worst(SlowQuerySample sample) => sample.MaxMs > 0 ? sample.MaxMs : sample.DurationMs;
+
     public void Add(SlowQuerySample sample)
     {
         Count += sample.Count;
@@ -147,7 +150,7 @@ public sealed class QueryShapeStats(QueryShape shape)
         // A sample may stand for several occurrences, so the worst time is its own MaxMs when it
         // reports one, else its duration. For example, Count 3, DurationMs 90, MaxMs 50 adds 90 to
         // TotalMs and gives a worst of 50.
-        MaxMs = Math.Max(MaxMs, sample.MaxMs > 0 ? sample.MaxMs : sample.DurationMs);
+        MaxMs = Math.Max(MaxMs, Worst(sample));
         DocsExamined += sample.DocsExamined;
         KeysExamined += sample.KeysExamined;
         Returned += sample.Returned;
@@ -163,9 +166,9 @@ public sealed class QueryShapeStats(QueryShape shape)
         // flags its worst plan.
         if (sample.PlanSummary is { } p && (PlanSummary is null || p.StartsWith("COLLSCAN", StringComparison.Ordinal)))
             PlanSummary = p;
-        // The first sample always becomes the example. After that, only a strictly larger MaxMs
-        // replaces it.
-        if (Example is null || sample.MaxMs > Example.MaxMs)
+        // The first sample always becomes the example. After that, only a strictly slower one
+        // replaces it, by the same worst time.
+        if (Example is null || Worst(sample) > Worst(Example))
             Example = sample;
     }
 }

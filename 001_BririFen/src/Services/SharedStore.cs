@@ -187,7 +187,7 @@ public static class SharedStoreService
 {
     /// <summary>
     /// Opens the store with the settings (an empty one is initialized) and shows how it went. A
-    /// team password asked meanwhile (pendingPassword) replaces the saved one first.
+    /// team password asked meanwhile (pendingPassword) replaces the given one first.
     /// </summary>
     public static async Task TestAsync(SharedStoreSettings settings, Task<string?> pendingPassword, TextBlock result, Button button, Window owner)
     {
@@ -200,13 +200,13 @@ public static class SharedStoreService
             {
                 settings.TeamPassword = password;
                 settings.Save();
-                // The window's box shows the saved password, so its Save keeps the new one.
+                // The window's box shows the new password, so its Save keeps it.
                 if (owner.FindControl<TextBox>("SharedPasswordBox") is { } box) box.Text = password;
             }
             if (settings.ConnectionString.Length == 0 || settings.Database.Length == 0)
             {
                 result.Foreground = Palette.Warning;
-                result.Text = "No shared store is saved yet: save the settings, then test them.";
+                result.Text = "Enter the connection string and the database of the shared store first.";
                 return;
             }
             var client = await Task.Run(() => SharedStoreClient.Open(settings, settings.TeamPassword));
@@ -233,10 +233,9 @@ public static class SharedStoreService
     /// The current team password, asked when the saved one no longer opens the store (a colleague
     /// changed it); null when the saved one does, the store is new (no salt) or the user cancels.
     /// </summary>
-    public static async Task<string?> PendingPasswordAsync(Window owner, byte[]? salt)
+    public static async Task<string?> PendingPasswordAsync(Window owner, SharedStoreSettings settings, byte[]? salt)
     {
         if (salt is null) return null;
-        var settings = SharedSettingsService.Current;
         if (await Task.Run(() => Opens(settings, settings.TeamPassword))) return null;
         var window = await PasswordWindow.AskAsync(owner, PasswordMode.Enter,
             password => Task.Run(() => { if (!Opens(settings, password)) throw new WrongPasswordException(); }));

@@ -408,8 +408,9 @@ public sealed class BackupSizesView : UserControl, ITabContent, IDisposable
         }
         catch (OperationCanceledException)
         {
-            // The rows are kept, showing the counts read before the stop.
-            _progressText.Text = "Stopped. The sizes show what was read so far.";
+            // The rows are kept, showing the counts read before the stop. A run cancelled by a
+            // newer one leaves the text to it.
+            if (_cts == cts) _progressText.Text = "Stopped. The sizes show what was read so far.";
         }
         catch (Exception ex)
         {
@@ -421,15 +422,18 @@ public sealed class BackupSizesView : UserControl, ITabContent, IDisposable
         }
         finally
         {
-            // Only the current run clears _cts. A newer run has already put its own source there,
-            // and the Stop button must still reach it.
-            if (_cts == cts) _cts = null;
+            // Only the current run clears _cts and ends the reading state. A newer run has already
+            // put its own source there, and its timer and the Stop button must still serve it.
             cts.Dispose();
-            _refresh.Stop();
-            _analyzeButton.IsEnabled = true;
-            _stopButton.IsEnabled = false;
-            // After the timer stops, this shows the final values once more.
-            Rebuild();
+            if (_cts == cts)
+            {
+                _cts = null;
+                _refresh.Stop();
+                _analyzeButton.IsEnabled = true;
+                _stopButton.IsEnabled = false;
+                // After the timer stops, this shows the final values once more.
+                Rebuild();
+            }
         }
     }
 

@@ -160,13 +160,14 @@ public partial class CollectionView : UserControl, ITabContent, ICollectionAiHos
         PageSizeBox = Named(scope, new ComboBox
         {
             Margin = new Thickness(8, 0, 0, 0),
-            Width = 90,
-            SelectedIndex = 0
+            Width = 90
         }, "PageSizeBox");
         PageSizeBox.SelectionChanged += PageSize_Changed;
         ToolTip.SetTip(PageSizeBox, "Documents per page");
         foreach (var size in new[] { "50", "100", "200", "500", "1000" })
             PageSizeBox.Items.Add(new ComboBoxItem { Content = size });
+        // Selected once the sizes are there: an index set on the empty box is dropped.
+        PageSizeBox.SelectedIndex = 0;
 
         var toggleTheme = Application.Current?.FindResource(typeof(ToggleButton)) as ControlTheme;
         TableMode = Named(scope, ModeButton(toggleTheme, MaterialIconKind.Table, "Table"), "TableMode");

@@ -331,16 +331,28 @@ public partial class SettingsWindow : Window
     }
 
     /// <summary>
-    /// tests the settings in SharedSettingsService.Current, not the text in the boxes.
+    /// tests the shared store as entered in the boxes, saved or not.
     /// </summary>
     private System.Threading.Tasks.Task TestAsync() =>
-        SharedStoreService.TestAsync(SharedSettingsService.Current, PendingTeamPasswordAsync(), TestResult, TestButton, this);
+        SharedStoreService.TestAsync(EnteredSharedSettings(), PendingTeamPasswordAsync(), TestResult, TestButton, this);
 
     /// <summary>
     /// with no salt the argument is null, and it is passed on as is.
     /// </summary>
     private System.Threading.Tasks.Task<string?> PendingTeamPasswordAsync() =>
-        SharedStoreService.PendingPasswordAsync(this, SharedStoreService.PeekSalt(SharedSettingsService.Current)?.ToArray());
+        SharedStoreService.PendingPasswordAsync(this, EnteredSharedSettings(), SharedStoreService.PeekSalt(EnteredSharedSettings())?.ToArray());
+
+    /// <summary>The shared store's boxes as settings, read the way Save reads them.</summary>
+    private SharedStoreSettings EnteredSharedSettings() => new()
+    {
+        Enabled = SharedEnabledBox.IsChecked == true,
+        ConnectionString = SharedConnectionStringBox.Text?.Trim() ?? "",
+        Database = SharedDatabaseBox.Text?.Trim() ?? "",
+        Collection = SharedCollectionBox.Text?.Trim() ?? "",
+        TeamPassword = SharedPasswordBox.Text ?? "",
+        CaFilePath = SharedCaFileBox.Text?.Trim() ?? "",
+        TlsInsecure = SharedInsecureBox.IsChecked == true,
+    };
 
     private void ChangeTeamPassword_Click(object? sender, RoutedEventArgs e)
     {

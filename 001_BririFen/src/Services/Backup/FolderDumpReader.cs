@@ -15,7 +15,7 @@ public sealed class FolderDumpReader : DumpReader
     private static readonly string[] MetadataExtensions = [".metadata.json", ".metadata.json.gz"];
 
     /// <summary>
-    /// Set once per ReadAsync call. _read is added to by several workers at once, hence
+    /// Both set once per ReadAsync call. _read is added to by several workers at once, hence
     /// Interlocked.
     /// </summary>
     private long _total;
@@ -155,6 +155,7 @@ public sealed class FolderDumpReader : DumpReader
         // These are on-disk sizes, compressed for .gz files, to match the FileStream positions
         // added to _read.
         _total = wanted.Where(n => n.DataFile != null).Sum(n => new FileInfo(n.DataFile!).Length);
+        Interlocked.Exchange(ref _read, 0);
 
         var queue = new System.Collections.Concurrent.ConcurrentQueue<DumpNamespace>(wanted);
         // At least one worker and never more than there are namespaces, so a parallelism of 0

@@ -156,9 +156,10 @@ public partial class BucketStatsViewModel : TabViewModelBase
                   + "Left by interrupted uploads or by deletes of the file document only; a file being uploaded right now is listed too."
                 : "No orphaned chunks: every chunk belongs to a file.";
         }
-        catch (OperationCanceledException) { OrphansText = "Stopped."; }
+        // A run replaced by a newer check leaves the text and the checking flag to it.
+        catch (OperationCanceledException) { if (_orphansCts == cts) OrphansText = "Stopped."; }
         catch (Exception ex) { OrphansText = MongoClients.DescribeError(ex); }
-        finally { if (_orphansCts is { } owner && owner == cts) { _orphansCts = null; } cts.Dispose(); IsCheckingOrphans = false; }
+        finally { if (_orphansCts is { } owner && owner == cts) { _orphansCts = null; IsCheckingOrphans = false; } cts.Dispose(); }
     }
 
     /// <summary>Stops the chunks check.</summary>

@@ -59,6 +59,7 @@ public sealed partial class JobLogEntry : ObservableObject
     {
         OnPropertyChanged(nameof(StatusText));
         OnPropertyChanged(nameof(IsFailed));
+        OnPropertyChanged(nameof(IsFinished));
         OnPropertyChanged(nameof(DocumentsText));
     }
     /// <summary>

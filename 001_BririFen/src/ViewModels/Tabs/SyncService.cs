@@ -187,10 +187,14 @@ public sealed class SyncJobViewModel : JobViewModel
                     {
                         var r = await MongoComparer.ApplyAsync(left, right, request.Direction, found, retrying, null, token);
                         // Compare invokes this callback per batch, possibly concurrently, so the
-                        // running total is summed under a lock; SyncResult supports +, so total is
-                        // replaced, not mutated, and the reported value is a snapshot.
-                        lock (totalSync) total += r;
-                        applied.Report(total);
+                        // running total is summed and reported under a lock, in the order summed;
+                        // SyncResult supports +, so total is replaced, not mutated, and the
+                        // reported value is a snapshot.
+                        lock (totalSync)
+                        {
+                            total += r;
+                            applied.Report(total);
+                        }
                     }, progress, ct), ct);
                     ApplySyncResult(entry, total);
                     // The compare may finish with its last progress report still pending, so

@@ -540,6 +540,7 @@ public sealed class AdvisorView : UserControl, ITabContent, IDisposable
         // The source is kept in the field so Stop and Dispose can cancel it. In finally it is only
         // cleared if no later run has replaced it.
         var cts = _cts = new CancellationTokenSource();
+        var source = _session.Source;
         _refreshButton.IsEnabled = false;
         _stopButton.IsEnabled = true;
         _busy.IsVisible = true;
@@ -552,6 +553,9 @@ public sealed class AdvisorView : UserControl, ITabContent, IDisposable
             // The session's work runs off the UI thread. The code after the await touches
             // controls, so it relies on continuing on the UI thread.
             var result = await Task.Run(() => _session.RefreshAsync(cts.Token), cts.Token);
+            // The source changed while this read ran: its shapes are of the old one, so the new
+            // one is read in finally.
+            if (_session.Source != source) return;
             var members = _session.Members.ToList();
             _shapes = result;
             _members = members;
@@ -623,6 +627,12 @@ public sealed class AdvisorView : UserControl, ITabContent, IDisposable
             _refreshButton.IsEnabled = true;
             _stopButton.IsEnabled = false;
             _refreshing = false;
+            // The old source's samples merged after the change are cleared first.
+            if (_session.Source != source)
+            {
+                _session.Clear();
+                _ = RefreshAsync();
+            }
         }
     }
 
