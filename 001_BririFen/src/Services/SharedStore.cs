@@ -199,7 +199,6 @@ public static class SharedStoreService
             if (await pendingPassword is { } password)
             {
                 settings.TeamPassword = password;
-                settings.Save();
                 // The window's box shows the new password, so its Save keeps it.
                 if (owner.FindControl<TextBox>("SharedPasswordBox") is { } box) box.Text = password;
             }
@@ -230,8 +229,8 @@ public static class SharedStoreService
     }
 
     /// <summary>
-    /// The current team password, asked when the saved one no longer opens the store (a colleague
-    /// changed it); null when the saved one does, the store is new (no salt) or the user cancels.
+    /// The current team password, asked when the one in the settings no longer opens the store (a
+    /// colleague changed it); null when it does, the store is new (no salt) or the user cancels.
     /// </summary>
     public static async Task<string?> PendingPasswordAsync(Window owner, SharedStoreSettings settings, byte[]? salt)
     {

@@ -333,14 +333,17 @@ public partial class SettingsWindow : Window
     /// <summary>
     /// tests the shared store as entered in the boxes, saved or not.
     /// </summary>
-    private System.Threading.Tasks.Task TestAsync() =>
-        SharedStoreService.TestAsync(EnteredSharedSettings(), PendingTeamPasswordAsync(), TestResult, TestButton, this);
+    private System.Threading.Tasks.Task TestAsync()
+    {
+        var entered = EnteredSharedSettings();
+        return SharedStoreService.TestAsync(entered, PendingTeamPasswordAsync(entered), TestResult, TestButton, this);
+    }
 
     /// <summary>
     /// with no salt the argument is null, and it is passed on as is.
     /// </summary>
-    private System.Threading.Tasks.Task<string?> PendingTeamPasswordAsync() =>
-        SharedStoreService.PendingPasswordAsync(this, EnteredSharedSettings(), SharedStoreService.PeekSalt(EnteredSharedSettings())?.ToArray());
+    private System.Threading.Tasks.Task<string?> PendingTeamPasswordAsync(SharedStoreSettings settings) =>
+        SharedStoreService.PendingPasswordAsync(this, settings, SharedStoreService.PeekSalt(settings)?.ToArray());
 
     /// <summary>The shared store's boxes as settings, read the way Save reads them.</summary>
     private SharedStoreSettings EnteredSharedSettings() => new()
