@@ -29,7 +29,7 @@ public partial class IndexKeyRow : ObservableObject
     /// <summary>
     /// True for "$**" alone or a path ending in ".$**", after trimming; "a$**" does not count.
     /// </summary>
-    public bool IsWildcard => Field.Trim() == PathOfField || Field.Trim().EndsWith(".$**", StringComparison.Ordinal);
+    public bool IsWildcard => Field.Trim() == AllFieldsWildcard || Field.Trim().EndsWith(".$**", StringComparison.Ordinal);
 
-    private const string PathOfField = "$**";
+    private const string AllFieldsWildcard = "$**";
 }
