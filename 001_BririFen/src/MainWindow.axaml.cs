@@ -42,15 +42,15 @@ namespace BririFen
         private void Tabs_SelectionChanged(object? sender, SelectionChangedEventArgs e) => UpdateAiContext();
 
         /// <summary>切到某个标签时把它滚进可视区。</summary>
-        private void Tabs_BringSelectedIntoView(object? sender, Avalonia.Controls.SelectionChangedEventArgs e)
+        private void Tabs_BringSelectedIntoView(object? sender, SelectionChangedEventArgs e)
         {
             // SelectionChanged bubbles up from selectors nested inside tab content, so only react
             // when the tab control itself raised it.
             if (!ReferenceEquals(e.Source, Tabs)) return;
-            if (Tabs!.SelectedItem is not TabItem tab) return;
+            if (Tabs.SelectedItem is not TabItem tab) return;
             // Posting at Loaded priority waits until the new tab has been laid out, so the scroll
             // uses its final position.
-            Avalonia.Threading.Dispatcher.UIThread.Post(() => tab.BringIntoView(), DispatcherPriority.Loaded);
+            Dispatcher.UIThread.Post(() => tab.BringIntoView(), DispatcherPriority.Loaded);
         }
 
         /// <summary>关窗时把标签状态写盘。</summary>
