@@ -98,13 +98,13 @@ public static class CollectionEmptier
             }
 
             // dropTarget lets the server drop the original and adopt its name in one command.
-            var db1 = db.DatabaseNamespace.DatabaseName;
+            var database = db.DatabaseNamespace.DatabaseName;
             // renameCollection runs against admin and takes full "database.collection" names, so
             // both sides are prefixed with the database name.
             await db.Client.GetDatabase("admin").RunCommandAsync<BsonDocument>(new BsonDocument
             {
-                ["renameCollection"] = $"{db1}.{temp}",
-                ["to"] = $"{db1}.{name}",
+                ["renameCollection"] = $"{database}.{temp}",
+                ["to"] = $"{database}.{name}",
                 ["dropTarget"] = true,
             }, cancellationToken: ct);
 
