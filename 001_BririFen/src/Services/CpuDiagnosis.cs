@@ -143,7 +143,7 @@ public static class CpuDiagnosis
             if (raw.GetValue("data", BsonNull.Value) is BsonDocument data)
             {
                 if (data.GetValue("systemMetrics", BsonNull.Value) is BsonDocument metrics &&
-                    metrics.GetValue("cpu", BsonNull.Value) is BsonDocument { } cpu &&
+                    metrics.GetValue("cpu", BsonNull.Value) is BsonDocument cpu &&
                     cpu.Contains("idle_ms"))
                     machine = CpuFields.Select(f => cpu.GetValue(f, 0).ToDouble()).ToArray();
                 // Without an embedded serverStatus the method falls through to a separate
@@ -178,7 +178,7 @@ public static class CpuDiagnosis
         // MongodMicros / 1000 gives milliseconds, which are divided by the uptime milliseconds and
         // then by the cores. Example: 2,000,000 µs over 1,000 ms on 4 cores is 2 cores busy, which
         // is 0.5 of the machine.
-        return (double)(after.MongodMicros - before.MongodMicros) / 1000 / seconds / cores.Value;
+        return (after.MongodMicros - before.MongodMicros) / 1000 / seconds / cores.Value;
     }
 
     /// <summary>
