@@ -518,8 +518,8 @@ public static class CpuDiagnosis
         // and the mongod CPU are known.
         var machine = r.MongodCores is { } cores && r.Cores is { } n ? cores / n : (double?)null;
         var perCore = r.MongodCores is { } used ? $"mongod uses {used:0.0} cores" : "the CPU of mongod is not reported";
-        if (r.Cores is { } n2 && r.MongodCores is { } c2)
-            perCore = $"mongod uses {c2:0.0} of {n2} cores ({c2 / n2:P0} of the machine)";
+        if (r.Cores is { } coreCount && r.MongodCores is { } mongodCores)
+            perCore = $"mongod uses {mongodCores:0.0} of {coreCount} cores ({mongodCores / coreCount:P0} of the machine)";
 
         if (r.MachineBusy is { } busy)
         {
