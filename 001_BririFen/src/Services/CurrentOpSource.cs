@@ -106,7 +106,7 @@ public static class CurrentOpSource
 
         // The opid identifies the running operation on this member. A running operation has only the
         // duration seen so far, which is also its maximum.
-        var q = new SlowQuerySample
+        return new SlowQuerySample
         {
             Member = member,
             Time = DateTime.Now,
@@ -119,6 +119,5 @@ public static class CurrentOpSource
             MaxMs = ms,
             Identity = $"{member}|op|{op.GetValue("opid", BsonNull.Value)}",
         };
-        return q;
     }
 }
