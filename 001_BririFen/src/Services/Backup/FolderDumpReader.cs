@@ -6,7 +6,7 @@ using MongoDB.Bson;
 namespace BririFen.Services.Backup;
 
 /// <summary>
-/// A backup laid out like a <c>mongodump --dir</c> output: one directory per database,
+/// A backup laid out like a <c>mongodump --out</c> output: one directory per database,
 /// one <c>.bson</c> and one <c>.metadata.json</c> file per collection.
 /// </summary>
 public sealed class FolderDumpReader : DumpReader
