@@ -71,7 +71,7 @@ public static class LoadedDocuments
             // Large doc: copy the top-level elements only, keeping duplicate
             // names as they are.
             var doc = new BsonDocument(allowDuplicateNames: true);
-            doc.AddRange(((BsonDocument)raw).Elements);
+            doc.AddRange(raw.Elements);
             return doc;
         }
         return materialized;

@@ -40,8 +40,8 @@ public static class MongoComparer
         // document yields an owned copy. Other values are returned as they are.
         if (value is RawBsonDocument or RawBsonArray)
         {
-            return ((BsonDocument)BsonSerializer.Deserialize<BsonDocument>(
-                new BsonDocument("_id", value).ToBson()))["_id"];
+            return BsonSerializer.Deserialize<BsonDocument>(
+                new BsonDocument("_id", value).ToBson())["_id"];
         }
         return value;
     }

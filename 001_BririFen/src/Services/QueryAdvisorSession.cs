@@ -201,7 +201,7 @@ public sealed class QueryAdvisorSession(SavedConnection connection, IMongoClient
                 // unreachable host cannot hold the others up for the driver's default timeout.
                 var c = MongoClients.Create(ReplicaSetInspector.DirectProbe(connection, m.Host), ConnectTimeout);
                 _owned.Add(c);
-                targets.Add((source, (IMongoClient)c));
+                targets.Add((source, c));
             }
             return _targets = targets;
         }

@@ -334,12 +334,12 @@ public static class QueryShapes
             // Only the first $match is used, and only if no $sort precedes it. A second $match, or
             // a $match after the sort, reaches the final else and ends the scan.
             if (name == "$match" && !sawMatch && sort.ElementCount == 0
-                && ((BsonValue)stage)[0] is BsonDocument match)
+                && stage[0] is BsonDocument match)
             {
                 filter = match;
                 sawMatch = true;
             }
-            else if (name == "$sort" && sort.ElementCount == 0 && ((BsonValue)stage)[0] is BsonDocument keys)
+            else if (name == "$sort" && sort.ElementCount == 0 && stage[0] is BsonDocument keys)
             {
                 sort = keys;
             }
