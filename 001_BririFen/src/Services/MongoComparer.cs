@@ -47,7 +47,7 @@ public static class MongoComparer
     }
 
     static DocumentDifference Different(BsonValue id, List<FieldDifference> fields) => new(
-        DifferenceKind.Different, id, [.. fields.Take(20).Select(f => f.Path)], fields.Count);
+        DifferenceKind.Different, id, [.. fields.Take(DocumentDifference.MaxListedFields).Select(f => f.Path)], fields.Count);
 
     /// <summary>
     /// An empty filter contributes nothing, so it is dropped rather than wrapped in $and.
