@@ -106,8 +106,7 @@ public static class IndexAdvisor
                     + $"An index in the order of the sort avoids it: {display}. {why}",
                     suggested, full.Name);
 
-            double? selectivity2 = PoorlySelective(stats);
-            if (selectivity2 is { } s2)
+            if (PoorlySelective(stats) is { } s2)
                 return new(Severity.Warning,
                     $"Index {full.Name} examines {s2:N0}× more than it returns",
                     $"The index narrows the search, but {MongoStats.FormatNumber(stats.DocsExamined)} documents were read to return {MongoStats.FormatNumber(stats.Returned)}. "
@@ -140,8 +139,7 @@ public static class IndexAdvisor
                 $"{plan} serves the filter, the sort was done in memory. An index in the order of the sort avoids it: {display}. {why}",
                 suggested, extend?.Name);
 
-        double? selectivity = PoorlySelective(stats);
-        if (selectivity is { } s)
+        if (PoorlySelective(stats) is { } s)
             return new(Severity.Warning, $"Examines {s:N0}× more than it returns",
                 $"{plan}: {MongoStats.FormatNumber(stats.DocsExamined)} documents read to return {MongoStats.FormatNumber(stats.Returned)}. "
                 + $"A better index: {display}. {why}",
