@@ -145,12 +145,12 @@ public sealed class QueryAdvisorSession(SavedConnection connection, IMongoClient
             // a null Client and the check is skipped, leaving the previous value.
             var target = targets.FirstOrDefault(t => Members.Any(m => m.Name == t.Source.Name && m.Error == null));
             if (target.Client == null) return;
-            var d = await target.Client.GetDatabase("admin")
+            var reply = await target.Client.GetDatabase("admin")
                 .RunCommandAsync<BsonDocument>(
                     new BsonDocument { { "getParameter", 1 }, { "internalQueryStatsRateLimit", 1 } }, cancellationToken: ct);
             // A missing parameter reads as -1 and so counts as collecting; only an explicit 0
             // means switched off.
-            QueryStatsCollecting = d.GetValue("internalQueryStatsRateLimit", -1).ToInt64() != 0;
+            QueryStatsCollecting = reply.GetValue("internalQueryStatsRateLimit", -1).ToInt64() != 0;
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
