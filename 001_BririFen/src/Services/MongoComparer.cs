@@ -224,14 +224,14 @@ public static class MongoComparer
                 }, token);
 
                 var items = extra;
-                // oRight starts at the unflushed only-right entries; earlier flushes were already
+                // batchOnlyRight starts at the unflushed only-right entries; earlier flushes were already
                 // counted inside the callback.
-                long oLeft = 0, oRight = extra.Count, diff = 0, sm = 0;
+                long batchOnlyLeft = 0, batchOnlyRight = extra.Count, batchDifferent = 0, batchSame = 0;
                 foreach (var doc in docs)
                 {
                     if (!matched.TryGetValue(doc.Id, out var other))
                     {
-                        ++oLeft;
+                        ++batchOnlyLeft;
                         items.Add(new DocumentDifference(DifferenceKind.OnlyLeft, Detach(doc.Id), [], 0));
                         continue;
                     }
@@ -240,21 +240,21 @@ public static class MongoComparer
                     // for example when only ignored fields or field order differ.
                     if (SameBytes(doc.Raw, other.Raw))
                     {
-                        ++sm;
+                        ++batchSame;
                         continue;
                     }
                     var differences = Diff(Materialize(doc.Raw), Materialize(other.Raw), ignored);
                     if (differences.Count == 0)
                     {
-                        ++sm;
+                        ++batchSame;
                         continue;
                     }
-                    ++diff;
+                    ++batchDifferent;
                     items.Add(Different(Detach(doc.Id), differences));
                 }
                 // Shared counters are updated under one lock because every range runs this
                 // concurrently.
-                lock (sync) { read += docs.Count + rightRead; onlyLeft += oLeft; onlyRight += oRight; different += diff; same += sm; }
+                lock (sync) { read += docs.Count + rightRead; onlyLeft += batchOnlyLeft; onlyRight += batchOnlyRight; different += batchDifferent; same += batchSame; }
                 progress?.Report(new CompareProgress(read, total, onlyLeft, onlyRight, different, same));
                 if (items.Count > 0) await found(items, token);
             }
