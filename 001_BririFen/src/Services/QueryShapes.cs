@@ -247,9 +247,9 @@ public static class QueryShapes
 
             // Only a stage's first key is read; any further keys in the same stage document are
             // dropped.
-            var line = doc.GetElement(0);
-            var stageValue = line.Value;
-            var normalized = line.Name switch
+            var stage = doc.GetElement(0);
+            var stageValue = stage.Value;
+            var normalized = stage.Name switch
             {
                 "$match" when stageValue is BsonDocument match => NormalizeFilter(match),
                 "$unset" or "$count" or "$sort" or "$project" or "$unwind" or "$sortByCount" => stageValue,
@@ -257,7 +257,7 @@ public static class QueryShapes
                 "$lookup" when stageValue is BsonDocument lookup => NormalizeLookup(lookup),
                 _ => NormalizeExpression(stageValue),
             };
-            result.Add(new BsonDocument(line.Name, normalized));
+            result.Add(new BsonDocument(stage.Name, normalized));
         }
 
         return result;
