@@ -185,10 +185,10 @@ public sealed class QueryAdvisorSession(SavedConnection connection, IMongoClient
         var targets = new List<(IndexUsageSource, IMongoClient)>();
         var rs = await ReplicaSetInspector.ReadAsync(_client, ct);
         // A one-member set is treated like a standalone and queried through the user's own client.
-        if (rs is { Members.Count: > 1 } members)
+        if (rs is { Members.Count: > 1 } replicaSet)
         {
             // Arbiters hold no data and are never probed.
-            foreach (var m in members.Members.Where(m => m.Role != ReplicaRole.Arbiter))
+            foreach (var m in replicaSet.Members.Where(m => m.Role != ReplicaRole.Arbiter))
             {
                 var source = new IndexUsageSource(m.Host, m.Role, null) { Label = IndexUsage.Label(m.Host, m.Role) };
                 if (m.Role == ReplicaRole.Down)
