@@ -121,9 +121,9 @@ public sealed class ResumableReader<TDocument>
                                 // is found by comparing as it is read and the documents up to and
                                 // including it are skipped.
                                 if (resuming) {
-                                    bool atThe = IdOf(current).Equals(_last);
+                                    bool atBoundary = IdOf(current).Equals(_last);
                                     (current as IDisposable)?.Dispose();
-                                    if (!atThe) continue;
+                                    if (!atBoundary) continue;
                                     resuming = false;
                                     continue;
                                 }
