@@ -55,12 +55,12 @@ public static class QueryStatsSource
             || !QueryShapes.IsQueryCommand(operation)) return null;
 
         // The shape is re-addressed as a command on its collection, as it was sent.
-        var q = new BsonDocument { { operation, collection } };
+        var command = new BsonDocument { { operation, collection } };
         // The operation leads, and the other shape fields follow in order.
         // {cmdNs:{db:"app",coll:"orders"}, command:"find", filter:{...}} becomes {find:"orders",
         // filter:{...}}.
         foreach (var element in shape)
-            if (element.Name != "cmdNs" && element.Name != "command") q.Add(element);
+            if (element.Name != "cmdNs" && element.Name != "command") command.Add(element);
 
         // AsBsonDocument throws if metrics is present but not a document. A missing metrics reads
         // as empty, so every figure is 0 and Count is 1.
@@ -85,7 +85,7 @@ public static class QueryStatsSource
             Database = database,
             Collection = collection,
             Operation = operation,
-            Command = q,
+            Command = command,
             PlanSummary = null,
             Count = Math.Max(1, metrics.GetValue("execCount", 0).ToInt64()),
             DurationMs = Sum(durations) / 1000.0,          // total across the entry, not per execution
@@ -97,7 +97,7 @@ public static class QueryStatsSource
             HasSortStage = Flag(planner.GetValue("hasSortStage", BsonNull.Value)),
             UsedDisk = Flag(planner.GetValue("usedDisk", BsonNull.Value)),
             Identity = $"{member}|queryStats|{entry.GetValue("keyHash", BsonNull.Value)}|"
-                     + $"{entry.GetValue("queryShapeHash", BsonNull.Value)}|{q.GetHashCode()}",
+                     + $"{entry.GetValue("queryShapeHash", BsonNull.Value)}|{command.GetHashCode()}",
         };
         return sample;
     }
