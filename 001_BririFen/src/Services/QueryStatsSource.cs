@@ -76,7 +76,7 @@ public static class QueryStatsSource
         // Durations arrive in microseconds. For the entry above, 120 executions with sum 20934 and
         // max 307 give Count 120, DurationMs 20.934 and MaxMs 0.307. Math.Max keeps Count at 1 or
         // more when execCount is 0 or missing.
-        var sample = new SlowQuerySample
+        return new SlowQuerySample
         {
             Member = member,
             Time = metrics.TryGetValue("latestSeenTimestamp", out var seen) && seen.IsValidDateTime
@@ -99,7 +99,6 @@ public static class QueryStatsSource
             Identity = $"{member}|queryStats|{entry.GetValue("keyHash", BsonNull.Value)}|"
                      + $"{entry.GetValue("queryShapeHash", BsonNull.Value)}|{command.GetHashCode()}",
         };
-        return sample;
     }
 
     // {sum, max, min} accumulated over executions; a bare number is accepted defensively. Absent

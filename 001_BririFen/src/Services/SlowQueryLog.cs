@@ -178,7 +178,7 @@ public static class SlowQueryLog
         var opid = attr.GetValue("opid", BsonNull.Value);
         // A log line is one execution, so duration and maximum are both durationMillis and Count
         // stays 1. Counters missing from the line read as 0, and flags read as false.
-        var sample = new SlowQuerySample
+        return new SlowQuerySample
         {
             Member = member,
             Time = at,
@@ -197,7 +197,6 @@ public static class SlowQueryLog
             // opid plus log time and namespace; a line without an opid falls back to its hash.
             Identity = $"{member}|{(opid.IsBsonNull ? line.GetHashCode().ToString() : opid.ToString())}|{at.Ticks}|{ns}",
         };
-        return sample;
     }
 
     /// <summary>
