@@ -126,10 +126,10 @@ public static class ServerStatusProbe
                 else
                 {
                     // For example, 2 healthy members out of 3 gives "2/3" and a warning.
-                    var data = servers.Count(s => s.Type is ServerType.ReplicaSetPrimary or ServerType.ReplicaSetSecondary or ServerType.ReplicaSetArbiter);
+                    var healthy = servers.Count(s => s.Type is ServerType.ReplicaSetPrimary or ServerType.ReplicaSetSecondary or ServerType.ReplicaSetArbiter);
                     if (!servers.Any(s => s.Type == ServerType.ReplicaSetPrimary)) parts.Add("no primary");
-                    parts.Add($"{data}/{servers.Count}");
-                    if (parts.Contains("no primary") || data < servers.Count) level = ServerStatusLevel.Warning;
+                    parts.Add($"{healthy}/{servers.Count}");
+                    if (parts.Contains("no primary") || healthy < servers.Count) level = ServerStatusLevel.Warning;
                 }
                 break;
             case MongoDB.Driver.Core.Clusters.ClusterType.Sharded:
