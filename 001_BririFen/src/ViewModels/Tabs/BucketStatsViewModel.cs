@@ -74,10 +74,10 @@ public partial class BucketStatsViewModel : TabViewModelBase
         Summary = summary;
 
         //the file chunks are compressed by the server as well
-        var raw = summary.ChunkStorage + summary.MetadataStorage;
+        var storage = summary.ChunkStorage + summary.MetadataStorage;
         // Ratio of uncompressed data to storage: 300 MB of data in 100 MB of chunk and metadata
         // storage gives 3.0×; an empty store gives 0 and is shown as hardly compressed.
-        var ratio = raw > 0 ? (double)summary.DataBytes / raw : 0.0;
+        var ratio = storage > 0 ? (double)summary.DataBytes / storage : 0.0;
         var lost = summary.UnexplainedChunkBytes;
 
         Cards = new StatItem[]
