@@ -159,7 +159,7 @@ public partial class BucketStatsViewModel : TabViewModelBase
         // A run replaced by a newer check leaves the text and the checking flag to it.
         catch (OperationCanceledException) { if (_orphansCts == cts) OrphansText = "Stopped."; }
         catch (Exception ex) { OrphansText = MongoClients.DescribeError(ex); }
-        finally { if (_orphansCts is { } owner && owner == cts) { _orphansCts = null; IsCheckingOrphans = false; } cts.Dispose(); }
+        finally { if (_orphansCts == cts) { _orphansCts = null; IsCheckingOrphans = false; } cts.Dispose(); }
     }
 
     /// <summary>Stops the chunks check.</summary>
