@@ -49,7 +49,7 @@ public partial class ConnectionEditWindow : Window
     public ConnectionEditWindow(SavedConnection? existing, bool isCopy = false) : this()
     {
         if (existing != null)
-            _connection = isCopy ? existing.Clone() : existing.Clone();  // never mutate the caller's row
+            _connection = existing.Clone();  // never mutate the caller's row
         var isNew = existing == null || isCopy;
 
         if (existing == null)
