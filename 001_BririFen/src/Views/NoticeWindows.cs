@@ -50,7 +50,7 @@ public sealed class ErrorWindow(string message, string? details = null)
 public sealed class SuccessWindow(string message)
     : NoticeWindow("Done", message, null, MaterialIconKind.CheckCircleOutline, Palette.Success, "OK");
 
-/// <summary>Says that the program restarts; <see cref="Arch"/> shows it and waits until it is read.</summary>
+/// <summary>Says that the program restarts; <see cref="ShowAndWait"/> shows it and waits until it is read.</summary>
 public sealed class RestartWindow(string message)
     : NoticeWindow("Restart", message, null, MaterialIconKind.Restart, Palette.Server, "Restart")
 {
@@ -58,7 +58,7 @@ public sealed class RestartWindow(string message)
     /// Shows the notice over the active window and returns once the user closed it, so that what
     /// the caller does next (the restart) comes after it was read.
     /// </summary>
-    public void Arch()
+    public void ShowAndWait()
     {
         var owner = (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Windows.FirstOrDefault(w => w.IsActive);
         using var closed = new CancellationTokenSource();

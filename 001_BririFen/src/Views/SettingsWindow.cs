@@ -141,7 +141,7 @@ public partial class SettingsWindow : Window
     }
 
     /// <summary>A file chosen in the picker, filtered by one pattern under the given name; null when none.</summary>
-    private System.Threading.Tasks.Task<string?> PluginsFolder_pickFileAsync(string name, string pattern, string title) =>
+    private System.Threading.Tasks.Task<string?> PickFileAsync(string name, string pattern, string title) =>
         UiHelpers.PickFileAsync(this, title, new Avalonia.Platform.Storage.FilePickerFileType(name) { Patterns = [pattern] });
 
     private void Page_Changed(object? sender, SelectionChangedEventArgs e)
@@ -177,7 +177,7 @@ public partial class SettingsWindow : Window
     private async void ImportSettings_Click(object? sender, RoutedEventArgs e)
     {
         // the filter pattern is "*" followed by the backup file extension.
-        var path = await PluginsFolder_pickFileAsync("BsonJet settings", "*" + BackupService.FileExtension, "Import settings from a file");
+        var path = await PickFileAsync("BsonJet settings", "*" + BackupService.FileExtension, "Import settings from a file");
         // null means the picker was closed without a file.
         if (path == null)
         {
@@ -190,7 +190,7 @@ public partial class SettingsWindow : Window
             // once a restart is started, nothing else in this window is touched.
             if (outcome.RequiresRestart)
             {
-                new RestartWindow("Settings imported. BsonJet will restart to load them.").Arch();
+                new RestartWindow("Settings imported. BsonJet will restart to load them.").ShowAndWait();
                 AppLifetime.Restart();
                 return;
             }
@@ -225,9 +225,9 @@ public partial class SettingsWindow : Window
                 BadgePanel("loaded", Avalonia.Media.Color.FromRgb(82, 160, 82))));
         }
 
-        foreach (var load in PluginHost.LoadErrors)
+        foreach (var error in PluginHost.LoadErrors)
         {
-            PluginsPanel.Children.Add(PluginRow(System.IO.Path.GetFileName(load.Path), load.Message + Environment.NewLine + load.Path, Badge("rejected", Avalonia.Media.Color.FromRgb(117, 117, 117))));
+            PluginsPanel.Children.Add(PluginRow(System.IO.Path.GetFileName(error.Path), error.Message + Environment.NewLine + error.Path, Badge("rejected", Avalonia.Media.Color.FromRgb(117, 117, 117))));
         }
     }
 
@@ -557,7 +557,7 @@ public partial class SettingsWindow : Window
         {
             // the async save runs on the UI thread, and its bool decides below whether the
             // synchronous SaveConnectionStrings pass runs at all.
-            var savedConnectionString = await Dispatcher.UIThread.InvokeAsync(() => MainWindow.Instance.SaveConnectionStringsAsync(false));
+            var protectionChanged = await Dispatcher.UIThread.InvokeAsync(() => MainWindow.Instance.SaveConnectionStringsAsync(false));
             Dispatcher.UIThread.Post(() =>
             {
                 _ai.ApiKey = AiKeyBox.Text?.Trim() ?? "";
@@ -590,11 +590,11 @@ public partial class SettingsWindow : Window
                     || sharedCaFile != oldSharedCaFile
                     || sharedInsecure != oldSharedInsecure;
                 // when nothing changed, no background work starts; the window closes either way.
-                if (savedConnectionString || sharedChanged)
+                if (protectionChanged || sharedChanged)
                 {
                     System.Threading.Tasks.Task.Run(() =>
                     {
-                        try { MainWindow.Instance.SaveConnectionStrings(savedConnectionString); }
+                        try { MainWindow.Instance.SaveConnectionStrings(protectionChanged); }
                         catch (System.Exception ex) { DebugLogService.Exception("SettingsWindow.SaveConnectionStrings", ex, "ENGINE"); }
                         try { MainWindow.Instance.ReloadSharedConnections(); }
                         catch (System.Exception ex) { DebugLogService.Exception("SettingsWindow.ReloadSharedConnections", ex, "ENGINE"); }
