@@ -30,7 +30,7 @@ public static class UiHelpers
         for (var v = e.Source as Visual; v != null; v = v.GetVisualParent())
         {
             if (v is ListBoxItem or TreeViewItem or DataGridRow)
-                return (v as StyledElement)?.DataContext as T;
+                return v.DataContext as T;
         }
         return null;
     }
