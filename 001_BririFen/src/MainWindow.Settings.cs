@@ -86,7 +86,7 @@ public partial class MainWindow
     public void ReloadSharedConnections()
     {
         var settings = SharedSettingsService.Current;
-        Materialized.SharedConnections.Clear();
+        LoadedStores.SharedConnections.Clear();
         IReadOnlyList<SavedConnection> shared = [];
         if (settings.Enabled)
         {
@@ -97,7 +97,7 @@ public partial class MainWindow
                 settings.TeamPassword = password;
                 Dispatcher.UIThread.Invoke(settings.Save);
             }
-            shared = Materialized.SharedConnections.GetMongoDBConnection(null)?.Connections ?? [];
+            shared = LoadedStores.SharedConnections.GetClient(null)?.Connections ?? [];
         }
         Dispatcher.UIThread.Invoke(() =>
         {

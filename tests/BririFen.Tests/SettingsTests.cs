@@ -181,7 +181,7 @@ public class SettingsTests
         settings.Preferences.MenuStyle = MenuStyle.Classic;
         settings.Shared = SharedSettings("team");
         settings.Shared.Enabled = true;
-        Materialized.SharedConnections.GetMongoDBConnection(settings.Shared)!.Save([new SavedConnection { Name = "shared-one" }]);
+        LoadedStores.SharedConnections.GetClient(settings.Shared)!.Save([new SavedConnection { Name = "shared-one" }]);
         PasswordService.CurrentDigest = PasswordHasher.Digest256("export password");
 
         var path = BackupService.Export();

@@ -25,7 +25,7 @@ public static class BackupService
             AppVersion = AppInfo.Version,
             Local = settings.Local,
             Shared = settings.Shared,
-            SharedCopy = new ConnectionStoreData { Connections = Materialized.SharedConnections.Loaded.ToList() },
+            SharedCopy = new ConnectionStoreData { Connections = LoadedStores.SharedConnections.Loaded.ToList() },
             Ai = settings.Ai,
             Preferences = settings.Preferences,
         };
@@ -62,7 +62,7 @@ public static class BackupService
         repository.Save();
 
         if (export.SharedCopy is { Connections.Count: > 0 } copy && settings.Shared.Enabled
-            && Materialized.SharedConnections.GetMongoDBConnection(settings.Shared) is { Connections.Count: 0 } store)
+            && LoadedStores.SharedConnections.GetClient(settings.Shared) is { Connections.Count: 0 } store)
             store.Save(copy.Connections);
         return new ImportOutcome($"Imported the settings {export.ExportedBy} exported on {export.ExportedAt:g}.", true);
     }

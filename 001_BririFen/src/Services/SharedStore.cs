@@ -157,7 +157,7 @@ public sealed class SharedConnections
     /// The loaded store, or with settings given (null: the saved ones) the store opened now with its
     /// team password; null when it is not reachable or the password does not open it.
     /// </summary>
-    public SharedStoreClient? GetMongoDBConnection(SharedStoreSettings? settings)
+    public SharedStoreClient? GetClient(SharedStoreSettings? settings)
     {
         if (settings is null && _client is not null) return _client;
         settings ??= SharedSettingsService.Current;
@@ -167,7 +167,7 @@ public sealed class SharedConnections
         }
         catch (Exception ex)
         {
-            DebugLogService.Exception("SharedConnections.GetMongoDBConnection", ex, "SHARED");
+            DebugLogService.Exception("SharedConnections.GetClient", ex, "SHARED");
             return null;
         }
     }
@@ -177,7 +177,7 @@ public sealed class SharedConnections
 }
 
 /// <summary>The stores the program holds loaded.</summary>
-public static class Materialized
+public static class LoadedStores
 {
     public static SharedConnections SharedConnections { get; } = new();
 }

@@ -364,7 +364,7 @@ public partial class SettingsWindow : Window
         System.Threading.Tasks.Task.Run(async () =>
         {
             // null means the shared store cannot be reached, so no password is asked for.
-            var client = Dispatcher.UIThread.Invoke(() => Materialized.SharedConnections.GetMongoDBConnection(null));
+            var client = Dispatcher.UIThread.Invoke(() => LoadedStores.SharedConnections.GetClient(null));
             if (client == null)
             {
                 Dispatcher.UIThread.Invoke(() => new ErrorWindow("Enter the connection string and the current team password first (the shared store is not reachable).").Show());
