@@ -279,7 +279,7 @@ public sealed class BackupSizesView : UserControl, ITabContent, IDisposable
         // their numeric property so "9 MB" does not sort above "10 MB".
         var column = new DataGridTextColumn { Header = header, Binding = new Avalonia.Data.ReflectionBinding(binding), SortMemberPath = sortBy ?? binding };
         // The column keeps the default font when the MonoFont resource is missing.
-        if (mono && Application.Current?.TryGetResource("MonoFont", null, out var mono2) == true && mono2 is FontFamily family)
+        if (mono && Application.Current?.TryGetResource("MonoFont", null, out var resource) == true && resource is FontFamily family)
             column.FontFamily = family;
         _grid.Columns.Add(column);
         return column;
@@ -551,8 +551,8 @@ public sealed class BackupSizesView : UserControl, ITabContent, IDisposable
             // This set holds the older backup's full names. Collections kept from before are the
             // newer count minus the added ones. With 10 older and 12 newer, 4 of them new, 8 were
             // kept and 2 were dropped.
-            var newNames = older.Namespaces.Select(n => n.FullName).ToHashSet(StringComparer.Ordinal);
-            int added = newer.Namespaces.Count(n => !newNames.Contains(n.FullName));
+            var olderNames = older.Namespaces.Select(n => n.FullName).ToHashSet(StringComparer.Ordinal);
+            int added = newer.Namespaces.Count(n => !olderNames.Contains(n.FullName));
             int removed = older.Namespaces.Count - (collections - added);
             _tiles.Children.Add(DashboardUi.Tile("Collections", collections.ToString("N0"), $"{added:N0} new · {removed:N0} dropped", Severity.Ok));
             detail = $"older {MongoStats.FormatBytes(older.StoredBytes)} · {Signed(newer.StoredBytes - older.StoredBytes, FormatSize)}";
@@ -657,9 +657,9 @@ public sealed class BackupSizesView : UserControl, ITabContent, IDisposable
                 {
                     // With at most two collections in the group, counts would say no more than the
                     // word itself, so "new" or "dropped" is shown without a number.
-                    bool drill = _group.Newer.Count + _group.Older.Count <= 2;
-                    if (_group.Added > 0) parts.Add(drill ? "new" : $"{_group.Added:N0} new");
-                    if (_group.Removed > 0) parts.Add(drill ? "dropped" : $"{_group.Removed:N0} dropped");
+                    bool fewCollections = _group.Newer.Count + _group.Older.Count <= 2;
+                    if (_group.Added > 0) parts.Add(fewCollections ? "new" : $"{_group.Added:N0} new");
+                    if (_group.Removed > 0) parts.Add(fewCollections ? "dropped" : $"{_group.Removed:N0} dropped");
                 }
                 if (_group.Incomplete) parts.Add("incomplete");
                 return string.Join(" · ", parts);
