@@ -133,8 +133,8 @@ public sealed class CpuDiagnosisView : UserControl, ITabContent, IDisposable
         _folderButton.Click += async (_, _) =>
         {
             Directory.CreateDirectory(CpuDiagnosis.ReportsDirectory);
-            if (TopLevel.GetTopLevel(this) is { } top2)
-                await top2.Launcher.LaunchDirectoryInfoAsync(new DirectoryInfo(CpuDiagnosis.ReportsDirectory));
+            if (TopLevel.GetTopLevel(this) is { } topLevel)
+                await topLevel.Launcher.LaunchDirectoryInfoAsync(new DirectoryInfo(CpuDiagnosis.ReportsDirectory));
         };
         ToolTip.SetTip(_startButton,
             "Measures the node for the chosen time and stops. Reads only counters the server keeps in memory (serverStatus, top, hostInfo) and what runs right now " +
@@ -506,7 +506,7 @@ public sealed class CpuDiagnosisView : UserControl, ITabContent, IDisposable
         stats.Children.Add(DashboardUi.Tile("CPU of mongod",
             r.MongodCores is { } cores ? $"{cores:0.0} cores" : "n/a",
             r.Cores is { } count ? $"of {count} cores" + (r.MongodCores is { } c ? $" ({c / count:P0})" : "") : null,
-            r.MongodCores is { } c2 && r.Cores is { } n && c2 / n >= 0.8 ? Severity.Warning : Severity.Ok,
+            r.MongodCores is { } mongodCores && r.Cores is { } machineCores && mongodCores / machineCores >= 0.8 ? Severity.Warning : Severity.Ok,
             "User + system CPU time of the mongod process in the measured window (reported only on Linux)."));
         stats.Children.Add(DashboardUi.Tile("Operations", $"{r.OpsPerSecond:N0}/s", $"{r.AverageActive:0.#} running at once on average", Severity.Ok));
         stats.Children.Add(DashboardUi.Tile("Documents examined", $"{r.DocsExamined:N0}/s", $"returned {r.DocsReturned:N0}/s, index keys {r.KeysExamined:N0}/s",
