@@ -423,7 +423,7 @@ public sealed class AdvisorView : UserControl, ITabContent, IDisposable
         // to all of them), then the slowest example of the selected shape as the server received
         // it. Right of that: the planner. The group is hidden until an index covers more than one
         // shape, then it takes two thirds of the height.
-        var exampleGrid = new Grid
+        var exampleAndPlan = new Grid
         {
             Margin = new Thickness(12, 0, 12, 8),
             ColumnDefinitions = new ColumnDefinitions("*,4,*"),
@@ -465,14 +465,14 @@ public sealed class AdvisorView : UserControl, ITabContent, IDisposable
         Grid.SetColumn(plan, 2);
         var columnSplit = new GridSplitter { ResizeDirection = GridResizeDirection.Columns };
         Grid.SetColumn(columnSplit, 1);
-        exampleGrid.Children.Add(sample);
-        exampleGrid.Children.Add(columnSplit);
-        exampleGrid.Children.Add(plan);
+        exampleAndPlan.Children.Add(sample);
+        exampleAndPlan.Children.Add(columnSplit);
+        exampleAndPlan.Children.Add(plan);
 
         var detail = new DockPanel();
         DockPanel.SetDock(detailBar, Dock.Top);
         detail.Children.Add(detailBar);
-        detail.Children.Add(exampleGrid);
+        detail.Children.Add(exampleAndPlan);
         var grid = new Grid { RowDefinitions = new RowDefinitions("*,4,340") };
         var gridHost = new Panel();
         gridHost.Children.Add(_grid);
@@ -1002,7 +1002,7 @@ public sealed class AdvisorView : UserControl, ITabContent, IDisposable
         /// counts for this shape shows "–".
         /// </summary>
         public string Members => _members.Count(m => m.Error is null) > 1
-            ? string.Join(" · ", _members.Where(m => m.Error is null).Select(m => (m.Label) + " "
+            ? string.Join(" · ", _members.Where(m => m.Error is null).Select(m => m.Label + " "
                 + (Stats.PerMember.TryGetValue(m.Name, out var c) ? c.ToString("N0") : "–")))
             : "";
         public Severity Severity => Stats.Advice?.Severity ?? Severity.Ok;
